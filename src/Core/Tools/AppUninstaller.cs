@@ -1,0 +1,266 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using LanriVio.Core.Tweaks;
+
+namespace LanriVio.Core.Tools;
+
+/// <summary>Uninstaller for Win32 programs from the Uninstall registry keys and for preinstalled Store apps.</summary>
+public static class AppUninstaller
+{
+    /// <summary>
+    /// Reads three uninstall roots and returns one entry per name and version pair, sorted by name;
+    /// a root that fails to open is logged and skipped, not fatal.
+    /// </summary>
+    public static List<InstalledApp> GetPrograms()
+    {
+        List<InstalledApp> list = new List<InstalledApp>();
+        (string hive, string path, string scope)[] roots = new (string, string, string)[]
+        {
+            (c.lj.doc(), c.lj.dzo(), c.lj.dzp()),
+            (c.lj.doc(), c.lj.dzq(), c.lj.dzr()),
+            (c.lj.dox(), c.lj.dzs(), c.lj.dzt())
+        };
+        (string hive, string path, string scope)[] array = roots;
+        for (int i = 0; i < array.Length; i++)
+        {
+            (string, string, string) tuple = array[i];
+            string text = tuple.Item1;
+            string item = tuple.Item2;
+            string item2 = tuple.Item3;
+            try
+            {
+                Microsoft.Win32.RegistryKey registryKey = RegistryHelper.BaseKey(text);
+                try
+                {
+                    Microsoft.Win32.RegistryKey registryKey2 = registryKey.OpenSubKey(item);
+                    try
+                    {
+                        if (registryKey2 == null)
+                        {
+                            continue;
+                        }
+                        string[] subKeyNames = registryKey2.GetSubKeyNames();
+                        foreach (string name in subKeyNames)
+                        {
+                            using Microsoft.Win32.RegistryKey registryKey3 = registryKey2.OpenSubKey(name);
+                            if (registryKey3 == null)
+                            {
+                                continue;
+                            }
+                            string n = registryKey3.GetValue(c.lj.dzd()) as string;
+                            if (!string.IsNullOrWhiteSpace(n) && (!(registryKey3.GetValue(c.lj.dze()) is int value) || value != 1) && registryKey3.GetValue(c.lj.dzf()) == null && registryKey3.GetValue(c.lj.dzg()) is not string)
+                            {
+                                // A missing uninstall command falls back to c.lj.dei(), and the
+                                // entry is dropped when the result is blank.
+                                string text2 = registryKey3.GetValue(c.lj.dzh()) as string ?? c.lj.dei();
+                                if (!string.IsNullOrWhiteSpace(text2))
+                                {
+                                    // The size value is taken as kilobytes and scaled to bytes, so
+                                    // 2048 becomes 2097152; a non-int value gives 0.
+                                    long num = ((!(registryKey3.GetValue(c.lj.dzi()) is int num2)) ? 0 : (num2 * 1024L));
+                                    DateTime? installDate = null;
+                                    string text3 = registryKey3.GetValue(c.lj.dzj()) as string;
+                                    // The install date is set only when the string parses exactly
+                                    // in the given format under invariant culture; any other value
+                                    // leaves it null.
+                                    if (text3 != null && DateTime.TryParseExact(text3, c.lj.dzk(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
+                                    {
+                                        installDate = result;
+                                    }
+                                    // The icon value can carry a trailing ",index" part, so only
+                                    // the text before the first comma is kept, with its quotes
+                                    // removed.
+                                    string iconPath = (registryKey3.GetValue(c.lj.dzl()) as string)?.Split(',')[0].Trim('"');
+                                    list.Add(new InstalledApp
+                                    {
+                                        Name = n.Trim(),
+                                        Publisher = ((registryKey3.GetValue(c.lj.dzm()) as string) ?? c.lj.dei()).Trim(),
+                                        Version = ((registryKey3.GetValue(c.lj.dzn()) as string) ?? c.lj.dei()).Trim(),
+                                        SizeBytes = num,
+                                        InstallDate = installDate,
+                                        UninstallCommand = text2.Trim(),
+                                        IconPath = iconPath,
+                                        Scope = item2
+                                    });
+                                }
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        // The subkey is disposed here rather than in a using block, because the
+                        // null check's continue has to pass through this finally.
+                        if (registryKey2 != null)
+                        {
+                            registryKey2.Dispose();
+                        }
+                    }
+                }
+                finally
+                {
+                    if (registryKey != null)
+                    {
+                        registryKey.Dispose();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(c.lj.dpp() + text + c.lj.dpc() + item, ex);
+            }
+        }
+        // Duplicates across roots collapse to the first one seen, which follows root order; the
+        // name and version are compared case-insensitively.
+        return list
+            .GroupBy(a => a.Name + c.lj.eir() + a.Version, StringComparer.OrdinalIgnoreCase)
+            .Select(a => a.First())
+            .OrderBy(a => a.Name, StringComparer.OrdinalIgnoreCase)
+            .ToList();
+    }
+
+    /// <summary>
+    /// Splits the command into an executable and its arguments, runs it, and waits for it to exit;
+    /// true only means the process started and finished, not that it uninstalled anything.
+    /// </summary>
+    public static async Task<bool> UninstallAsync(InstalledApp app)
+    {
+        string text = Environment.ExpandEnvironmentVariables(app.UninstallCommand);
+        (string Exe, string Args) uninstallParts;
+        // For this prefix only the first {...} span is kept and passed to a System32 tool; without
+        // a well-formed brace pair the method returns false.
+        if (text.StartsWith(c.lj.fze(), StringComparison.OrdinalIgnoreCase))
+        {
+            int num = text.IndexOf('{');
+            int num2 = text.IndexOf('}');
+            if (num < 0 || num2 < num)
+            {
+                return false;
+            }
+            string item = ProcessRunner.System32(c.lj.fzf());
+            string text2 = c.lj.fzg();
+            string text3 = text;
+            int num3 = num;
+            string item2 = text2 + text3.Substring(num3, num2 + 1 - num3);
+            uninstallParts = (Exe: item, Args: item2);
+        }
+        else if (!text.StartsWith('"'))
+        {
+            int num4 = text.IndexOf(c.lj.dqf(), StringComparison.OrdinalIgnoreCase);
+            if (num4 < 0)
+            {
+                return false;
+            }
+            string item3 = text.Substring(0, num4 + 4);
+            string item4 = text.Substring(num4 + 4).Trim();
+            uninstallParts = (Exe: item3, Args: item4);
+        }
+        else
+        {
+            // For a quoted path the executable is the text between the first pair of quotes; a
+            // missing closing quote makes IndexOf return -1 and Substring throws.
+            int num5 = text.IndexOf('"', 1);
+            string item5 = text.Substring(1, num5 - 1);
+            string item6 = text.Substring(num5 + 1).Trim();
+            uninstallParts = (Exe: item5, Args: item6);
+        }
+        Logger.Info(c.lj.fzh() + app.Name);
+        try
+        {
+            using Process proc = Process.Start(new ProcessStartInfo(uninstallParts.Exe, uninstallParts.Args)
+            {
+                UseShellExecute = true
+            });
+            if (proc == null)
+            {
+                return false;
+            }
+            await proc.WaitForExitAsync();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(c.lj.fzi() + app.Name, ex);
+            return false;
+        }
+    }
+
+    public static readonly (string Pkg, string Title, string Desc)[] Bloat = new (string, string, string)[]
+    {
+        (c.lj.dzu(), c.lj.dzv(), c.lj.dzw()),
+        (c.lj.dzx(), c.lj.dzy(), c.lj.dzz()),
+        (c.lj.eaa(), c.lj.eab(), c.lj.eac()),
+        (c.lj.ead(), c.lj.eae(), c.lj.eaf()),
+        (c.lj.eag(), c.lj.eah(), c.lj.eai()),
+        (c.lj.eaj(), c.lj.eak(), c.lj.eal()),
+        (c.lj.eam(), c.lj.ean(), c.lj.eao()),
+        (c.lj.eap(), c.lj.eaq(), c.lj.ear()),
+        (c.lj.eas(), c.lj.eat(), c.lj.eau()),
+        (c.lj.eav(), c.lj.eaw(), c.lj.eax()),
+        (c.lj.eay(), c.lj.eaz(), c.lj.eba()),
+        (c.lj.ebb(), c.lj.ebc(), c.lj.ebd()),
+        (c.lj.ebe(), c.lj.ebf(), c.lj.ebg()),
+        (c.lj.ebh(), c.lj.ebi(), c.lj.ebj()),
+        (c.lj.ebk(), c.lj.ebl(), c.lj.ebm()),
+        (c.lj.ebn(), c.lj.ebo(), c.lj.ebp()),
+        (c.lj.ebq(), c.lj.ebr(), c.lj.ebs()),
+        (c.lj.ebt(), c.lj.ebu(), c.lj.ebv()),
+        (c.lj.ebw(), c.lj.ebx(), c.lj.eby()),
+        (c.lj.ebz(), c.lj.eca(), c.lj.ecb()),
+        (c.lj.ecc(), c.lj.ecd(), c.lj.ece()),
+        (c.lj.ecf(), c.lj.ecg(), c.lj.ech())
+    };
+
+    public static async Task<List<StoreApp>> GetStoreBloatAsync()
+    {
+        HashSet<string> installed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // Installed package names come back as JSON, either an array or a single value; output
+        // that fails to parse leaves the set empty, so every entry reads as not installed.
+        RunResult result = await ProcessRunner.PowerShellAsync(c.lj.fyx(), 60000);
+        if (result.Ok)
+        {
+            try
+            {
+                JToken jToken = JToken.Parse(result.Output.Trim());
+                IEnumerable<string> enumerable = (jToken as JArray)?.Select((JToken x) => x.ToString()) ?? new string[1] { jToken.ToString() };
+                foreach (string item in enumerable)
+                {
+                    installed.Add(item);
+                }
+            }
+            catch
+            {
+            }
+        }
+        // Installed entries sort first, and the sort is stable, so table order holds within each
+        // group.
+        return Bloat.Select(((string Pkg, string Title, string Desc) b) => new StoreApp
+        {
+            PackageName = b.Pkg,
+            Title = b.Title,
+            Description = b.Desc,
+            Installed = installed.Contains(b.Pkg)
+        }).OrderByDescending((StoreApp a) => a.Installed).ToList();
+    }
+
+    public static async Task<(bool Success, string Message)> RemoveStoreAppAsync(StoreApp app)
+    {
+        // The token is stripped from the package name before it is spliced into the script text.
+        string safe = app.PackageName.Replace(c.lj.fvu(), c.lj.dei());
+        RunResult result = await ProcessRunner.PowerShellAsync(c.lj.fyy() + safe + c.lj.fyz(), 180000);
+        if (result.Ok)
+        {
+            Logger.Success(c.lj.fza() + app.Title);
+        }
+        else
+        {
+            Logger.Error(c.lj.fzb() + app.Title + c.lj.fzc() + result.Combined);
+        }
+        // On failure the combined output is cut to 200 characters for display.
+        return result.Ok ? (true, app.Title + c.lj.fzd()) : (false, (result.Combined.Length > 200) ? result.Combined.Substring(0, 200) : result.Combined);
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace LanriVio.UI.Views
+{
+    public partial class AutoTweaksView : UserControl
+    {
+        /// <summary>
+        /// Only initialises the XAML. The logic lives in the view model.
+        /// </summary>
+        public AutoTweaksView()
+        {
+            InitializeComponent();
+        }
+    }
+}
