@@ -38,7 +38,7 @@ public enum RecKind
 
 /// <summary>One advisor suggestion. Observable so toggling it repaints immediately —
 /// <see cref="Selected"/> drives selection counts and button gating.</summary>
-public sealed class Recommendation : Models.BindableModel
+public sealed class Recommendation : UI.ViewModels.ObservableObject
 {
     /// <summary>
     /// Backing fields for Done and Selected; both start false, so a new suggestion is neither done

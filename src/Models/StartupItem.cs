@@ -5,7 +5,7 @@ namespace LanriVio.Models;
 /// <summary>
 /// One Windows startup entry.
 /// </summary>
-public sealed class StartupItem : BindableModel {
+public sealed class StartupItem : UI.ViewModels.ObservableObject {
     public string Name { get; init; } = c.lj.dei();
 
     /// <summary>

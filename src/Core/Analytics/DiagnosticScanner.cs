@@ -38,7 +38,7 @@ public static class DiagnosticScanner
                     Category = TxtS.PerfDiagCatDisk, Severity = IssueSeverity.Critical, Weight = 12,
                     Title = $"Disco {d.Letter} quase cheio",
                     Detail = $"{pct:0}% livre ({Format.Bytes(d.Free)}). Com pouco espaco o Windows nao tem area para o arquivo de paginacao, atualizacoes e temporarios - e o principal causador de travadinhas.",
-                    Fix = FixKind.Navigate, FixArg = Nav.Cleaner, FixLabel = "Abrir Limpeza Profunda"
+                    Fix = FixKind.Navigate, FixArg = N.Cleaner, FixLabel = "Abrir Limpeza Profunda"
                 });
             }
             else if (pct < 20)
@@ -48,7 +48,7 @@ public static class DiagnosticScanner
                     Category = TxtS.PerfDiagCatDisk, Severity = IssueSeverity.Warning, Weight = 5,
                     Title = $"Disco {d.Letter} ficando cheio",
                     Detail = $"{pct:0}% livre ({Format.Bytes(d.Free)}). Mantenha pelo menos 20% livre em unidades NTFS.",
-                    Fix = FixKind.Navigate, FixArg = Nav.Cleaner, FixLabel = "Abrir Limpeza Profunda"
+                    Fix = FixKind.Navigate, FixArg = N.Cleaner, FixLabel = "Abrir Limpeza Profunda"
                 });
             }
             else
@@ -79,7 +79,7 @@ public static class DiagnosticScanner
                 Category = TxtS.PerfDiagCatDisk, Severity = IssueSeverity.Warning, Weight = 4,
                 Title = "Lixo e temporarios acumulados",
                 Detail = $"{Format.Bytes(junk)} de temporarios/cache em C:\\Windows\\Temp, %TEMP% e spool.",
-                Fix = FixKind.Navigate, FixArg = Nav.Cleaner, FixLabel = "Abrir Limpeza Profunda"
+                Fix = FixKind.Navigate, FixArg = N.Cleaner, FixLabel = "Abrir Limpeza Profunda"
             }
             : new DiagnosticIssue
             {
@@ -237,7 +237,7 @@ public static class DiagnosticScanner
                 Category = "Inicializacao", Severity = IssueSeverity.Warning, Weight = 4,
                 Title = $"{startupCount} programas abrindo com o Windows",
                 Detail = "Muitos programas na inicializacao deixam o boot lento e ocupam memoria o tempo todo.",
-                Fix = FixKind.Navigate, FixArg = Nav.Startup, FixLabel = "Abrir Inicializacao"
+                Fix = FixKind.Navigate, FixArg = N.Startup, FixLabel = "Abrir Inicializacao"
             });
 
         // Ponto de restauracao.
@@ -311,7 +311,7 @@ public static class DiagnosticScanner
                     Category = TxtS.PerfDiagCatDriver, Severity = IssueSeverity.Warning, Weight = 6,
                     Title = "Driver de video desatualizado",
                     Detail = $"{graphics.Name} (versao {graphics.Version}, {graphics.AgeText}). Drivers recentes corrigem travadinhas em jogos e games.",
-                    Fix = FixKind.Navigate, FixArg = Nav.Drivers, FixLabel = "Ver Central de Drivers"
+                    Fix = FixKind.Navigate, FixArg = N.Drivers, FixLabel = "Ver Central de Drivers"
                 }
                 : new DiagnosticIssue
                 {
@@ -329,7 +329,7 @@ public static class DiagnosticScanner
                 Category = TxtS.PerfDiagCatDriver, Severity = IssueSeverity.Info, Weight = 2,
                 Title = $"{oldDrivers} driver(s) com mais de 2 anos",
                 Detail = "Drivers muito antigos podem causar instabilidade e telas azuis.",
-                Fix = FixKind.Navigate, FixArg = Nav.Drivers, FixLabel = "Revisar drivers"
+                Fix = FixKind.Navigate, FixArg = N.Drivers, FixLabel = "Revisar drivers"
             });
 
         // Only non-Ok issues cost points; Ok entries may carry no Weight and are listed purely as

@@ -6,7 +6,7 @@ namespace LanriVio.Core.Gaming;
 /// <summary>
 /// Bindable row for one game; option flags raise change notifications for the UI.
 /// </summary>
-public sealed class DetectedGame : BindableModel
+public sealed class DetectedGame : UI.ViewModels.ObservableObject
 {
     private bool _gpuHigh;
     private bool _fsoOff;

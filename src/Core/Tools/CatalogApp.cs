@@ -2,7 +2,7 @@ using LanriVio.Models;
 
 namespace LanriVio.Core.Tools;
 
-public sealed class CatalogApp: BindableModel
+public sealed class CatalogApp: UI.ViewModels.ObservableObject
 {
     public required string Id { get; init; }
     public required string Name { get; init; }

@@ -4,7 +4,7 @@ using LanriVio.Models;
 namespace LanriVio.Core.Tools;
 
 /// <summary>Programa instalado na máquina (registro Uninstall do Windows).</summary>
-public sealed class InstalledApp : BindableModel
+public sealed class InstalledApp : UI.ViewModels.ObservableObject
 {
     public required string Name { get; init; }
     public string Publisher { get; init; } = "";

@@ -3,7 +3,7 @@ using LanriVio.Models;
 
 namespace LanriVio.Core.Tools;
 
-public sealed class ServerTarget : BindableModel
+public sealed class ServerTarget : UI.ViewModels.ObservableObject
 {
     public required string Group { get; init; }
 

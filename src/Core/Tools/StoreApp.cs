@@ -2,7 +2,7 @@ using LanriVio.Models;
 
 namespace LanriVio.Core.Tools;
 
-public sealed class StoreApp : BindableModel
+public sealed class StoreApp : UI.ViewModels.ObservableObject
 {
     public required string PackageName { get; init; }
     public required string Title { get; init; }

@@ -13,9 +13,9 @@ public static class LicenseGate
 
         var tierName = LicenseManager.GetTierDisplayName(needed);
         var ask = DialogService.Confirm(
-            Translations.frp() + tierName,
-            Translations.frq() + feature + Translations.frr() + tierName + (needed == LicenseTier.Basic ? Translations.frs() : Translations.frt()) + Translations.fru() + LicenseManager.PurchaseUrl,
-            Translations.frv(), Translations.frw());
+            c.lj.frp() + tierName,
+            c.lj.frq() + feature + c.lj.frr() + tierName + (needed == LicenseTier.Basic ? c.lj.frs() : c.lj.frt()) + c.lj.fru() + LicenseManager.PurchaseUrl,
+            c.lj.frv(), c.lj.frw());
 
         // Even when the user agrees, it still returns false; the feature stays blocked until the
         // licence page changes the tier.

@@ -29,7 +29,7 @@ public static class SafetyGate
         // run still goes through all steps.
         if (!AppPaths.IsAdmin)
         {
-            ToastService.Error(Translations.frx(), Translations.fry());
+            ToastService.Error(c.lj.frx(), c.lj.fry());
             return false;
         }
 
@@ -42,43 +42,43 @@ public static class SafetyGate
 
             // 1) Activează protecția sistemului (dacă lipsește și utilizatorul o cere)
             if (!RestorePointManager.IsEnabled() && DialogService.Confirm(
-                Translations.frz(),
-                Translations.fsa(),
-                Translations.fsb(), Translations.fsc()))
+                c.lj.frz(),
+                c.lj.fsa(),
+                c.lj.fsb(), c.lj.fsc()))
             {
                 // A failure to enable is only a warning; creating the restore point below is still
                 // attempted.
-                using var busy = new BusyScope(Translations.fsd(), Translations.fse());
+                using var busy = new BusyScope(c.lj.fsd(), c.lj.fse());
                 var (ok, message) = await RestorePointManager.EnableAsync();
-                if (!ok) ToastService.Warning(Translations.fsf(), message);
+                if (!ok) ToastService.Warning(c.lj.fsf(), message);
             }
 
             // 2) Instantaneul de referință de bază (capturat O SINGURĂ DATĂ)
             if (!SnapshotService.HasBaseline)
             {
-                using var busy = new BusyScope(Translations.fsg(), Translations.fsh());
+                using var busy = new BusyScope(c.lj.fsg(), c.lj.fsh());
                 // The baseline is taken before the restore point and before any change, so it
                 // records the untouched system.
                 await SnapshotService.EnsureBaselineAsync();
             }
 
             // 3) Punct de restaurare
-            using (var busy = new BusyScope(Translations.fsi(), Translations.fsj()))
+            using (var busy = new BusyScope(c.lj.fsi(), c.lj.fsj()))
             {
-                var (ok, message) = await RestorePointManager.CreateAsync(Translations.fsk());
+                var (ok, message) = await RestorePointManager.CreateAsync(c.lj.fsk());
                 if (ok)
                 {
                     // The gate is passed only on success or with the user's explicit consent; if
                     // they decline, the next call runs all steps again.
                     _passed = true;
-                    ToastService.Success(Translations.fsl(), Translations.fsm());
+                    ToastService.Success(c.lj.fsl(), c.lj.fsm());
                     return true;
                 }
 
                 var proceed = DialogService.Confirm(
-                    Translations.fsn(),
-                    message + Translations.fso(),
-                    Translations.fsp(), Translations.fddx());
+                    c.lj.fsn(),
+                    message + c.lj.fso(),
+                    c.lj.fsp(), c.lj.fddx());
 
                 if (proceed) _passed = true;
                 return proceed;

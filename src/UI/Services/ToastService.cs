@@ -6,6 +6,8 @@ using Wpf.Ui.Controls;
 
 namespace LanriVio.UI.Services;
 
+public enum ToastKind { Info, Success, Warning, Error }
+
 public sealed class ToastItem
 {
     public required string Title { get; init; }

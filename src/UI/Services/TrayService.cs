@@ -39,19 +39,19 @@ public static class TrayService
                 Padding = new System.Windows.Forms.Padding(4)
             };
 
-            var open = new ToolStripMenuItem(Translations.fqm())
+            var open = new ToolStripMenuItem(c.lj.fqm())
             { Font = new Font("Segoe UI Variable Text", 9.75f, FontStyle.Bold) };
             open.Click += (_, _) => App.ShowMainWindow();
 
-            var boost = new ToolStripMenuItem(Translations.fqn());
+            var boost = new ToolStripMenuItem(c.lj.fqn());
             // The handler is async void, so the purge runs off the UI thread and the menu closes
             // without waiting for the result.
             boost.Click += async (_, _) => await PurgeModsAsync();
 
-            _boosterItem = new ToolStripMenuItem(Translations.fqo());
+            _boosterItem = new ToolStripMenuItem(c.lj.fqo());
             _boosterItem.Click += (_, _) => ToggleBooster();
 
-            var exit = new ToolStripMenuItem(Translations.fqp());
+            var exit = new ToolStripMenuItem(c.lj.fqp());
             exit.Click += (_, _) => App.ExitApp();
 
             menu.Items.AddRange(new ToolStripItem[]
@@ -74,7 +74,7 @@ public static class TrayService
             _icon = new NotifyIcon
             {
                 Icon = icon,
-                Text = Translations.fqq(),
+                Text = c.lj.fqq(),
                 ContextMenuStrip = menu,
                 Visible = true
             };
@@ -100,7 +100,7 @@ public static class TrayService
         {
             // A tray failure is logged and swallowed, so the app keeps running without a tray
             // icon, and _icon stays null so later calls do nothing.
-            Logger.Warn(Translations.fqr(), exception);
+            Logger.Warn(c.lj.fqr(), exception);
         }
     }
 
@@ -108,7 +108,7 @@ public static class TrayService
     {
         if (_boosterItem == null) return;
         var enabled = SettingsManager.Current.GameBoosterEnabled;
-        _boosterItem.Text = enabled ? Translations.fqs() : Translations.fqt();
+        _boosterItem.Text = enabled ? c.lj.fqs() : c.lj.fqt();
         _boosterItem.Checked = enabled;
     }
 
@@ -117,7 +117,7 @@ public static class TrayService
     {
         if (_icon == null) return;
         var game = GameDetector.Current;
-        var text = game != null ? Translations.fqv() + Path.GetFileNameWithoutExtension(game.ExeName) : Translations.fqu();
+        var text = game != null ? c.lj.fqv() + Path.GetFileNameWithoutExtension(game.ExeName) : c.lj.fqu();
         // NotifyIcon throws when Text is too long, so the label is cut to its first 120
         // characters.
         _icon.Text = text.Length > 120 ? text[..120] : text;
@@ -135,8 +135,8 @@ public static class TrayService
         if (!settings.GameBoosterEnabled)
             GameDetector.EndSession();
         GameBoostService.NotifyStateChanged();
-        Logger.Info(Translations.fqw() + (settings.GameBoosterEnabled ? Translations.fqy() : Translations.fqx()) + Translations.fqz());
-        ShowBalloon(Translations.fqo(), settings.GameBoosterEnabled ? Translations.fra() : Translations.frb());
+        Logger.Info(c.lj.fqw() + (settings.GameBoosterEnabled ? c.lj.fqy() : c.lj.fqx()) + c.lj.fqz());
+        ShowBalloon(c.lj.fqo(), settings.GameBoosterEnabled ? c.lj.fra() : c.lj.frb());
     }
 
     /// <summary>
@@ -147,8 +147,8 @@ public static class TrayService
         // PurgeStandby runs on the thread pool; the await comes back on the UI thread, so the
         // balloon is shown from there.
         var (success, mbFreed, message) = await System.Threading.Tasks.Task.Run(
-            () => LanriVio.Core.Gaming.MemoryCleaner.PurgeStandby(Translations.frc()));
-        ShowBalloon(success ? Translations.frd() : Translations.fre(), message);
+            () => LanriVio.Core.Gaming.MemoryCleaner.PurgeStandby(c.lj.frc()));
+        ShowBalloon(success ? c.lj.frd() : c.lj.fre(), message);
     }
 
     public static void ShowBalloon(string title, string text)

@@ -59,7 +59,7 @@ public sealed class DebloatViewModel : ObservableObject, IPage
     /// <summary>
     /// The loading text is shown until the first UpdateProgress replaces it.
     /// </summary>
-    private string countText = Localization.Get("TwdPageLoading");
+    private string countText = L.the("TwdPageLoading");
     private double progress;
 
     /// <summary>Gets or sets a value indicating whether the "All" filter is active.</summary>
@@ -110,7 +110,7 @@ public sealed class DebloatViewModel : ObservableObject, IPage
     private void UpdateProgress()
     {
         int applied = Tweaks.Count(static t => t.IsApplied);
-        CountText = $"{applied} / {Tweaks.Count} {Localization.Get("TwdAppliedSuffix")}";
+        CountText = $"{applied} / {Tweaks.Count} {L.the("TwdAppliedSuffix")}";
         // An empty list would divide by zero, so it shows 0. Example: 3 of 12 applied gives 25.
         Progress = Tweaks.Count == 0 ? 0 : applied * 100.0 / Tweaks.Count;
     }
@@ -148,16 +148,16 @@ public sealed class DebloatViewModel : ObservableObject, IPage
         List<TweakItemViewModel> pending = Tweaks.Where(static t => !t.IsAdvanced && !t.IsApplied).ToList();
         if (pending.Count == 0)
         {
-            ToastService.Info(Localization.Get("TwdNothingToApplyTitle"), Localization.Get("TwdNothingToApplyBody"));
+            ToastService.Info(L.the("TwdNothingToApplyTitle"), L.the("TwdNothingToApplyBody"));
             return;
         }
 
         bool confirmed = DialogService.Confirm(
-            Localization.Get("TwdConfirmTitle"),
-            Localization.Get("TwdConfirmBodyPrefix") + string.Join(", ", pending.Select(static t => Localization.Get("TwdListBullet") + t.Title))
-                + Localization.Get("TwdConfirmBodySuffix"),
-            Localization.Get("CommonApply"),
-            Localization.Get("CommonCancel"),
+            L.the("TwdConfirmTitle"),
+            L.the("TwdConfirmBodyPrefix") + string.Join(", ", pending.Select(static t => L.the("TwdListBullet") + t.Title))
+                + L.the("TwdConfirmBodySuffix"),
+            L.the("CommonApply"),
+            L.the("CommonCancel"),
             false);
         if (!confirmed)
             return;
@@ -166,7 +166,7 @@ public sealed class DebloatViewModel : ObservableObject, IPage
         if (!await SafetyGate.EnsureAsync())
             return;
 
-        using BusyScope _ = new(Localization.Get("BusyApplying"), Localization.Get("TwdBusyNote"));
+        using BusyScope _ = new(L.the("BusyApplying"), L.the("TwdBusyNote"));
         (int succeeded, int failed, bool usedFallback) = await TweakItemViewModel.ApplyManyAsync(pending);
         // Runs once after the batch so the count reflects the final state, even when some tweaks
         // failed.
@@ -175,14 +175,14 @@ public sealed class DebloatViewModel : ObservableObject, IPage
         if (failed == 0)
         {
             ToastService.Success(
-                $"{succeeded}{Localization.Get("TwdApplySucceededSuffix")}",
-                usedFallback ? Localization.Get("TwdApplySucceededFallback") : Localization.Get("TwdBusyNote"));
+                $"{succeeded}{L.the("TwdApplySucceededSuffix")}",
+                usedFallback ? L.the("TwdApplySucceededFallback") : L.the("TwdBusyNote"));
         }
         else
         {
             ToastService.Warning(
-                $"{succeeded}{Localization.Get("TwdApplyPartialMid")}{failed}{Localization.Get("TwdApplyPartialSuffix")}",
-                Localization.Get("TwdApplyPartialNote"));
+                $"{succeeded}{L.the("TwdApplyPartialMid")}{failed}{L.the("TwdApplyPartialSuffix")}",
+                L.the("TwdApplyPartialNote"));
         }
     }
 }

@@ -19,10 +19,10 @@ public sealed class DiagnosticViewModel : ObservableObject, IPage
     public ObservableCollection<DiagnosticIssue> Issues { get; } = new();
 
     private double _score;
-    private string _grade = Loc.Get(LocalizationKeys.CommonEmpty);
-    private string _summary = Loc.Get(LocalizationKeys.DoctorHealthNotChecked);
-    private string _progress = Loc.Get(LocalizationKeys.CommonEmpty);
-    private string _lastScan = Loc.Get(LocalizationKeys.CommonEmpty);
+    private string _grade = L.the(LocalizationKeys.CommonEmpty);
+    private string _summary = L.the(LocalizationKeys.DoctorHealthNotChecked);
+    private string _progress = L.the(LocalizationKeys.CommonEmpty);
+    private string _lastScan = L.the(LocalizationKeys.CommonEmpty);
     private bool _scanning;
     private int _critical, _warnings, _okCount;
     private bool _scanned;
@@ -78,18 +78,18 @@ public sealed class DiagnosticViewModel : ObservableObject, IPage
             OkCount = report.Issues.Count(i => i.Severity == IssueSeverity.Ok);
 
             // Thresholds are inclusive lower bounds: 90 is Excellent, 89.9 is Good, 54.9 is Poor.
-            Grade = Score >= 90 ? Loc.Get(LocalizationKeys.DoctorGradeExcellent)
-                  : Score >= 75 ? Loc.Get(LocalizationKeys.DoctorGradeGood)
-                  : Score >= 55 ? Loc.Get(LocalizationKeys.DoctorGradeFair)
-                  : Loc.Get(LocalizationKeys.DoctorGradePoor);
+            Grade = Score >= 90 ? L.the(LocalizationKeys.DoctorGradeExcellent)
+                  : Score >= 75 ? L.the(LocalizationKeys.DoctorGradeGood)
+                  : Score >= 55 ? L.the(LocalizationKeys.DoctorGradeFair)
+                  : L.the(LocalizationKeys.DoctorGradePoor);
 
             Summary = Critical + Warnings == 0
-                ? Loc.Get(LocalizationKeys.DoctorHealthy)
-                : Loc.Format(LocalizationKeys.DoctorIssuesFound, Critical + Warnings, OkCount);
+                ? L.the(LocalizationKeys.DoctorHealthy)
+                : L.Format(LocalizationKeys.DoctorIssuesFound, Critical + Warnings, OkCount);
 
-            LastScan = Loc.Format(LocalizationKeys.DoctorLastScan, report.Time.ToString(Loc.Culture));
+            LastScan = L.Format(LocalizationKeys.DoctorLastScan, report.Time.ToString(Loc.Culture));
         }
-        finally { Scanning = false; Progress = Loc.Get(LocalizationKeys.CommonEmpty); }
+        finally { Scanning = false; Progress = L.the(LocalizationKeys.CommonEmpty); }
     }
 
     /// <summary>
@@ -115,44 +115,44 @@ public sealed class DiagnosticViewModel : ObservableObject, IPage
                     // Applied on a worker thread to keep the UI responsive; the toast calls after
                     // the await run back on the UI context.
                     var res = await Task.Run(() => TweakEngine.Apply(vm.Def));
-                    if (res.Success) ToastService.Success(Loc.Get(LocalizationKeys.DoctorFixed), vm.Title);
-                    else ToastService.Warning(Loc.Get(LocalizationKeys.DoctorFixFailed), res.FirstError ?? Loc.Get(LocalizationKeys.CommonEmpty));
+                    if (res.Success) ToastService.Success(L.the(LocalizationKeys.DoctorFixed), vm.Title);
+                    else ToastService.Warning(L.the(LocalizationKeys.DoctorFixFailed), res.FirstError ?? L.the(LocalizationKeys.CommonEmpty));
                     break;
                 }
 
             case FixKind.EnableRestore:
-                using (new BusyScope(Loc.Get(LocalizationKeys.DoctorEnablingRestore), Loc.Get(LocalizationKeys.CommonEmpty)))
+                using (new BusyScope(L.the(LocalizationKeys.DoctorEnablingRestore), L.the(LocalizationKeys.CommonEmpty)))
                 {
                     var (ok, msg) = await RestorePointManager.EnableAsync();
-                    if (ok) ToastService.Success(Loc.Get(LocalizationKeys.DoctorRestoreOn), Loc.Get(LocalizationKeys.CommonEmpty));
-                    else ToastService.Error(Loc.Get(LocalizationKeys.DoctorRestoreFail), msg);
+                    if (ok) ToastService.Success(L.the(LocalizationKeys.DoctorRestoreOn), L.the(LocalizationKeys.CommonEmpty));
+                    else ToastService.Error(L.the(LocalizationKeys.DoctorRestoreFail), msg);
                 }
                 break;
 
             case FixKind.EnableTrim:
                 if (!await SafetyGate.EnsureAsync()) return;
-                if (await SsdOptimizer.EnableTrimAsync()) ToastService.Success(Loc.Get(LocalizationKeys.DoctorTrimOn), Loc.Get(LocalizationKeys.CommonEmpty));
-                else ToastService.Error(Loc.Get(LocalizationKeys.DoctorTrimFail), Loc.Get(LocalizationKeys.CommonEmpty));
+                if (await SsdOptimizer.EnableTrimAsync()) ToastService.Success(L.the(LocalizationKeys.DoctorTrimOn), L.the(LocalizationKeys.CommonEmpty));
+                else ToastService.Error(L.the(LocalizationKeys.DoctorTrimFail), L.the(LocalizationKeys.CommonEmpty));
                 break;
 
             case FixKind.UltimatePlan:
                 // Short-circuits so the safety gate is only shown once the Basic tier check has
                 // passed.
-                if (!LicenseGate.Require(Loc.Get(LocalizationKeys.DoctorUnlockPlan), LicenseTier.Basic) || !await SafetyGate.EnsureAsync()) return;
-                using (new BusyScope(Loc.Get(LocalizationKeys.DoctorApplyingPlan), Loc.Get(LocalizationKeys.CommonEmpty)))
+                if (!LicenseGate.Require(L.the(LocalizationKeys.DoctorUnlockPlan), LicenseTier.Basic) || !await SafetyGate.EnsureAsync()) return;
+                using (new BusyScope(L.the(LocalizationKeys.DoctorApplyingPlan), L.the(LocalizationKeys.CommonEmpty)))
                 {
                     var (ok, msg) = await PowerPlanManager.EnableUltimateAsync();
-                    if (ok) ToastService.Success(Loc.Get(LocalizationKeys.DoctorUltimateOn), Loc.Get(LocalizationKeys.CommonEmpty));
-                    else ToastService.Error(Loc.Get(LocalizationKeys.DoctorPlanFailed), msg);
+                    if (ok) ToastService.Success(L.the(LocalizationKeys.DoctorUltimateOn), L.the(LocalizationKeys.CommonEmpty));
+                    else ToastService.Error(L.the(LocalizationKeys.DoctorPlanFailed), msg);
                 }
                 break;
 
             // No safety gate here, unlike the tweak, TRIM and power plan fixes.
             case FixKind.PurgeRam:
-                var purged = await Task.Run(() => MemoryCleaner.PurgeStandby(Loc.Get(LocalizationKeys.DoctorStandbyPages)));
+                var purged = await Task.Run(() => MemoryCleaner.PurgeStandby(L.the(LocalizationKeys.DoctorStandbyPages)));
                 // Item1 is the success flag and Item3 the message shown in either toast.
-                if (purged.Item1) ToastService.Success(Loc.Get(LocalizationKeys.DoctorStandbyCleared), purged.Item3);
-                else ToastService.Error(Loc.Get(LocalizationKeys.DoctorPurgeFail), purged.Item3);
+                if (purged.Item1) ToastService.Success(L.the(LocalizationKeys.DoctorStandbyCleared), purged.Item3);
+                else ToastService.Error(L.the(LocalizationKeys.DoctorPurgeFail), purged.Item3);
                 break;
 
             // Returns instead of breaking because the page is being left, so a re-scan here would

@@ -183,7 +183,7 @@ namespace LanriVio.UI.ViewModels
         /// Null title or detail keeps the current text. Clearing the busy state (busy false) always
         /// blanks both, whatever was passed.
         /// </summary>
-        public void SetBusy(bool busy, string? title, string? detail)
+        public void SetBusy(bool busy, string? title = null, string? detail = null)
         {
             void Apply()
             {

@@ -45,6 +45,8 @@ namespace LanriVio.UI.ViewModels
         private readonly Action<object?> _execute;
         private readonly Func<object?, bool>? _canExecute;
 
+        public RelayCommand(Action execute) : this(_ => execute()) { }
+
         public RelayCommand(Action<object?> execute, Func<object?, bool>? canExecute = null)
         {
             _execute = execute;

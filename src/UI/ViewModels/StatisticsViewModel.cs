@@ -48,27 +48,27 @@ public sealed class StatisticsViewModel : ObservableObject, IPage
     private bool _hasData;
     public bool HasData { get => _hasData; private set => Set(ref _hasData, value); }
 
-    private string _avgCpu = Str.D;
+    private string _avgCpu = c.lj.D();
     public string AvgCpu { get => _avgCpu; private set => Set(ref _avgCpu, value); }
-    private string _peakCpu = Str.D;
+    private string _peakCpu = c.lj.D();
     public string PeakCpu { get => _peakCpu; private set => Set(ref _peakCpu, value); }
-    private string _avgGpu = Str.D;
+    private string _avgGpu = c.lj.D();
     public string AvgGpu { get => _avgGpu; private set => Set(ref _avgGpu, value); }
-    private string _avgRam = Str.D;
+    private string _avgRam = c.lj.D();
     public string AvgRam { get => _avgRam; private set => Set(ref _avgRam, value); }
-    private string _maxCpuTemp = Str.D;
+    private string _maxCpuTemp = c.lj.D();
     public string MaxCpuTemp { get => _maxCpuTemp; private set => Set(ref _maxCpuTemp, value); }
-    private string _maxGpuTemp = Str.D;
+    private string _maxGpuTemp = c.lj.D();
     public string MaxGpuTemp { get => _maxGpuTemp; private set => Set(ref _maxGpuTemp, value); }
-    private string _gameTime = Str.fbu;
+    private string _gameTime = c.lj.fbu();
     public string GameTime { get => _gameTime; private set => Set(ref _gameTime, value); }
-    private string _sessions = Str.dkt;
+    private string _sessions = c.lj.dkt();
     public string Sessions { get => _sessions; private set => Set(ref _sessions, value); }
-    private string _rangeText = Str.dei;
+    private string _rangeText = c.lj.dei();
     public string RangeText { get => _rangeText; private set => Set(ref _rangeText, value); }
-    private string _startLabel = Str.dei;
+    private string _startLabel = c.lj.dei();
     public string StartLabel { get => _startLabel; private set => Set(ref _startLabel, value); }
-    private string _endLabel = Str.dei;
+    private string _endLabel = c.lj.dei();
     public string EndLabel { get => _endLabel; private set => Set(ref _endLabel, value); }
 
     private async Task LoadAsync()
@@ -84,8 +84,8 @@ public sealed class StatisticsViewModel : ObservableObject, IPage
         // labels.
         HasData = pts.Count >= 2;
         RangeText = HasData
-            ? pts.Count.ToString(Str.frm) + Str.glo
-            : Str.dei;
+            ? pts.Count.ToString(c.lj.frm()) + c.lj.glo()
+            : c.lj.dei();
 
         // Without data, the series, averages, peaks and labels keep their previous values.
         if (HasData)
@@ -97,25 +97,25 @@ public sealed class StatisticsViewModel : ObservableObject, IPage
             // maximum below.
             CpuTempSeries = Bucket(pts, p => p.CpuTemp ?? 0);
             GpuTempSeries = Bucket(pts, p => p.GpuTemp ?? 0);
-            AvgCpu = pts.Average(p => p.Cpu).ToString(Str.dkt) + Str.dje;
-            PeakCpu = pts.Max(p => p.Cpu).ToString(Str.dkt) + Str.dje;
-            AvgGpu = pts.Average(p => p.Gpu).ToString(Str.dkt) + Str.dje;
-            AvgRam = pts.Average(p => p.Ram).ToString(Str.dkt) + Str.dje;
+            AvgCpu = pts.Average(p => p.Cpu).ToString(c.lj.dkt()) + c.lj.dje();
+            PeakCpu = pts.Max(p => p.Cpu).ToString(c.lj.dkt()) + c.lj.dje();
+            AvgGpu = pts.Average(p => p.Gpu).ToString(c.lj.dkt()) + c.lj.dje();
+            AvgRam = pts.Average(p => p.Ram).ToString(c.lj.dkt()) + c.lj.dje();
             // Only readings that exist count toward the maximum; if none exist, a separate text is
             // shown.
             var cpuT = pts.Where(p => p.CpuTemp != null).Select(p => p.CpuTemp!.Value).ToList();
             var gpuT = pts.Where(p => p.GpuTemp != null).Select(p => p.GpuTemp!.Value).ToList();
-            MaxCpuTemp = cpuT.Count > 0 ? cpuT.Max().ToString(Str.dkt) + Str.fgi : Str.fgh;
-            MaxGpuTemp = gpuT.Count > 0 ? gpuT.Max().ToString(Str.dkt) + Str.fgi : Str.fgh;
-            StartLabel = pts[0].Time.ToString(_week ? Str.glq : Str.glp);
-            EndLabel = pts[^1].Time.ToString(_week ? Str.glq : Str.glp);
+            MaxCpuTemp = cpuT.Count > 0 ? cpuT.Max().ToString(c.lj.dkt()) + c.lj.fgi() : c.lj.fgh();
+            MaxGpuTemp = gpuT.Count > 0 ? gpuT.Max().ToString(c.lj.dkt()) + c.lj.fgi() : c.lj.fgh();
+            StartLabel = pts[0].Time.ToString(_week ? c.lj.glq() : c.lj.glp());
+            EndLabel = pts[^1].Time.ToString(_week ? c.lj.glq() : c.lj.glp());
         }
 
         // Session totals are computed even when there are fewer than two resource points.
         var totalMin = sessions.Sum(s => s.Minutes);
         // From 60 minutes up, the time is shown in hours, so 90 minutes becomes 1.5 hours.
-        GameTime = totalMin >= 60 ? (totalMin / 60.0).ToString(Str.fbk) + Str.gls
-                                  : totalMin.ToString(Str.dkt) + Str.glr;
+        GameTime = totalMin >= 60 ? (totalMin / 60.0).ToString(c.lj.fbk()) + c.lj.gls()
+                                  : totalMin.ToString(c.lj.dkt()) + c.lj.glr();
         Sessions = sessions.Count.ToString();
         TopGames.Clear();
         // Sessions are grouped by file name without extension, ignoring case, so different paths
@@ -127,7 +127,7 @@ public sealed class StatisticsViewModel : ObservableObject, IPage
         var maxMin = top.Count > 0 ? top[0].Min : 1;
         foreach (var g in top)
         {
-            var t = g.Min >= 60 ? (g.Min / 60.0).ToString(Str.fbk) + Str.gls : g.Min.ToString(Str.dkt) + Str.glr;
+            var t = g.Min >= 60 ? (g.Min / 60.0).ToString(c.lj.fbk()) + c.lj.gls() : g.Min.ToString(c.lj.dkt()) + c.lj.glr();
             TopGames.Add(new TopGame(g.Name, t, g.Min / maxMin * 100));
         }
     }

@@ -152,7 +152,7 @@ public sealed class UninstallerViewModel : ObservableObject, IPage
             foreach (var a in list) Programs.Add(a);
             // Sorting is reapplied after every reload, so the current choice survives a refresh.
             ApplySort();
-            Summary = Strings.Format("Common.ProgramsSummary", list.Count, Format.Bytes(list.Sum(p => p.SizeBytes)));
+            Summary = L.Format("Common.ProgramsSummary", list.Count, Format.Bytes(list.Sum(p => p.SizeBytes)));
 
             var bloat = await AppUninstaller.GetStoreBloatAsync();
             StoreApps.Clear();
@@ -169,10 +169,10 @@ public sealed class UninstallerViewModel : ObservableObject, IPage
     private async Task UninstallStore(InstalledApp? app)
     {
         if (app == null) return;
-        if (!DialogService.Confirm(Strings.Format("Dialog.UninstallApp", app.Name),
+        if (!DialogService.Confirm(L.Format("Dialog.UninstallApp", app.Name),
             string.IsNullOrEmpty(app.Publisher)
                 ? Strings.ConfirmUninstall
-                : Strings.Format("Common.PublisherConfirm", app.Publisher),
+                : L.Format("Common.PublisherConfirm", app.Publisher),
             Strings.Silent)) return;
         app.Busy = true;
         try
@@ -190,7 +190,7 @@ public sealed class UninstallerViewModel : ObservableObject, IPage
     private async Task RemoveStore(StoreApp? s)
     {
         if (s == null) return;
-        if (!DialogService.Confirm(Strings.Format("Dialog.RemoveApp", s.Title), s.Description + Strings.PrivacyImpact, Strings.Continue)) return;
+        if (!DialogService.Confirm(L.Format("Dialog.RemoveApp", s.Title), s.Description + Strings.PrivacyImpact, Strings.Continue)) return;
         s.Busy = true;
         bool ok;
         string msg;
@@ -201,6 +201,6 @@ public sealed class UninstallerViewModel : ObservableObject, IPage
         finally { s.Busy = false; }
         // On success only this entry is removed locally instead of rescanning the store list.
         if (ok) { StoreApps.Remove(s); OnPropertyChanged(nameof(NoBloat)); ToastService.Success(Strings.ToastRemoved, msg); }
-        else ToastService.Error(Strings.Format("Toast.RemoveFailed", s.Title), msg);
+        else ToastService.Error(L.Format("Toast.RemoveFailed", s.Title), msg);
     }
 }

@@ -1,0 +1,54 @@
+namespace LanriVio.UI.Localization;
+
+public static class GameStrings
+{
+    public static string ActionFailed => "The action failed.";
+    public static string AutoCleanToastTitle => "Auto RAM clean";
+    public static string AutoCleanedBack => "Freed {0:0} MB of standby RAM.";
+    public static string BaselineLabel => "After Smart Boost";
+    public static string BaselineScope => "Saving a snapshot…";
+    public static string BulletPrefix => "• ";
+    public static string Cancel => "Cancel";
+    public static string CleanedTitle => "Cleaned";
+    public static string CleaningScope => "Cleaning temp files…";
+    public static string Dash => "—";
+    public static string DashMeasuredBy => "—";
+    public static string DegC => "°C";
+    public static string DnsFlushed => "DNS cache flushed.";
+    public static string DoneTitle => "Done";
+    public static string DontCloseApp => "Please don't close the app.";
+    public static string ErrorTitle => "Error";
+    public static string FreedRamTitle => "RAM freed";
+    public static string GreetAfternoon => "Good afternoon";
+    public static string GreetEvening => "Good evening";
+    public static string GreetMorning => "Good morning";
+    public static string LastSuffix => "Last: ";
+    public static string Never => "Never";
+    public static string Optimize => "Optimize";
+    public static string PowerApplying => "Applying power plan…";
+    public static string PowerUltimateTranslated => "Ultimate Performance is now the active power plan.";
+    public static string PromptAlreadyApplied => "Ultimate Performance is already active.";
+    public static string PromptAlreadyUltimate => "Already on Ultimate";
+    public static string PromptUltimateEnabled => "Ultimate Performance enabled";
+    public static string PromptUltimateTitle => "Ultimate Performance";
+    public static string PurgeErrorTitle => "Purge failed";
+    public static string RamPurged => "RAM purge";
+    public static string RestartForBest => "Restart your PC for best results.";
+    public static string SafeModeIncluded => "Smart Boost applies these safe tweaks:";
+    public static string SbStepCpu => "• Ultimate Performance power plan (skipped on laptops)";
+    public static string SbStepDisk => "• Clean temp files";
+    public static string SbStepGpu => "• Flush the DNS cache";
+    public static string SbStepRp => "• Purge standby RAM";
+    public static string SmartBoost => "Smart Boost";
+    public static string SmartBoostDone => "Smart Boost complete";
+    public static string SmartBoostIssues => "Smart Boost finished with issues";
+    public static string SmartBoostRunning => "Running Smart Boost…";
+    public static string SmartBoostWillDo => "It will also:";
+    public static string Ultimate => "Ultimate";
+    public static string UltimatePerformance => "Ultimate Performance";
+    public static string WarnSystemInfo => "Could not read system info";
+    public static string WindowsFallback => "Windows";
+    public static string TweaksApplied(int applied, int already) => $"{applied} tweaks applied, {already} already set";
+    public static string RamFreed(double mb) => $"{mb:0} MB RAM freed";
+    public static string QuickCleanResult(string freed, int deleted, int skipped) => $"{freed} freed, {deleted} files deleted, {skipped} skipped";
+}
