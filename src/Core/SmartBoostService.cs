@@ -27,7 +27,7 @@ public static class SmartBoostService
 
         // Without admin rights nothing is attempted; the report comes back with one error and
         // settings stay unsaved.
-        if (!Elevation.IsAdmin)
+        if (!AppPaths.IsAdmin)
         {
             report.Errors++;
             report.Lines.Add(Strings.SmartBoostNeedsAdmin);

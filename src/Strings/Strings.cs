@@ -23,7 +23,10 @@ public static partial class Strings
     public static string ConfirmUninstall => "The app's own uninstaller will open.";
     public static string Continue => "Continue";
     public static string DashPlaceholder => "—";
+    public static string DefenderAddedSuffix => " folders added to Defender exclusions.";
+    public static string DefenderRemovedSuffix => " folders removed from Defender exclusions.";
     public static string DefenderTitle => "Defender exclusions";
+    public static string DefenderUnavailable => "Microsoft Defender is not available (another antivirus may be active).";
     public static string DetectedBySuffix => " · PID ";
     public static string Enable => "Enable";
     public static string ExcludeConfirmCountPrefix => "These folders will be skipped by Defender real-time scanning:\n";
@@ -61,13 +64,20 @@ public static partial class Strings
     public static string ListBulletSeparator => "\n";
     public static string MemoryInUsedSep => " / ";
     public static string MemoryInUsedSuffix => " GB";
+    public static string NoActiveAdapter => "No active network adapter.";
     public static string NotAvailable => "N/A";
     public static string NothingExcludedTitle => "Nothing to remove";
     public static string NothingSelectedTitle => "Nothing selected";
+    public static string ParkingDisabled => "All cores stay unparked in ";
+    public static string ParkingNoBackup => "No saved core parking values for this power plan.";
+    public static string ParkingRestored => "Core parking values restored in ";
+    public static string ParkingUnreadable => "Core parking settings could not be read.";
+    public static string ParkingWriteFailed => "Core parking settings could not be written.";
     public static string PercentSuffix => "%";
     public static string PickExeTitle => "Choose a game program";
     public static string PickFolderTitle => "Choose a game folder";
     public static string PowerPlanApplying => "Enabling Ultimate Performance…";
+    public static string PowerPlanNameBalanced => "Balanced";
     public static string PowerPlanNameLoading => "Loading…";
     public static string PowerPlanNameUltimate => "Ultimate Performance";
     public static string PowerPlanNameUnknown => "Unknown";
@@ -90,6 +100,7 @@ public static partial class Strings
     public static string PurgeFailedTitle => "Purge failed";
     public static string RamReadFailed => "Could not read memory info";
     public static string ReasonManual => "manual";
+    public static string RestartToFinish => "Restart the PC to finish.";
     public static string SelectAndRetry => "Select at least one folder and try again.";
     public static string SelectExcludedAndRetry => "Select an excluded folder and try again.";
     public static string Silent => "Uninstall";
@@ -112,6 +123,7 @@ public static partial class Strings
     public static string SmartBoostNeedsAdmin => "Smart Boost needs administrator rights.";
     public static string SmartBoostPurgeCaller => "Smart Boost";
     public static string SmartBoostStarted => "Smart Boost started";
+    public static string StartupNotToggleable => "This startup entry cannot be switched.";
     public static string StateDetecting => "Detecting…";
     public static string StateDisabledLower => "disabled";
     public static string StateEnabledLower => "enabled";

@@ -198,7 +198,7 @@ public static class DiagnosticScanner
         var planName = plan?.Name ?? "(desconhecido)";
         // A plan counts as high-performance either by its GUID or by its name containing any of
         // the localized keywords, so renamed or translated plans still match.
-        var ultimate = (plan?.Guid == PowerPlanManager.Ultimate)
+        var ultimate = (plan?.Guid == PowerPlanManager.UltimatePerformanceGuid)
                        || planName.Contains(TxtS.PerfCtrlKwHighPerfChk, StringComparison.OrdinalIgnoreCase)
                        || planName.Contains(TxtS.UtilPerfYouTubePowerChk, StringComparison.OrdinalIgnoreCase)
                        || planName.Contains(TxtS.UtilPerfUltimateChk, StringComparison.OrdinalIgnoreCase);

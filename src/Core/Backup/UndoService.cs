@@ -19,7 +19,7 @@ public static partial class UndoService
     public static async Task<UndoReport> UndoAllAsync(IProgress<string>? progress = null)
     {
         // The backup snapshot is read once; every step below works from this copy.
-        var backup = BackupManager.cvx();
+        var backup = BackupManager.SnapshotConfigForCapture();
         var report = new UndoReport();
 
         Logger.Info(c.lj.ggq() + backup.TotalCount + c.lj.ggr());
@@ -72,10 +72,10 @@ public static partial class UndoService
             {
                 try
                 {
-                    // The entry is passed to cvu and then cvv; a throw from either leaves it
-                    // counted as failed and the loop moves on.
-                    BackupManager.cvu(entry);
-                    BackupManager.cvv(entry);
+                    // The value is written back, then its entry dropped; a throw from either leaves
+                    // it counted as failed and the loop moves on.
+                    BackupManager.ApplyRegistryEntry(entry);
+                    BackupManager.DropRegistryEntry(entry);
                     report.Restored++;
 
                     // Only values named by dpf directly under a service key mark the service for a
@@ -127,7 +127,7 @@ public static partial class UndoService
                         System.IO.File.Move(startupFile.BackupPath, startupFile.OriginalPath);
                 }
                 // A missing backup file also drops the entry, so it is not retried.
-                BackupManager.cvu(startupFile);
+                BackupManager.DropStartupEntry(startupFile);
                 report.Restored++;
             }
             catch (Exception ex)
@@ -138,11 +138,11 @@ public static partial class UndoService
             }
         }
 
-        // The remaining backup is round-tripped through JSON and passed to cvu, giving it a
-        // detached copy rather than the live object.
-        var backupJson = JsonConvert.SerializeObject(BackupManager.cvx(), SettingsManager.btt);
-        BackupManager.cvu(
-            JsonConvert.DeserializeObject<BackupConfig>(backupJson, SettingsManager.btt)!);
+        // The remaining backup is round-tripped through JSON and passed to ArchiveAndReset, giving
+        // it a detached copy rather than the live object.
+        var backupJson = JsonConvert.SerializeObject(BackupManager.SnapshotConfigForCapture(), SettingsManager.JsonSettings);
+        BackupManager.ArchiveAndReset(
+            JsonConvert.DeserializeObject<BackupConfig>(backupJson, SettingsManager.JsonSettings)!);
 
         if (report.Failed == 0)
             Logger.Success(c.lj.ghd() + report.Restored + c.lj.ghe());

@@ -196,7 +196,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
             var plan = await PowerPlanManager.GetActiveAsync();
             // Ultimate is detected by plan GUID, not by name, because the name varies by system
             // language.
-            UltimateActive = plan?.Guid == PowerPlanManager.UltimateGuid;
+            UltimateActive = plan?.Guid == PowerPlanManager.UltimatePerformanceGuid;
             PowerPlan = UltimateActive ? GameStrings.Ultimate : plan?.Name ?? GameStrings.DashMeasuredBy;
             var drives = await SsdOptimizer.GetDrivesAsync();
             // The collection is cleared and refilled in place so the bound list keeps the same
@@ -249,9 +249,9 @@ public sealed class DashboardViewModel : ObservableObject, IPage
     {
         try
         {
-            var product = Convert.ToString(RegistryHelper.Read(NetworkOptimizer.CurrentVersionRoot, "", "ProductName").Value) ?? GameStrings.WindowsFallback;
-            var disp = Convert.ToString(RegistryHelper.Read(NetworkOptimizer.CurrentVersionRoot, "", "DisplayVersion").Value) ?? "";
-            var build = Convert.ToString(RegistryHelper.Read(NetworkOptimizer.CurrentVersionRoot, "", "CurrentBuild").Value) ?? "";
+            var product = Convert.ToString(RegistryHelper.Read("HKLM", NetworkOptimizer.CurrentVersionRoot, "ProductName").Value) ?? GameStrings.WindowsFallback;
+            var disp = Convert.ToString(RegistryHelper.Read("HKLM", NetworkOptimizer.CurrentVersionRoot, "DisplayVersion").Value) ?? "";
+            var build = Convert.ToString(RegistryHelper.Read("HKLM", NetworkOptimizer.CurrentVersionRoot, "CurrentBuild").Value) ?? "";
             // Build 22000 and above is reported as Windows 11, but ProductName can still say
             // "Windows 10", so the text is corrected here.
             if (int.TryParse(build, out var b) && b >= 22000)
