@@ -13,28 +13,28 @@ using Newtonsoft.Json.Linq;
 namespace LanriVio.Core
 {
     /// <summary>
-    /// Autentificare prin Google / Microsoft (doar LIVE) pe serverul aplicatiei.
-    /// Fara email/parola — identitatea e furnizata de Google/Microsoft.
+    /// Autentificare prin Google / Steam (doar LIVE) pe serverul aplicatiei.
+    /// Fara email/parola — identitatea e furnizata de Google/Steam.
     ///
     /// Flux (loopback OAuth):
     ///   1) aplicatia porneste un listener HTTP pe http://127.0.0.1:&lt;port&gt;/cb
     ///   2) deschide browserul la:
-    ///        &lt;server&gt;/api/oauth/start?provider=google|microsoft
+    ///        &lt;server&gt;/api/oauth/start?provider=google|steam
     ///              &desktop=1&redirect=http://127.0.0.1:&lt;port&gt;/cb&state=&lt;csrf&gt;
-    ///   3) utilizatorul isi alege contul la Google/Microsoft; serverul redirectioneaza
+    ///   3) utilizatorul isi alege contul la Google/Steam; serverul redirectioneaza
     ///      la localhost cu  ?token=…&state=…
     ///   4) aplicatia decodeaza tokenul, verifica state-ul si retine sesiunea.
     /// Tokenul e apoi trimis ca  Authorization: Bearer  la /api/desktop/me.
     /// </summary>
     public static class AccountService
     {
-        private const string Base = "https://account-service.example";
+        private static string Base => ApiService.BaseUrl;
 
         // ---- stadiu pentru UI (read-only din exterior) ------------------------
         public static bool IsLoggedIn { get; private set; }
         public static string? DisplayName { get; private set; }
         public static string? Email       { get; private set; }
-        public static string? Provider    { get; private set; }   // "google" | "microsoft"
+        public static string? Provider    { get; private set; }   // "google" | "steam"
         public static string? Token       { get; private set; }
 
         /// <summary>Notificat cand integral se schimba starea login/logout.</summary>
@@ -87,12 +87,12 @@ namespace LanriVio.Core
         }
 
         /// <summary>
-        /// Deschide loginul pentru Google sau Microsoft și așteaptă returnarea pe localhost.
+        /// Deschide loginul pentru Google sau Steam și așteaptă returnarea pe localhost.
         /// </summary>
         public static async Task<bool> LoginAsync(string provider, CancellationToken ct = default)
         {
             string p = (provider ?? "").Trim().ToLowerInvariant();
-            if (p != "google" && p != "microsoft")
+            if (p != SupabaseAuthOptions.ProviderGoogle && p != SupabaseAuthOptions.ProviderSteam)
             {
                 Log("Login: provider invalid: " + p, null);
                 return false;

@@ -34,6 +34,9 @@ namespace LanriVio.Core
         // statistics
         public DateTime? LastSmartBoost { get; set; }
         public double TotalFreedMb { get; set; }
+
+        /// <summary>Base URL of the app's server (sign-in, account, licence, checkout).</summary>
+        public string AppServerUrl { get; set; } = "https://account-service.example";
     }
 
     public static class SettingsManager

@@ -9,6 +9,7 @@ public static class Loc
     public static string Level_Standard => "Standard";
     public static string Suffix_Applied => " applied.";
     public static string Suffix_RestartHint => " applied. Restart to finish.";
+    public static string Tier_Basic => "Basic";
     public static string Tier_Free => "Free";
     public static string Tier_Premium => "Premium";
     public static string Tier_Standard => "Standard";
