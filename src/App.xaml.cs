@@ -117,10 +117,10 @@ namespace LanriVio
             SettingsManager.Load();
 
             // servizi
-            LicenseManager.Initialize();
+            LicenseService.Initialize();
             // The game boost service is subscribed right after licence init, so later licence
             // changes reach it.
-            LicenseManager.Subscribe(GameBoostService.OnLicenseChanged);
+            LicenseService.Subscribe(GameBoostService.OnLicenseChanged);
             AccountService.Initialize();
             // Processes left suspended by an abrupt stop are resumed before monitoring and
             // boosting start again.

@@ -28,8 +28,8 @@ public static class GameBoostService
     public static void ApplyTimerFromSettings()
     {
         AppSettings s = SettingsManager.Current;
-        // Without both licence checks the timer mode is forced to 0, whatever the settings hold.
-        TimerResolutionService.ApplyMode(LicenseManager.HasTier(LicenseTier.Basic) && LicenseGuard.Allows(LicenseTier.Basic) ? s.TimerMode : 0,
+        // Without Basic the timer mode is forced to 0, whatever the settings hold.
+        TimerResolutionService.ApplyMode(LicenseService.Has(LicenseTier.Basic) ? s.TimerMode : 0,
             s.TimerOnlyInGame, GameDetector.Current is not null);
         RaiseChanged();
     }
@@ -37,7 +37,7 @@ public static class GameBoostService
     {
         // Losing the licence ends any running session, which fires OnStop and so resumes suspended
         // processes.
-        if (!LicenseManager.IsLicensed()) GameDetector.EndSession();
+        if (!LicenseService.IsActive) GameDetector.EndSession();
         ApplyTimerFromSettings();
     }
     private static void OnStart(GameSession session)
@@ -46,7 +46,7 @@ public static class GameBoostService
         List<string> actions = [];
         // Ends the session when the check fails, so OnStop still runs and the detector stops
         // treating the game as current.
-        if (!LicenseGuard.Verify()) { GameDetector.EndSession(); return; }
+        if (!LicenseService.IsActive) { GameDetector.EndSession(); return; }
 
         (bool high, bool fso) = ProcessBooster.BoostProcess(session.Pid);
         if (high) actions.Add(Strings.Game_BoostHigh());

@@ -158,7 +158,7 @@ public static class GameDetector
         try
         {
             AppSettings s = SettingsManager.Current;
-            bool active = s.GameBoosterEnabled && LicenseManager.HasTier(LicenseTier.Basic) && LicenseGuard.Allows(LicenseTier.Basic);
+            bool active = s.GameBoosterEnabled && LicenseService.Has(LicenseTier.Basic);
 
             // While a session exists no new game is looked for; only its end is checked.
             if (Current is not null)

@@ -94,7 +94,7 @@ public sealed class HardwareMonitor : IDisposable
                 var s = SettingsManager.Current;
                 // Cleanup runs on this worker after Updated has fired, so subscribers always see
                 // memory figures from before the cleanup.
-                if (s.AutoRamCleanEnabled && TierGate.AllowAutoRamClean(LicenseTier.Basic) && AntiCheatGuard.AllowSystemTweaks(LicenseTier.Basic))
+                if (s.AutoRamCleanEnabled && LicenseService.Has(LicenseTier.Basic))
                 {
                     var freed = MemoryCleaner.AutoCheck(snap.Memory, s.AutoRamThreshold);
                     if (freed is { } gain) AutoCleaned?.Invoke(gain);

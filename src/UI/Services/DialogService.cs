@@ -20,7 +20,7 @@ public static class DialogService
 
     public static void Info(string title, string message)
     {
-        var window = new DialogWindow(title, message, c.lj.fro()) { Owner = Application.Current.MainWindow };
+        var window = new DialogWindow(title, message, c.lj.fro(), null, false) { Owner = Application.Current.MainWindow };
         window.ShowDialog();
     }
 }

@@ -1,3 +1,4 @@
+using LanriVio.Core;
 using LanriVio.Core.Licensing;
 using LanriVio.UI.ViewModels;
 
@@ -7,14 +8,14 @@ public static class LicenseGate
 {
     public static bool Require(string feature, LicenseTier needed = LicenseTier.Premium)
     {
-        // The tier alone is not enough; the activation limit for that tier must also hold.
-        if (LicenseManager.TierMeets(needed) && ActivationGuard.IsWithinActivationLimit(needed))
+        // The server keeps the activation limit: a tier is held only for a licence it confirmed.
+        if (LicenseService.Has(needed))
             return true;
 
-        var tierName = LicenseManager.GetTierDisplayName(needed);
+        var tierName = LicenseService.TierText(needed);
         var ask = DialogService.Confirm(
             c.lj.frp() + tierName,
-            c.lj.frq() + feature + c.lj.frr() + tierName + (needed == LicenseTier.Basic ? c.lj.frs() : c.lj.frt()) + c.lj.fru() + LicenseManager.PurchaseUrl,
+            c.lj.frq() + feature + c.lj.frr() + tierName + (needed == LicenseTier.Basic ? c.lj.frs() : c.lj.frt()) + c.lj.fru() + LicenseService.PurchaseUrl,
             c.lj.frv(), c.lj.frw());
 
         // Even when the user agrees, it still returns false; the feature stays blocked until the

@@ -424,7 +424,7 @@ public sealed class GamingViewModel : ObservableObject, IPage
 
         // The booster itself is Basic+. On the Free tier show a clear
         // locked notice instead of a misleading "Active when enabled".
-        var boosterAllowed = LicenseService.HasTier(Core.Licensing.LicenseTier.Basic);
+        var boosterAllowed = LicenseService.Has(Core.Licensing.LicenseTier.Basic);
         // A running session takes priority over every other status. With no session, a missing
         // licence tier is checked before the on/off flag.
         GameStatus = session is not null

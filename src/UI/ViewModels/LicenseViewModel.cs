@@ -112,7 +112,7 @@ public sealed class LicenseViewModel : ObservableObject, IPage
         DeactivateCommand = new RelayCommand(() =>
         {
             // Nothing is changed unless the user confirms the destructive dialog.
-            if (!DialogService.Confirm(L.the("lic.aboutToDeact"), L.the("lic.offlineNote"), L.the("lic.deactivate"), L.the("lic.cancel"), destructive: true)) return;
+            if (!DialogService.Confirm(L.the("lic.aboutToDeact"), L.the("lic.offlineNote"), L.the("lic.deactivate"), L.the("lic.cancel"), danger: true)) return;
             LicenseService.Deactivate();
             Refresh();
         });
@@ -134,27 +134,27 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     private string _key = "";
     public string KeyText { get => _key; set => Set(ref _key, value, nameof(KeyText)); }
 
-    public bool IsFull => LicenseService.IsFull;
-    public string TierText => LicenseService.TierLabel(LicenseService.CurrentTier);
-    public string StateText => LicenseService.StateLabel;
-    public string Customer => LicenseService.Claims?.Customer ?? L.the("lic.none");
-    public string ExpiresText => LicenseService.Claims is { } c ? c.ExpiresAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.the("lic.none");
-    public string IssuedText => LicenseService.Claims is { } c ? c.IssuedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.the("lic.none");
+    public bool IsFull => LicenseService.IsActive;
+    public string TierText => LicenseService.TierText(LicenseService.EffectiveTier);
+    public string StateText => LicenseService.StatusDetail();
+    public string Customer => LicenseService.CurrentLicense?.Customer ?? L.the("lic.none");
+    public string ExpiresText => LicenseService.CurrentLicense is { } c ? c.ExpiresAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.the("lic.none");
+    public string IssuedText => LicenseService.CurrentLicense is { } c ? c.IssuedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.the("lic.none");
     public string RemainingText => IsFull ? LicenseService.RemainingText : L.the("lic.noLicense");
-    public bool HasKey => LicenseService.Claims != null;
+    public bool HasKey => LicenseService.CurrentLicense != null;
 
     public double RemainingPercent
     {
         get
         {
-            var c = LicenseService.Claims;
+            var c = LicenseService.CurrentLicense;
             if (c == null || !IsFull) return 0;
             // A zero or negative span (expiry not after issue) returns 0 instead of dividing by
             // zero.
             var total = (c.ExpiresAt - c.IssuedAt).TotalSeconds;
             // RemainingPercent is time left as a share of the whole key lifetime, clamped to
             // 0..100; a key issued for 30 days with 6 days left gives 6/30*100 = 20.
-            return total <= 0 ? 0 : System.Math.Clamp(LicenseService.Remaining.TotalSeconds / total * 100, 0, 100);
+            return total <= 0 ? 0 : System.Math.Clamp(LicenseService.TimeLeft().TotalSeconds / total * 100, 0, 100);
         }
     }
 

@@ -158,7 +158,7 @@ namespace LanriVio.UI.ViewModels
             {
                 // Applied and licence-locked tweaks are skipped silently and count as neither ok
                 // nor failed; unlike ToggleAsync, no consent dialog or safety gate runs here.
-                if (vm.IsApplied || (vm.RequiresFull && !LicenseGate.IsFull(vm.MinTier))) continue;
+                if (vm.IsApplied || (vm.RequiresFull && !Core.LicenseService.Has(vm.MinTier))) continue;
                 vm.IsBusy = true;
                 // Tweaks run one at a time, so each finishes its registry/service work before the
                 // next one starts.
