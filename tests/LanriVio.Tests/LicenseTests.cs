@@ -1,0 +1,154 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Web;
+using AppServer;
+using LanriVio.Core;
+using LanriVio.Core.Licensing;
+
+namespace LanriVio.Tests;
+
+/// <summary>The stand-in app server on a free loopback port, with the setting pointed at it.</summary>
+public sealed class StandIn : IDisposable
+{
+    public StandInServer Server { get; } = new(FreePort());
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    public void Dispose() => Server.Dispose();
+}
+
+[Collection("DataDir")]
+public sealed class LicenseTests : IClassFixture<StandIn>, IDisposable
+{
+    private const string StoredPro = """{"Key":"LNV-7K2Q-9F4M-X3PA","Plan":"Pro","ExpiresAt":"2099-01-01T00:00:00Z"}""";
+
+    public LicenseTests(StandIn standIn) => SettingsManager.Current.AppServerUrl = standIn.Server.BaseUrl;
+
+    public void Dispose()
+    {
+        LicenseService.Deactivate();
+        SettingsManager.Load();
+    }
+
+    [Fact]
+    public void BlankKeyIsRefusedWithoutAServerCall()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        SettingsManager.Current.AppServerUrl = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}";
+
+        var (ok, _) = LicenseService.Activate("   ");
+
+        Assert.False(ok);
+        Assert.False(server.Pending());
+        server.Stop();
+    }
+
+    [Fact]
+    public void WellFormedKeyIsRefusedAndGrantsNoTier()
+    {
+        var (ok, message) = LicenseService.Activate("LNV-7K2Q-9F4M-X3PA");
+
+        Assert.False(ok);
+        Assert.Contains("stand-in", message);
+        Assert.Null(LicenseService.CurrentLicense);
+        Assert.Equal(LicenseTier.None, LicenseService.EffectiveTier);
+        Assert.False(LicenseService.Has(LicenseTier.Basic));
+        Assert.False(File.Exists(LicenseService.LicenseFile));
+    }
+
+    [Fact]
+    public async Task StoredLicenceRefusedAtStartIsDropped()
+    {
+        AppPaths.Ensure();
+        File.WriteAllText(LicenseService.LicenseFile, StoredPro);
+        var changed = new TaskCompletionSource();
+        Action onChanged = () => changed.TrySetResult();
+        LicenseService.Changed += onChanged;
+
+        LicenseService.Initialize();
+        await changed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        LicenseService.Changed -= onChanged;
+
+        Assert.False(File.Exists(LicenseService.LicenseFile));
+        Assert.Null(LicenseService.CurrentLicense);
+        Assert.False(LicenseService.Has(LicenseTier.Basic));
+    }
+
+    [Fact]
+    public void DeactivateDeletesTheStoredLicence()
+    {
+        AppPaths.Ensure();
+        File.WriteAllText(LicenseService.LicenseFile, StoredPro);
+
+        LicenseService.Deactivate();
+
+        Assert.False(File.Exists(LicenseService.LicenseFile));
+    }
+}
+
+[Collection("DataDir")]
+public sealed class AccountTests : IClassFixture<StandIn>, IDisposable
+{
+    private static string TokenFile => Path.Combine(AppPaths.DataDir, "pro_token.txt");
+    private readonly string _base;
+
+    public AccountTests(StandIn standIn) => SettingsManager.Current.AppServerUrl = _base = standIn.Server.BaseUrl;
+
+    public void Dispose()
+    {
+        AccountService.Logout();
+        SettingsManager.Load();
+    }
+
+    /// <summary>Stores the token and lets Initialize run its refresh (two Changed: load, refresh).</summary>
+    private static async Task InitializeWithStoredToken(string token)
+    {
+        AppPaths.Ensure();
+        File.WriteAllText(TokenFile, token);
+        int raised = 0;
+        var refreshed = new TaskCompletionSource();
+        Action onChanged = () => { if (Interlocked.Increment(ref raised) == 2) refreshed.TrySetResult(); };
+        AccountService.Changed += onChanged;
+        try
+        {
+            AccountService.Initialize();
+            await refreshed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        }
+        finally { AccountService.Changed -= onChanged; }
+    }
+
+    [Fact]
+    public async Task RefreshWithAnIssuedTokenSignsIn()
+    {
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var redirect = Uri.EscapeDataString("http://127.0.0.1:9/cb");
+        using var start = await http.GetAsync($"{_base}/api/oauth/start?provider=google&desktop=1&redirect={redirect}&state=s1");
+        var query = HttpUtility.ParseQueryString(start.Headers.Location!.Query);
+        Assert.Equal("s1", query["state"]);
+
+        await InitializeWithStoredToken(query["token"]!);
+
+        Assert.True(AccountService.IsLoggedIn);
+        Assert.Equal(StandInServer.Name, AccountService.DisplayName);
+        Assert.Equal(StandInServer.Email, AccountService.Email);
+        Assert.Equal("google", AccountService.Provider);
+    }
+
+    [Fact]
+    public async Task RefreshWithAnUnknownTokenSignsOutAndDeletesIt()
+    {
+        await InitializeWithStoredToken("not-issued-here");
+
+        Assert.False(AccountService.IsLoggedIn);
+        Assert.Null(AccountService.Token);
+        Assert.False(File.Exists(TokenFile));
+    }
+}
