@@ -1,13 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LibreHardwareMonitor.Hardware;
-using LanriVio.Core.Tuners;
-using LanriVio.Core.Cleaners;
-using LanriVio.Core.Dpc;
-using LanriVio.Core.Network;
-using LanriVio.Core.Gpu;
-using LanriVio.Core.Overclock;
-using LanriVio.Core.Sensors;
 using LanriVio.Core.Backup;
 
 namespace LanriVio.Core.Analytics;

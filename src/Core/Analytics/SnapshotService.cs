@@ -73,7 +73,7 @@ public static partial class SnapshotService
             });
 
             snap.TimerMs = TimerResolutionService.Query().Item3;
-            snap.PingMs = await NetworkOptimizer.PingAsync(Constants.PingTargets[0], 5);
+            snap.PingMs = await NetworkOptimizer.PingAsync(AppConstants.PingTargets[0], 5);
             snap.BootSeconds = await GetBootSecondsAsync();
             snap.PowerPlan = (await PowerPlanManager.GetActiveAsync())?.Name ?? Strings.Unknown;
 

@@ -54,14 +54,7 @@ public static partial class SsdOptimizer
                         ushort busType = Convert.ToUInt16(d["BusType"] ?? 0);
                         string name = Convert.ToString(d["FriendlyName"]) ?? t.fyh.CleanActive;
 
-                        string media;
-                        bool isSsd;
-                        // MediaType: 3=HDD, 4=SSD, 5=SCM (Storage Class Memory) ; BusType 17 = NVMe.
-                        if (busType == 17) { media = t.fyh.NvmeSsd; isSsd = true; }
-                        else if (mediaType == 4) { media = t.fyh.ConfirmNewPassword; isSsd = true; }
-                        else if (mediaType == 3) { media = t.fyh.Hostname; isSsd = false; }
-                        else if (mediaType == 5) { media = t.fyh.ScmSsd; isSsd = true; }
-                        else { media = t.fyh.UnknownMediaType; isSsd = false; }
+                        var (media, isSsd) = ReadMedia(mediaType, busType);
                         // A repeated disk number overwrites the earlier entry, so the last one
                         // returned wins.
                         diskToInfo[number] = (media, isSsd, name);
@@ -100,6 +93,20 @@ public static partial class SsdOptimizer
         }
         return result;
     });
+
+    /// <summary>Media label and SSD flag of an MSFT_Disk from its MediaType and BusType.</summary>
+    public static (string Media, bool IsSsd) ReadMedia(ushort mediaType, ushort busType)
+    {
+        string media;
+        bool isSsd;
+        // MediaType: 3=HDD, 4=SSD, 5=SCM (Storage Class Memory) ; BusType 17 = NVMe.
+        if (busType == 17) { media = t.fyh.NvmeSsd; isSsd = true; }
+        else if (mediaType == 4) { media = t.fyh.ConfirmNewPassword; isSsd = true; }
+        else if (mediaType == 3) { media = t.fyh.Hostname; isSsd = false; }
+        else if (mediaType == 5) { media = t.fyh.ScmSsd; isSsd = true; }
+        else { media = t.fyh.UnknownMediaType; isSsd = false; }
+        return (media, isSsd);
+    }
 
     /// <summary>True = TRIM on, false = off, null = unknown.</summary>
     public static async Task<bool?> IsTrimEnabledAsync()
