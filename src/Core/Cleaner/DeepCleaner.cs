@@ -453,10 +453,10 @@ public static class DeepCleaner
             return new CleanResult(0, 0, 0);
         }
 
-        // The trailing backslash stops a sibling such as "Temp2" from matching a root named
+        // The trailing separator stops a sibling such as "Temp2" from matching a root named
         // "Temp". Any entry whose full path falls outside this prefix is counted as skipped and
         // never deleted.
-        var prefix = root.FullName.TrimEnd('\\') + "\\";
+        var prefix = root.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var cutoff = System.DateTime.UtcNow.AddHours(-MinAgeHours);
 
         // Descente : on ne supprime pas les dossiers pendant le parcours.
