@@ -69,6 +69,33 @@ namespace LanriVio.Core
             string? serviceStartName, string? password, string? displayName);
         [DllImport("advapi32.dll", SetLastError = true)] public static extern bool CloseServiceHandle(IntPtr handle);
 
+        // advapi32 (token privileges)
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
+        public struct TOKEN_PRIVILEGES
+        {
+            public uint PrivilegeCount;
+            public long Luid;
+            public uint Attributes;
+        }
+        [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool OpenProcessToken(IntPtr process, uint desiredAccess, out IntPtr token);
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "LookupPrivilegeValueW")]
+        public static extern bool LookupPrivilegeValue(string? systemName, string name, out long luid);
+        [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool AdjustTokenPrivileges(IntPtr token, bool disableAll, ref TOKEN_PRIVILEGES newState, int bufferLength, IntPtr previousState, IntPtr returnLength);
+
+        // kernel32 (processor topology)
+        [StructLayout(LayoutKind.Sequential)]
+        public struct SYSTEM_LOGICAL_PROCESSOR_INFORMATION
+        {
+            public UIntPtr ProcessorMask;
+            public int Relationship;
+            // A union (core flags, cache descriptor, …) of 16 bytes; only its size matters here.
+            public ulong Reserved0, Reserved1;
+        }
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool GetLogicalProcessorInformation(IntPtr buffer, ref uint returnLength);
+
         // ntdll
         [DllImport("ntdll.dll")] public static extern int NtSuspendProcess(IntPtr process);
         [DllImport("ntdll.dll")] public static extern int NtResumeProcess(IntPtr process);

@@ -98,3 +98,13 @@ public sealed record TweakResult(int Ok, int Failed, string? FirstError) {
     /// </summary>
     public bool Success => Failed == 0;
 }
+
+/// <summary>
+/// Catalog grouping; Basic tweaks are free, the others need a licence (see TweakItemViewModel.MinTier).
+/// </summary>
+public enum TweakCategory { Basic, Gaming, Network, Privacy, Debloat }
+
+/// <summary>
+/// Safe tweaks may run in Smart Boost; Advanced ones are only applied one by one.
+/// </summary>
+public enum TweakLevel { Safe, Advanced }

@@ -50,7 +50,7 @@ public sealed class DetectedGame : UI.ViewModels.ObservableObject
     /// Raises change notifications for the three option flags without setting them, so bindings
     /// pick up values changed elsewhere.
     /// </summary>
-    internal void NotifyOptionsChanged()
+    internal void NotifyToggles()
     {
         OnPropertyChanged(Strings.Game_PropGpuHigh());
         OnPropertyChanged(Strings.Game_PropFsoOff());
