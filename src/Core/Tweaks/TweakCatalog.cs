@@ -24,6 +24,17 @@ public static class TweakCatalog
 
     public static IReadOnlyList<TweakDefinition> All => _all;
 
+    // Ids of the tweaks the Gaming page shows by name. The first three are catalog entries whose
+    // changes say what they are (the mouse values InputHelper applies; Nagle, set per network
+    // interface; HwSchMode-style 2 on / 1 off); the catalog had no entry for the others.
+    public static string MouseAcceleration => c.lj.drf();
+    public static string NagleAlgorithm => c.lj.dsq();
+    public static string GpuHwScheduling => c.lj.dqs();
+    public const string FullscreenOptim = "fullscreen_optim";
+    public const string GlobalTimerResolution = "global_timer_resolution";
+    public const string VbsHvci = "vbs_hvci";
+    internal const string HvciPath = @"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity";
+
     /// <summary>
     /// Throws InvalidOperationException when no tweak has this id; if ids repeat, the first entry
     /// in Build order wins.
@@ -114,6 +125,40 @@ public static class TweakCatalog
             Registry =
             {
                 new RegChange(c.lj.doc(), c.lj.dso(), c.lj.dsp(), Dw, 1, null),
+            },
+        },
+
+        new()
+        {
+            Id = FullscreenOptim, Category = TweakCategory.Gaming, Level = TweakLevel.Safe,
+            Icon = "FullScreenMaximize24", Title = "Disable fullscreen optimizations",
+            Description = "Games in exclusive fullscreen skip the desktop compositor.",
+            Registry =
+            {
+                new RegChange("HKCU", @"System\GameConfigStore", "GameDVR_FSEBehaviorMode", Dw, 2, null),
+                new RegChange("HKCU", @"System\GameConfigStore", "GameDVR_HonorUserFSEBehaviorMode", Dw, 1, null),
+                new RegChange("HKCU", @"System\GameConfigStore", "GameDVR_DXGIHonorFSEWindowsCompatible", Dw, 1, null),
+            },
+        },
+        new()
+        {
+            Id = GlobalTimerResolution, Category = TweakCategory.Gaming, Level = TweakLevel.Advanced,
+            RequiresRestart = true, Icon = "Timer24", Title = "Global timer resolution",
+            Description = "A timer resolution requested by one program applies to the whole system again (Windows 11).",
+            Registry =
+            {
+                new RegChange("HKLM", @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel", "GlobalTimerResolutionRequests", Dw, 1, null),
+            },
+        },
+        new()
+        {
+            Id = VbsHvci, Category = TweakCategory.Gaming, Level = TweakLevel.Advanced,
+            RequiresRestart = true, Icon = "ShieldDismiss24", Title = "Turn off VBS and memory integrity",
+            Description = "Less kernel overhead in games, less protection; some anti-cheats require them.",
+            Registry =
+            {
+                new RegChange("HKLM", @"SYSTEM\CurrentControlSet\Control\DeviceGuard", "EnableVirtualizationBasedSecurity", Dw, 0, null),
+                new RegChange("HKLM", HvciPath, "Enabled", Dw, 0, 1),
             },
         },
 

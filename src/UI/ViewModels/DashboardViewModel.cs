@@ -265,8 +265,8 @@ public sealed class DashboardViewModel : ObservableObject, IPage
     {
         // The purge runs on a worker thread to keep the UI responsive.
         var r = await Task.Run(() => MemoryCleaner.PurgeStandby(GameStrings.RamPurged));
-        if (r.Freed) ToastService.Success(GameStrings.FreedRamTitle, r.Text);
-        else ToastService.Error(GameStrings.PurgeErrorTitle, r.Text);
+        if (r.ok) ToastService.Success(GameStrings.FreedRamTitle, r.message);
+        else ToastService.Error(GameStrings.PurgeErrorTitle, r.message);
     }
 
     private async Task EnableUltimateAsync()

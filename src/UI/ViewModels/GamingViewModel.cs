@@ -508,12 +508,12 @@ public sealed class GamingViewModel : ObservableObject, IPage
         // The purge runs on a worker thread so the UI stays responsive. The view-model properties
         // are set only after the await returns to the UI context.
         var r = await Task.Run(() => MemoryCleaner.PurgeStandby(Strings.ReasonManual));
-        if (r.Ok)
+        if (r.ok)
         {
-            LastPurge = $"{Strings.LastPurgePrefix}{DateTime.Now:HH:mm}{Strings.LastPurgeFreedDash}{r.FreedGb:0.00}{Strings.LastPurgeGbSuffix}";
-            ToastService.Success(Strings.PurgeDoneTitle, r.Detail);
+            LastPurge = $"{Strings.LastPurgePrefix}{DateTime.Now:HH:mm}{Strings.LastPurgeFreedDash}{r.freedMb / 1024:0.00}{Strings.LastPurgeGbSuffix}";
+            ToastService.Success(Strings.PurgeDoneTitle, r.message);
         }
-        else ToastService.Error(Strings.PurgeFailedTitle, r.Detail);
+        else ToastService.Error(Strings.PurgeFailedTitle, r.message);
         await RefreshRamAsync();
     }
 
