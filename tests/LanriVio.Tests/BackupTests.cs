@@ -32,7 +32,7 @@ public sealed class BackupStoreTests : IDisposable
             : [];
 
     // BackupManager reads its file once per process; this reads it again, as a new start would.
-    private static BackupConfig Reload()
+    internal static BackupConfig Reload()
     {
         var cfg = (BackupConfig)typeof(BackupManager).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
         typeof(BackupManager).GetField("_cfg", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, cfg);

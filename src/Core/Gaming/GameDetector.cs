@@ -206,11 +206,7 @@ public static class GameDetector
 
     private static GameSession? DetectRunning(List<string> custom, bool library)
     {
-        // Custom entries are reduced to their file name, so a full path and a bare exe name match
-        // alike.
-        HashSet<string> names = new(KnownGames, StringComparer.OrdinalIgnoreCase);
-        foreach (string c in custom)
-            if (!string.IsNullOrWhiteSpace(c)) names.Add(Path.GetFileName(c.Trim()));
+        HashSet<string> names = GameNames(custom);
 
         // Window enumeration only runs for library detection; otherwise an empty set is used.
         HashSet<int> withWindows = library ? GamesWithVisibleWindows() : [];
@@ -253,7 +249,7 @@ public static class GameDetector
                     continue;
                 }
                 string? path = ProcessBooster.GetPath(proc.Id);
-                bool played = (path is not null && RunnerNames.Any(r => path.Contains(r, StringComparison.OrdinalIgnoreCase)));
+                bool played = IsLibraryPath(path);
                 Cache[proc.Id] = (stamp, played, path);
                 if (played) result = CreateSession(proc, name, path);
             }
@@ -262,6 +258,21 @@ public static class GameDetector
         foreach (int k in Cache.Keys.Where(k => !live.Contains(k)).ToList()) Cache.Remove(k);
         return result;
     }
+
+    /// <summary>Exe names that count as games by name: the known ones and the custom entries.</summary>
+    public static HashSet<string> GameNames(List<string> custom)
+    {
+        // Custom entries are reduced to their file name, so a full path and a bare exe name match
+        // alike.
+        HashSet<string> names = new(KnownGames, StringComparer.OrdinalIgnoreCase);
+        foreach (string c in custom)
+            if (!string.IsNullOrWhiteSpace(c)) names.Add(Path.GetFileName(c.Trim()));
+        return names;
+    }
+
+    /// <summary>A windowed process at this path is a library game.</summary>
+    public static bool IsLibraryPath(string? path) =>
+        path is not null && RunnerNames.Any(r => path.Contains(r, StringComparison.OrdinalIgnoreCase));
 
     private static GameSession CreateSession(Process proc, string name, string? path)
     {
