@@ -335,13 +335,18 @@ public static class DiagnosticScanner
         // Only non-Ok issues cost points; Ok entries may carry no Weight and are listed purely as
         // good news. Example: a disk under 10% free (12) plus RAM at 90% (6) plus Game Mode off
         // (6) gives a penalty of 24 and a score of 76.
-        var penalty = issues.Sum(i => i.Severity == IssueSeverity.Ok ? 0 : i.Weight);
-        // The score is clamped to 5..100, so even a machine with every problem shown never reads
-        // as zero, and a negative penalty cannot push it above 100.
-        var score = Math.Clamp(100 - penalty, 5, 100);
+        var score = Score(issues);
         // Problemas primeiro (Critico > Atencao), maior impacto no topo.
         var ordered = issues.OrderByDescending(i => i.Severity).ThenByDescending(i => i.Weight).ToList();
         Logger.Info($"Diagnostico de desempenho: nota {score}/100, {issues.Count(i => i.Severity != IssueSeverity.Ok)} ponto(s) de atencao");
         return new DiagnosticReport(score, ordered, DateTime.Now);
+    }
+
+    public static int Score(IEnumerable<DiagnosticIssue> issues)
+    {
+        var penalty = issues.Sum(i => i.Severity == IssueSeverity.Ok ? 0 : i.Weight);
+        // The score is clamped to 5..100, so even a machine with every problem shown never reads
+        // as zero, and a negative penalty cannot push it above 100.
+        return Math.Clamp(100 - penalty, 5, 100);
     }
 }
