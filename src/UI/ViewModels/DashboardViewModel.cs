@@ -168,7 +168,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         GpuHistory = [.. _gpuHistory];
 
         var tr = TimerResolutionService.Query();
-        TimerText = $"{tr.Current:0.00}ms";
+        TimerText = $"{tr.CurrentMs:0.00}ms";
         // TickCount64 is milliseconds since boot. 93,780,000 ms shows as "1d 2h 3m".
         var up = TimeSpan.FromMilliseconds(Environment.TickCount64);
         UptimeText = up.TotalDays >= 1
@@ -232,7 +232,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         // A baseline snapshot is captured after the boost, with RAM cleaned, and runs as a
         // separate busy step.
         using (var scope = new BusyScope(GameStrings.BaselineScope, GameStrings.DontCloseApp))
-            await SnapshotService.CaptureAsync(GameStrings.BaselineLabel, cleanRam: true);
+            await SnapshotService.CaptureAsync(GameStrings.BaselineLabel);
         // Other loaded pages are refreshed because the boost changes state they display.
         MainViewModel.Instance.RefreshLoadedPages();
         await RefreshSystemAsync();

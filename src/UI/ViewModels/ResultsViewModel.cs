@@ -69,7 +69,7 @@ public sealed class ResultsViewModel : ObservableObject, IPage
         var first = !SnapshotService.HasBaseline;
         using var busy = new BusyScope(first ? "Capturing baseline…" : "Capturing comparison…", "Reading system state.");
 
-        await SnapshotService.CaptureAsync(first ? "Baseline" : $"Current {DateTime.Now:HH:mm}", persist: true);
+        await SnapshotService.CaptureAsync(first ? "Baseline" : $"Current {DateTime.Now:HH:mm}", store: true);
         Refresh();
         ToastService.Success(first ? "Baseline captured" : "Comparison captured",
             first ? "Run this again after tweaking to see the difference in Results." : "Scroll down to see what changed.");
