@@ -1,5 +1,6 @@
-using System.Management;
+using LanriVio.Core.Cleaner;
 using LanriVio.Core.Gaming;
+using LanriVio.Core.Hardware;
 using LanriVio.Core.ProTweaks;
 using LanriVio.Core.Tweaks;
 using LanriVio.Models;
@@ -12,9 +13,9 @@ namespace LanriVio.Core;
 /// </summary>
 public static class AutoTweaksEngine
 {
-    public static Task<(SystemProfile Profile, List<Recommendation> Found)> AnalyzeAsync() => Task.Run(() =>
+    public static Task<(SystemProfile Profile, List<Recommendation> Found)> AnalyzeAsync() => Task.Run(async () =>
     {
-        SystemProfile p = ReadProfile();
+        SystemProfile p = await ReadProfileAsync();
         return (p, Recommend(p, TweakEngine.IsApplied));
     });
 
@@ -73,39 +74,22 @@ public static class AutoTweaksEngine
         return (ok, failed, reboot);
     }
 
-    private static SystemProfile ReadProfile()
+    /// <summary>CPU and GPU names come from the hardware monitor (started with the app), SSDs from the drive list.</summary>
+    private static async Task<SystemProfile> ReadProfileAsync()
     {
-        string cpu = Convert.ToString(RegistryHelper.Read("HKLM", @"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "ProcessorNameString").Value)?.Trim() ?? "CPU";
-        string gpu = GpuName() ?? "GPU";
+        var hw = HardwareMonitor.Instance;
+        string gpu = hw.GpuName;
         string vendor = gpu.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase) ? "NVIDIA"
             : gpu.Contains("AMD", StringComparison.OrdinalIgnoreCase) || gpu.Contains("Radeon", StringComparison.OrdinalIgnoreCase) ? "AMD"
             : gpu.Contains("Intel", StringComparison.OrdinalIgnoreCase) ? "Intel" : "";
         bool laptop = false;
         try { laptop = PowerPlanManager.HasBattery(); } catch { }
         return new SystemProfile(
-            laptop, cpu, gpu, vendor,
+            laptop, hw.CpuName, gpu, vendor,
             MemoryCleaner.GetInfo().Total / 1073741824.0,
-            Wmi(@"root\Microsoft\Windows\Storage", "SELECT MediaType FROM MSFT_PhysicalDisk").Any(o => Convert.ToInt32(o["MediaType"]) == 4),
+            (await SsdOptimizer.GetDrivesAsync()).Any(d => d.IsSsd),
             CpuTopology.HasSmt,
-            RegistryHelper.Read("HKLM", TweakCatalog.HvciPath, "Enabled").Value is 1,
+            VbsManager.GetStatus().HvciConfigured,
             Environment.OSVersion.Version.Build >= 22000);
-    }
-
-    /// <summary>The first video controller, or a later NVIDIA/AMD one (the dedicated GPU).</summary>
-    private static string? GpuName()
-    {
-        var names = Wmi(@"root\cimv2", "SELECT Name FROM Win32_VideoController").Select(o => Convert.ToString(o["Name"])).OfType<string>().ToList();
-        return names.FirstOrDefault(n => n.Contains("NVIDIA", StringComparison.OrdinalIgnoreCase) || n.Contains("AMD", StringComparison.OrdinalIgnoreCase) || n.Contains("Radeon", StringComparison.OrdinalIgnoreCase))
-               ?? names.FirstOrDefault();
-    }
-
-    private static List<ManagementBaseObject> Wmi(string scope, string query)
-    {
-        try
-        {
-            using var searcher = new ManagementObjectSearcher(scope, query);
-            return searcher.Get().Cast<ManagementBaseObject>().ToList();
-        }
-        catch (Exception ex) { Logger.Warn("WMI query failed: " + query, ex); return []; }
     }
 }

@@ -19,8 +19,8 @@ public sealed record VbsStatus(bool VbsConfigured, bool VbsRunning, bool HvciCon
 /// </summary>
 public static class VbsManager
 {
-    private const string DeviceGuard = @"SYSTEM\CurrentControlSet\Control\DeviceGuard";
-    private const string Hvci = DeviceGuard + @"\Scenarios\HypervisorEnforcedCodeIntegrity";
+    internal const string DeviceGuard = @"SYSTEM\CurrentControlSet\Control\DeviceGuard";
+    internal const string Hvci = DeviceGuard + @"\Scenarios\HypervisorEnforcedCodeIntegrity";
     private const string Lsa = @"SYSTEM\CurrentControlSet\Control\Lsa";
 
     private static int? Dword(string path, string name) =>

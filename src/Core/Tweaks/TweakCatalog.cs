@@ -33,7 +33,6 @@ public static class TweakCatalog
     public const string FullscreenOptim = "fullscreen_optim";
     public const string GlobalTimerResolution = "global_timer_resolution";
     public const string VbsHvci = "vbs_hvci";
-    internal const string HvciPath = @"SYSTEM\CurrentControlSet\Control\DeviceGuard\Scenarios\HypervisorEnforcedCodeIntegrity";
 
     /// <summary>
     /// Throws InvalidOperationException when no tweak has this id; if ids repeat, the first entry
@@ -157,8 +156,8 @@ public static class TweakCatalog
             Description = "Less kernel overhead in games, less protection; some anti-cheats require them.",
             Registry =
             {
-                new RegChange("HKLM", @"SYSTEM\CurrentControlSet\Control\DeviceGuard", "EnableVirtualizationBasedSecurity", Dw, 0, null),
-                new RegChange("HKLM", HvciPath, "Enabled", Dw, 0, 1),
+                new RegChange("HKLM", ProTweaks.VbsManager.DeviceGuard, "EnableVirtualizationBasedSecurity", Dw, 0, null),
+                new RegChange("HKLM", ProTweaks.VbsManager.Hvci, "Enabled", Dw, 0, 1),
             },
         },
 
