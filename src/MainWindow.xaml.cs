@@ -37,7 +37,7 @@ namespace LanriVio
             _vm.PropertyChanged += (_, args) =>
             {
                 // Only page changes trigger the fade-and-slide transition.
-                if (args.PropertyName != nameof(MainViewModel.Page)) return;
+                if (args.PropertyName != nameof(MainViewModel.CurrentPage)) return;
                 var fade = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut };
                 PageHost.BeginAnimation(OpacityProperty,
                     new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(260)) { EasingFunction = fade });

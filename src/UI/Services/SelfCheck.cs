@@ -41,7 +41,7 @@ public static class SelfCheck
 
         if (win != null)
         {
-            string[] pages = { "Dashboard", "Tweaks", "Privacy", "Installer", "Backup", "Diagnostics", "Advisor", "History", "Settings", "OneClick", "About" };
+            string[] pages = MainViewModel.Instance.NavItems.Select(n => n.Key).ToArray();
             foreach (var key in pages)
             {
                 // Each lambda gets its own copy of the page key.

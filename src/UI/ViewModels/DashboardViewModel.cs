@@ -9,7 +9,6 @@ using LanriVio.Core.Licensing;
 using LanriVio.Core.Tweaks;
 using LanriVio.Models;
 using LanriVio.UI.Localization;
-using LanriVio.UI.Navigation;
 using LanriVio.UI.Services;
 using System.Windows;
 using System.Windows.Threading;

@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using LanriVio.Core;
 using LanriVio.Core.Gaming;
 using LanriVio.Core.ProTweaks;
-using LanriVio.Core.SystemInfo;
 using LanriVio.Core.Tweaks;
 using LanriVio.Models;
 using LanriVio.UI.Services;

@@ -142,7 +142,7 @@ namespace LanriVio.UI.ViewModels
             _currentKey = key;
             // Selection state is rewritten on every item, so only the matching key ends up
             // selected.
-            foreach (var item in NavItems) item.Select(item.Key == key);
+            foreach (var item in NavItems) item.SilentSelect(item.Key == key);
 
             if (!_pages.TryGetValue(key, out var page))
             {

@@ -92,7 +92,7 @@ namespace LanriVio.UI.ViewModels
             if (enable && !d.Recommended &&
                 !DialogService.Confirm($"„{d.Name}” NU face parte din whitelist-ul recomandat",
                     "MSI mode pe device-uri critice (NIC, chipset) poate afecta conectivitatea sau stabilitatea. Continui doar dacă știi exact ce faci.",
-                    "Continuă", "Anulează", destructive: false))
+                    "Continuă", "Anulează", danger: false))
             { ForceRefresh(d); return; }
 
             // Configurația MSI atinge registry-ul PnP → risc DPC watchdog → trece prin SafetyGate.
@@ -156,7 +156,7 @@ namespace LanriVio.UI.ViewModels
             if (!DialogService.Confirm("Aplică latency tune recomandat",
                     "Va modifica:\n\n" + string.Join("\n", todo.Select(d => "• " + d.Name)) +
                     "\n\nRequiredă restart pentru efect complet.",
-                    "Aplică", "Anulează", destructive: false)) return;
+                    "Aplică", "Anulează", danger: false)) return;
 
             // MSI + Priority → scriere registry PnP → DPC watchdog → trece prin SafetyGate.
             if (!await SafetyGate.EnsureAsync())
@@ -275,11 +275,11 @@ namespace LanriVio.UI.ViewModels
                 ? DialogService.Confirm(
                     "Reactivare HVCI / Memory Integrity",
                     "Reactivarea Memory Integrity poate relua funcții de securitate Windows și poate afecta FPS/latency. Continui?",
-                    "Activează", "Anulează", destructive: false)
+                    "Activează", "Anulează", danger: false)
                 : DialogService.Confirm(
                     "Dezactivare HVCI / Memory Integrity",
                     "Dezactivarea Memory Integrity reduce protecția kernel-ului Windows, iar unele anti-cheat pot refuza pornirea. Continui?",
-                    "Dezactivează", "Anulează", destructive: true);
+                    "Dezactivează", "Anulează", danger: true);
             // The confirm dialog runs before the safety gate. Any refusal, from either one, ends
             // with a refresh so the UI matches the system again.
             if (!confirmed || !await SafetyGate.EnsureAsync())
@@ -308,13 +308,13 @@ namespace LanriVio.UI.ViewModels
                 ? DialogService.Confirm(
                     "Reactivare VBS",
                     "VBS include HVCI/Memory Integrity și, pe unele sisteme, Credential Guard. Reactivarea poate reduce performanța la jocul competitiv.",
-                    "Activează", "Anulează", destructive: false)
+                    "Activează", "Anulează", danger: false)
                 : DialogService.Confirm(
                     "Dezactivare VBS",
                     "Dezactivarea VBS oprește și Memory Integrity." +
                     (CredentialGuard ? " Credential Guard este activ și va fi afectat." : "") +
                     "\n\nUnele anti-cheat pot refuza pornirea. Continui?",
-                    "Dezactivează", "Anulează", destructive: true);
+                    "Dezactivează", "Anulează", danger: true);
             if (!confirmed || !await SafetyGate.EnsureAsync())
             {
                 await RefreshVbsAsync();

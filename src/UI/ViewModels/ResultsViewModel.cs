@@ -126,7 +126,7 @@ public sealed class ResultsViewModel : ObservableObject, IPage
     {
         var ok = DialogService.Confirm("Reset results?",
             "All baselines and comparisons will be cleared and re-captured from the current system state.",
-            primaryText: "Reset", cancelText: "Cancel", danger: false);
+            confirmText: "Reset", cancelText: "Cancel", danger: false);
 
         if (!ok)
             return;

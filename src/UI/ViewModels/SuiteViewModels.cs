@@ -20,8 +20,8 @@ public sealed class DriversViewModel : ObservableObject, IPage
     public DriversViewModel()
     {
         ScanCommand = new AsyncRelayCommand(() => Load());
-        OpenUrlCommand = new RelayCommand(p => { if (p is DriverInfo d && d.UpdateUrl != null) Launcher.OpenUri(d.UpdateUrl); });
-        WindowsUpdateCommand = new RelayCommand(() => Launcher.OpenUri("ms-settings:windowsupdate"));
+        OpenUrlCommand = new RelayCommand(p => { if (p is DriverInfo d && d.UpdateUrl != null) ShellOpener.Open(d.UpdateUrl); });
+        WindowsUpdateCommand = new RelayCommand(() => ShellOpener.Open("ms-settings:windowsupdate"));
     }
 
     /// <summary>
