@@ -149,3 +149,40 @@ public sealed class AutoTweaksTests
         Assert.All(found, r => Assert.Equal(r.Arg != TweakCatalog.VbsHvci, r.Selected));
     }
 }
+
+public sealed class GamingPageTests
+{
+    // The Gaming page's view model needs WPF to be built; its name rule is static and called directly.
+    private static string? NormalizeExe(string? raw) => (string?)typeof(LanriVio.UI.ViewModels.GamingViewModel)
+        .GetMethod("NormalizeExe", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+        .Invoke(null, [raw]);
+
+    [Theory]
+    [InlineData("  \"C:/Games/Shooter\"  ", "Shooter.exe")]
+    [InlineData("arena.EXE", "arena.EXE")]
+    [InlineData("   ", null)]
+    [InlineData("C:/Games/", null)]
+    [InlineData("bad\0name", null)]
+    public void AddedNamesBecomeBareExeNames(string raw, string? name) => Assert.Equal(name, NormalizeExe(raw));
+
+    private static readonly System.Reflection.FieldInfo LastAutoPurge =
+        typeof(MemoryCleaner).GetField("_lastAutoPurge", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+    // A purge is tried (and its time kept) when standby holds 512 MB or more and the load reaches the
+    // threshold or less than 1024 MB is free; here the purge itself fails, as it needs Windows.
+    [Theory]
+    [InlineData(60u, 800, 2048, true)]
+    [InlineData(90u, 2048, 1024, true)]
+    [InlineData(60u, 2048, 2048, false)]
+    [InlineData(90u, 800, 256, false)]
+    [InlineData(90u, 800, null, false)]
+    public void AutoCleanRunsOnlyUnderMemoryPressure(uint load, int freeMb, int? standbyMb, bool tried)
+    {
+        const ulong Mb = 1048576;
+        LastAutoPurge.SetValue(null, DateTime.MinValue);
+        var m = new MemoryInfo(16384 * Mb, (ulong)freeMb * Mb, load, (ulong?)standbyMb * Mb, (ulong)freeMb * Mb, null);
+
+        MemoryCleaner.AutoCheck(m, 80);
+        Assert.Equal(tried, (DateTime)LastAutoPurge.GetValue(null)! != DateTime.MinValue);
+    }
+}
