@@ -9,14 +9,14 @@ namespace LanriVio.Core.Tools;
 public static class AppInstaller
 {
     /// <summary>
-    /// Null when winget.exe is not found directly under the local application data folder; callers
-    /// treat null as "winget not available" and return early.
+    /// Null when winget.exe (the App Installer alias under Microsoft\WindowsApps in the local
+    /// application data folder) is not found; callers treat null as "winget not available" and return early.
     /// </summary>
     public static string? WingetPath
     {
         get
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "winget.exe");
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WindowsApps", "winget.exe");
             return File.Exists(path) ? path : null;
         }
     }

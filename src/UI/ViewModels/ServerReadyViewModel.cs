@@ -86,18 +86,18 @@ namespace LanriVio.UI.ViewModels
             // Targets that did not answer have no Ms and are left out; if none answered, the
             // result is null and that part of Best stays empty.
             var bestR = Targets
-                .Where(t => t.Ms.HasValue && t.Group.StartsWith("Roblox"))
+                .Where(t => t.Ms.HasValue && t.Group.StartsWith(I18n.QOS_GROUP_CONNECTIVITY))
                 .OrderBy(t => t.Ms)
                 .FirstOrDefault();
 
             var bestF = Targets
-                .Where(t => t.Ms.HasValue && t.Group.StartsWith("FFlag"))
+                .Where(t => t.Ms.HasValue && t.Group.StartsWith(I18n.QOS_GROUP_QOS))
                 .OrderBy(t => t.Ms)
                 .FirstOrDefault();
 
             var bestRText = bestR != null ? $"Best: {bestR.Name} ({bestR.Ms:0} ms)" : "";
-            // The separator is added only when a best Roblox entry exists, so an FFlag-only result
-            // carries no leading bar.
+            // The separator is added only when a best game-server entry exists, so a reference-only
+            // result carries no leading bar.
             var bestFText = bestF != null ? $"{(bestR != null ? " | " : "")}{bestF.Name} ({bestF.Ms:0} ms)" : "";
             Best = bestRText + bestFText;
             Status = $"Last test: {DateTime.Now:T}  ({Targets.Count(t => t.Ms.HasValue)}/{Targets.Count} passing)";
