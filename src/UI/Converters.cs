@@ -40,4 +40,14 @@ namespace LanriVio.UI
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
             => Binding.DoNothing;
     }
+
+    /// <summary>Turns the key of an App.xaml resource (e.g. ResultRow.ChipBg) into that resource.</summary>
+    public sealed class ResourceKeyConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            => value is string key ? Application.Current.FindResource(key) : DependencyProperty.UnsetValue;
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            => Binding.DoNothing;
+    }
 }
