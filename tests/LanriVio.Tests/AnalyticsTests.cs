@@ -2,6 +2,7 @@ using System.Reflection;
 using LanriVio.Core;
 using LanriVio.Core.Analytics;
 using LanriVio.Core.Gaming;
+using LanriVio.UI.ViewModels;
 
 namespace LanriVio.Tests;
 
@@ -75,5 +76,34 @@ public sealed class AnalyticsTests : IDisposable
     {
         var list = issues.Chunk(2).Select(p => Issue((IssueSeverity)p[0], (int)p[1]));
         Assert.Equal(score, DiagnosticScanner.Score(list));
+    }
+
+    [Fact]
+    public async Task ResultsCompareTheNewestSnapshotWithTheBaseline()
+    {
+        File.WriteAllText(Snapshots, """
+            [{ "Label": "a", "RamUsedMb": 8000, "Processes": 200, "ServicesRunning": 100, "TweaksActive": 3, "PingMs": 20 },
+             { "Label": "b", "RamUsedMb": 9000 },
+             { "Label": "c", "RamUsedMb": 7950, "Processes": 150, "ServicesRunning": 120, "TweaksActive": 5 }]
+            """);
+        var vm = new ResultsViewModel();
+        await vm.OnNavigatedToAsync();
+
+        var rows = vm.Rows.ToDictionary(r => r.Metric, r => (r.Delta, r.Trend));
+        Assert.Equal(("No change", 0), rows["RAM in use"]);   // within 1 % of the baseline
+        Assert.Equal(("\u221250", 1), rows["Processes"]);
+        Assert.Equal(("+20", -1), rows["Services running"]);
+        Assert.Equal(("+2", 1), rows["Tweaks active"]);       // the one metric where more is better
+        Assert.Equal(("", 0), rows["Latency (ping)"]);        // no value after
+        Assert.Equal(("2 more tweaks active", "2/1 improved/worse"), (vm.Headline, vm.Improved));
+    }
+
+    [Fact]
+    public async Task SmartBoostWithoutAdminRightsChangesNothing()
+    {
+        var report = await SmartBoostService.RunAsync(new Progress<string>());
+        Assert.Equal((1, 0), (report.Errors, report.TweaksApplied));
+        Assert.Equal([Strings.SmartBoostNeedsAdmin], report.Lines);
+        Assert.Null(SettingsManager.Current.LastSmartBoost);
     }
 }
