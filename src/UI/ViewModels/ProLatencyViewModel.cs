@@ -11,7 +11,7 @@ namespace LanriVio.UI.ViewModels
 {
     public sealed class ProLatencyViewModel : ObservableObject, IPage
     {
-        private const string AntiCheatWarning = "ATENȚIE – anti-cheat:\n• Valorant (Riot Vanguard) poate cere VBS / Memory Integrity active pe Windows 11.\n• FACEIT AC și alte anti-cheat de kernel pot refuza pornirea fără ele.\n\nDacă un joc nu mai pornește, reactivează-le aici sau folosește „Undo All”.";
+        public const string AntiCheatWarning = "ATENȚIE – anti-cheat:\n• Valorant (Riot Vanguard) poate cere VBS / Memory Integrity active pe Windows 11.\n• FACEIT AC și alte anti-cheat de kernel pot refuza pornirea fără ele.\n\nDacă un joc nu mai pornește, reactivează-le aici sau folosește „Undo All”.";
 
         private readonly ObservableCollection<PciDevice> _devices = new ObservableCollection<PciDevice>();
         public ObservableCollection<PciDevice> Devices => _devices;
