@@ -1,6 +1,8 @@
 using System.Reflection;
 using LanriVio.Core;
 using LanriVio.Core.Backup;
+using LanriVio.Core.Tweaks;
+using LanriVio.Models;
 
 namespace LanriVio.Tests;
 
@@ -86,6 +88,25 @@ public sealed class BackupStoreTests : IDisposable
         var left = Reload();
         Assert.Single(left.Registry);
         Assert.Empty(left.DeletedStartupFiles);
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task DeletedStartupFileIsKeptAsideAndUndoPutsItBack()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var file = Path.Combine(dir, "app.lnk");
+        File.WriteAllText(file, "x");
+        var item = new StartupItem { Name = "app", Kind = StartupSourceKind.Folder, Hive = "HKCU", KeyPath = dir,
+            ApprovedHive = "HKCU", ApprovedPath = @"Software\LanriVioTest", FilePath = file };
+
+        StartupManager.Delete(item);
+
+        Assert.False(File.Exists(file));
+        Assert.Equal(1, BackupManager.ChangeCount);
+        var report = await UndoService.UndoAllAsync();
+        Assert.Equal((1, 0), (report.Restored, report.Failed));
+        Assert.Equal("x", File.ReadAllText(file));
         Directory.Delete(dir, true);
     }
 }

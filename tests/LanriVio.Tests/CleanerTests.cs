@@ -1,4 +1,6 @@
 using LanriVio.Core.Cleaner;
+using LanriVio.Models;
+using LanriVio.UI.ViewModels;
 
 namespace LanriVio.Tests;
 
@@ -38,5 +40,18 @@ public sealed class CleanerTests
             Directory.Delete(root, true);
             Directory.Delete(outside, true);
         }
+    }
+
+    [Fact]
+    public void SelectAllTicksTheSafeCategoriesThenUnticksThemAndLeavesAdvancedAlone()
+    {
+        var vm = new CleanerViewModel();
+        CleanCategory a = new() { IsSelected = true }, b = new(), advanced = new() { Level = TweakLevel.Advanced };
+        foreach (var c in new[] { a, b, advanced }) vm.Categories.Add(c);
+
+        vm.SelectAllCommand.Execute(null);
+        Assert.Equal((true, true, false), (a.IsSelected, b.IsSelected, advanced.IsSelected));
+        vm.SelectAllCommand.Execute(null);
+        Assert.Equal((false, false, false), (a.IsSelected, b.IsSelected, advanced.IsSelected));
     }
 }

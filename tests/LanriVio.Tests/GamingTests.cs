@@ -3,6 +3,7 @@ using LanriVio.Core.Gaming;
 using LanriVio.Core.Stats;
 using LanriVio.Core.Tweaks;
 using LanriVio.Models;
+using LanriVio.UI.ViewModels;
 using Microsoft.Win32;
 
 namespace LanriVio.Tests;
@@ -126,6 +127,23 @@ public sealed class TweakEngineTests : IDisposable
         Assert.StartsWith("A" + c.lj.dmz(), r.FirstError);
         Assert.Equal(1, after);
         Assert.False(TweakEngine.IsApplied(t));
+    }
+
+    [Fact]
+    public async Task ApplyManySkipsLockedTweaksAndCountsFailures()
+    {
+        TweakItemViewModel Row(TweakCategory cat) => new(new TweakDefinition
+        {
+            Id = "test", Title = "Test", Description = "", Category = cat, RequiresRestart = true,
+            Registry = { new RegChange("HKCU", @"Software\LanriVioTest", "A", RegistryValueKind.DWord, 1) },
+        });
+        TweakItemViewModel locked = Row(TweakCategory.Privacy), free = Row(TweakCategory.Basic);
+
+        // No licence: the Privacy row is skipped; the free one is tried and fails without a registry.
+        var result = await TweakItemViewModel.ApplyManyAsync([locked, free]);
+
+        Assert.Equal((0, 1, false), result);
+        Assert.False(free.IsBusy);
     }
 }
 
