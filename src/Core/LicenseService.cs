@@ -17,6 +17,8 @@ namespace LanriVio.Core
     /// </summary>
     public static class LicenseService
     {
+        /// <summary>The app's own server; fixed, so no setting can point activation elsewhere.</summary>
+        private const string ServerUrl = "https://account-service.example";
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         private static readonly Lazy<string> _machineId = new(ComputeMachineId);
 
@@ -137,7 +139,7 @@ namespace LanriVio.Core
             try
             {
                 var body = JsonConvert.SerializeObject(new { key, machine_id = MachineId() });
-                resp = _http.Send(new HttpRequestMessage(HttpMethod.Post, ApiService.BaseUrl + "/api/license/activate")
+                resp = _http.Send(new HttpRequestMessage(HttpMethod.Post, ServerUrl + "/api/license/activate")
                 {
                     Content = new StringContent(body, Encoding.UTF8, "application/json"),
                 });

@@ -35,7 +35,7 @@ namespace LanriVio.Core
         public DateTime? LastSmartBoost { get; set; }
         public double TotalFreedMb { get; set; }
 
-        /// <summary>Base URL of the app's server (sign-in, account, licence, checkout).</summary>
+        /// <summary>Base URL of the app's server for sign-in, account and checkout (not the licence).</summary>
         public string AppServerUrl { get; set; } = "https://account-service.example";
     }
 

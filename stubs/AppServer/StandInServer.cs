@@ -1,6 +1,6 @@
-// Stand-in for the app's own web server (sign-in, account, licence activation, checkout), which
-// cannot be had here. It signs in without asking any provider, answers /api/desktop/me for the
-// tokens it issued, ALWAYS refuses a licence, and sells nothing.
+// Stand-in for the app's own web server (sign-in, account, checkout), which cannot be had here.
+// It signs in without asking any provider, answers /api/desktop/me for the tokens it issued, and
+// sells nothing. It serves no licence call: activation always goes to the app's own server.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -75,9 +75,6 @@ public sealed class StandInServer : IDisposable
                     return;
                 }
                 Write(res, 200, "application/json", JsonSerializer.Serialize(new { logged = true, name = Name, email = Email, provider }));
-                return;
-            case "/api/license/activate":
-                Write(res, 403, "application/json", JsonSerializer.Serialize(new { ok = false, message = "This stand-in server activates no licence." }));
                 return;
             case "/billing/checkout":
             case "/goto/license":

@@ -4,6 +4,7 @@ using System.Web;
 using AppServer;
 using LanriVio.Core;
 using LanriVio.Core.Licensing;
+using LanriVio.UI;
 
 namespace LanriVio.Tests;
 
@@ -24,12 +25,40 @@ public sealed class StandIn : IDisposable
     public void Dispose() => Server.Dispose();
 }
 
+/// <summary>A loopback server that grants every licence call a Pro licence.</summary>
+public sealed class YesServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public string BaseUrl { get; } = $"http://127.0.0.1:{StandIn.FreePort()}";
+
+    public YesServer()
+    {
+        _listener.Prefixes.Add(BaseUrl + "/");
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await _listener.GetContextAsync(); } catch { return; }
+                var body = """{"ok":true,"license":{"Plan":"Pro","ExpiresAt":"2099-01-01T00:00:00Z"}}"""u8.ToArray();
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.OutputStream.Write(body);
+                ctx.Response.Close();
+            }
+        });
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
+/// <summary>With AppServerUrl pointed at a server that says yes, no licence is granted.</summary>
 [Collection("DataDir")]
-public sealed class LicenseTests : IClassFixture<StandIn>, IDisposable
+public sealed class LicenseTests : IClassFixture<YesServer>, IDisposable
 {
     private const string StoredPro = """{"Key":"LNV-7K2Q-9F4M-X3PA","Plan":"Pro","ExpiresAt":"2099-01-01T00:00:00Z"}""";
 
-    public LicenseTests(StandIn standIn) => SettingsManager.Current.AppServerUrl = standIn.Server.BaseUrl;
+    public LicenseTests(YesServer yes) => SettingsManager.Current.AppServerUrl = yes.BaseUrl;
 
     public void Dispose()
     {
@@ -40,24 +69,18 @@ public sealed class LicenseTests : IClassFixture<StandIn>, IDisposable
     [Fact]
     public void BlankKeyIsRefusedWithoutAServerCall()
     {
-        var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        SettingsManager.Current.AppServerUrl = $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}";
-
-        var (ok, _) = LicenseService.Activate("   ");
+        var (ok, message) = LicenseService.Activate("   ");
 
         Assert.False(ok);
-        Assert.False(server.Pending());
-        server.Stop();
+        Assert.Equal(L.the("lic.enterKeyD"), message);
     }
 
     [Fact]
     public void WellFormedKeyIsRefusedAndGrantsNoTier()
     {
-        var (ok, message) = LicenseService.Activate("LNV-7K2Q-9F4M-X3PA");
+        var (ok, _) = LicenseService.Activate("LNV-7K2Q-9F4M-X3PA");
 
         Assert.False(ok);
-        Assert.Contains("stand-in", message);
         Assert.Null(LicenseService.CurrentLicense);
         Assert.Equal(LicenseTier.None, LicenseService.EffectiveTier);
         Assert.False(LicenseService.Has(LicenseTier.Basic));
@@ -65,21 +88,25 @@ public sealed class LicenseTests : IClassFixture<StandIn>, IDisposable
     }
 
     [Fact]
-    public async Task StoredLicenceRefusedAtStartIsDropped()
+    public async Task StoredLicenceTheServerCannotConfirmGivesNoTier()
     {
         AppPaths.Ensure();
         File.WriteAllText(LicenseService.LicenseFile, StoredPro);
-        var changed = new TaskCompletionSource();
-        Action onChanged = () => changed.TrySetResult();
+        // Ends on the log of the unreached server, or on Changed if a licence were granted.
+        var asked = new TaskCompletionSource();
+        Action<LogEntry> onEntry = e => { if (e.Message.StartsWith("[License]")) asked.TrySetResult(); };
+        Action onChanged = () => asked.TrySetResult();
+        Logger.EntryAdded += onEntry;
         LicenseService.Changed += onChanged;
 
         LicenseService.Initialize();
-        await changed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await asked.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Logger.EntryAdded -= onEntry;
         LicenseService.Changed -= onChanged;
 
-        Assert.False(File.Exists(LicenseService.LicenseFile));
         Assert.Null(LicenseService.CurrentLicense);
         Assert.False(LicenseService.Has(LicenseTier.Basic));
+        Assert.True(File.Exists(LicenseService.LicenseFile));
     }
 
     [Fact]
