@@ -170,6 +170,41 @@ public sealed class AccountTests : IClassFixture<StandIn>, IDisposable
     }
 
     [Fact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public async Task LoginFailsWhenTheCallbackStateDiffers()
+    {
+        // The test's browser: an xdg-open first on PATH that hands the sign-in URL to the test.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var urlFile = Path.Combine(dir, "url");
+        var opener = Path.Combine(dir, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\nprintf '%s' \"$1\" > '{urlFile}.tmp' && mv '{urlFile}.tmp' '{urlFile}'\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        try
+        {
+            var login = AccountService.LoginAsync("google");
+            for (int i = 0; i < 200 && !File.Exists(urlFile); i++) await Task.Delay(50);
+
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            using var start = await http.GetAsync(File.ReadAllText(urlFile));
+            var callback = start.Headers.Location!.AbsoluteUri;
+            var state = HttpUtility.ParseQueryString(start.Headers.Location.Query)["state"]!;
+            using var answer = await http.GetAsync(callback.Replace("state=" + state, "state=changed"));
+
+            Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
+            Assert.False(await login.WaitAsync(TimeSpan.FromSeconds(20)));
+            Assert.False(AccountService.IsLoggedIn);
+            Assert.False(File.Exists(TokenFile));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public async Task RefreshWithAnUnknownTokenSignsOutAndDeletesIt()
     {
         await InitializeWithStoredToken("not-issued-here");
