@@ -1,6 +1,6 @@
 // Hidden string table: the text of these members is not decoded here. Each returns its own
-// name; a member the code uses only as a number or date format returns "", so the value
-// shows in its default format.
+// name; a member the code uses as a number or date format returns "", so the value shows in
+// its default format, even where it is also used as a text.
 namespace c;
 
 public static class lj
@@ -19,7 +19,7 @@ public static class lj
     public static string dkq() => nameof(dkq);
     public static string dkr() => "";
     public static string dks() => nameof(dks);
-    public static string dkt() => nameof(dkt);
+    public static string dkt() => "";
     public static string dku() => "";
     public static string dle() => nameof(dle);
     public static string dmz() => nameof(dmz);

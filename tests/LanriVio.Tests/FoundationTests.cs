@@ -117,4 +117,8 @@ public sealed class LookupTests
         Assert.NotEqual("common.error", L.the("common.error"));
         Assert.Equal("lic.feat.7", L.the("lic.feat.7"));
     }
+
+    [Fact]
+    public void FigureFormattedThroughAHiddenFormatShowsItsNumber() =>
+        Assert.StartsWith("512", LanriVio.Models.Format.Bytes(512));
 }
