@@ -63,7 +63,7 @@ namespace LanriVio
             }
 
             // singola istanza
-            _mutex = new Mutex(true, MutexName, out bool createdNew);
+            var mutex = new Mutex(true, MutexName, out bool createdNew);
             // Only the first instance owns the mutex. A later one signals the show event so the
             // running window comes forward, then exits without starting any services.
             if (!createdNew)
@@ -82,6 +82,7 @@ namespace LanriVio
                 Shutdown();
                 return;
             }
+            _mutex = mutex;
 
             // This is an auto-reset event, so each Set wakes the listener exactly once and it then
             // waits again.
