@@ -10,6 +10,4 @@ public static class I18n
     public const string QOS_NAME_QOS2 = "Google DNS";
     public const string QOS_NOTE_QOS = "Reference DNS";
     public const string QOS_NOTE_QOS2 = "Reference DNS (fallback)";
-    public const string URL_APEX_SUFFIX = nameof(URL_APEX_SUFFIX); // name does not say its text
-    public const string URL_PREFIX_HTTPS = "https://";
 }

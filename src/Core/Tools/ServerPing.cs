@@ -83,7 +83,7 @@ public static class ServerPing
         // EA 加速代理节点(TCP 443)
         foreach ((string name, string host) in EaAccelZones)
         {
-            list.Add(new ServerTarget { Group = I18n.QOS_GROUP_CONNECTIVITY, Name = name, Host = I18n.URL_PREFIX_HTTPS + host + I18n.URL_APEX_SUFFIX, TcpPort = 443, Note = host});
+            list.Add(new ServerTarget { Group = I18n.QOS_GROUP_CONNECTIVITY, Name = name, Host = host, TcpPort = 443, Note = host});
         }
         
         return list;
