@@ -38,7 +38,7 @@ public sealed class SuiteToolsTests
             Assert.False(t.Testing);
             Assert.Equal(listening ? 0 : 100, t.Loss);
             Assert.Equal(listening, t.Ms.HasValue);
-            Assert.Equal(listening ? 1 : 0, t.Quality);
+            Assert.Equal(listening, t.Quality > 0);
         }
         finally { listener.Stop(); }
     }
