@@ -26,7 +26,7 @@ public static class AutoTweaksEngine
     /// </summary>
     public static List<Recommendation> Recommend(SystemProfile p, Func<TweakDefinition, bool> isApplied)
     {
-        var picks = TweakCatalog.All.Where(t => t.InSmartBoost && t.Level == TweakLevel.Safe)
+        var picks = SmartBoostService.SafeProfile
             .Select(t => (t.Id, Kind: KindOf(t.Category), Reason: "Safe on every PC", Impact: "Low")).ToList();
         picks.Add((TweakCatalog.MouseAcceleration, RecKind.Game, "Raw mouse movement for aiming", "Medium"));
         picks.Add((TweakCatalog.NagleAlgorithm, RecKind.Network, "Smaller delay for game packets", "Medium"));

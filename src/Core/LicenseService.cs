@@ -74,13 +74,7 @@ namespace LanriVio.Core
         /// <summary>Sixteen hex digits from the machine name and Windows' machine GUID.</summary>
         private static string ComputeMachineId()
         {
-            string guid = "";
-            try
-            {
-                if (OperatingSystem.IsWindows())
-                    guid = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", "") as string ?? "";
-            }
-            catch (Exception ex) { Logger.Warn("[License] machine GUID not read", ex); }
+            var guid = Tweaks.RegistryHelper.Read("HKLM", @"SOFTWARE\Microsoft\Cryptography", "MachineGuid").Value as string ?? "";
             var hex = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + guid)));
             return $"{hex[..4]}-{hex[4..8]}-{hex[8..12]}-{hex[12..16]}";
         }

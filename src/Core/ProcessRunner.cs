@@ -54,7 +54,7 @@ namespace LanriVio.Core
 
         /// <summary>Runs a script in Windows PowerShell without a profile.</summary>
         public static Task<RunResult> PowerShellAsync(string script, int timeoutMs = 60000)
-            => RunAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"WindowsPowerShell\v1.0\powershell.exe"),
+            => RunAsync(System32(@"WindowsPowerShell\v1.0\powershell.exe"),
                 "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)),
                 timeoutMs);
     }

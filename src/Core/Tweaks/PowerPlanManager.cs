@@ -26,7 +26,7 @@ public static partial class PowerPlanManager
         return m.Success ? new PowerPlanInfo(m.Groups[1].Value.ToLowerInvariant(), m.Groups[2].Value.Trim()) : null;
     }
 
-    private static Task<RunResult> Powercfg(string args) =>
+    internal static Task<RunResult> Powercfg(string args) =>
         ProcessRunner.RunAsync(ProcessRunner.System32("powercfg.exe"), args, 30_000);
 
     public static async Task<PowerPlanInfo?> GetActiveAsync()
