@@ -12,16 +12,11 @@ public sealed class AnalyticsTests : IDisposable
     private static readonly string History = Path.Combine(AppPaths.DataDir, "analytics_history.csv");
     private static readonly string Sessions = Path.Combine(AppPaths.DataDir, "analytics_sessions.csv");
     private static readonly string Snapshots = Path.Combine(AppPaths.DataDir, "snapshots.json");
-    private readonly Dictionary<string, string?> _saved = new[] { History, Sessions, Snapshots }
-        .ToDictionary(f => f, f => File.Exists(f) ? File.ReadAllText(f) : null);
+    private readonly KeptFiles _kept = new(History, Sessions, Snapshots);
 
     public AnalyticsTests() => AppPaths.Ensure();
 
-    public void Dispose()
-    {
-        foreach (var (f, text) in _saved)
-            if (text != null) File.WriteAllText(f, text); else File.Delete(f);
-    }
+    public void Dispose() => _kept.Dispose();
 
     private static string Stamp(DateTime t) => t.ToString("yyyy-MM-dd HH:mm");
 

@@ -9,7 +9,7 @@ namespace LanriVio.Tests;
 [Collection("DataDir")]
 public sealed class BackupStoreTests : IDisposable
 {
-    private readonly string? _saved = File.Exists(AppPaths.BackupFile) ? File.ReadAllText(AppPaths.BackupFile) : null;
+    private readonly KeptFiles _kept = new(AppPaths.BackupFile);
     private readonly string[] _before = Files();
 
     public BackupStoreTests()
@@ -21,8 +21,7 @@ public sealed class BackupStoreTests : IDisposable
     public void Dispose()
     {
         foreach (var f in Files().Except(_before)) File.Delete(f);
-        if (_saved != null) File.WriteAllText(AppPaths.BackupFile, _saved);
-        else File.Delete(AppPaths.BackupFile);
+        _kept.Dispose();
         Reload();
     }
 

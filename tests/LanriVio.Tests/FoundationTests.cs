@@ -6,12 +6,11 @@ namespace LanriVio.Tests;
 [Collection("DataDir")]
 public sealed class SettingsTests : IDisposable
 {
-    private readonly string? _saved = File.Exists(AppPaths.SettingsFile) ? File.ReadAllText(AppPaths.SettingsFile) : null;
+    private readonly KeptFiles _kept = new(AppPaths.SettingsFile);
 
     public void Dispose()
     {
-        if (_saved != null) File.WriteAllText(AppPaths.SettingsFile, _saved);
-        else File.Delete(AppPaths.SettingsFile);
+        _kept.Dispose();
         SettingsManager.Load();
     }
 

@@ -94,12 +94,11 @@ public sealed class ProcessSuspenderTests : IDisposable
 [Collection("DataDir")]
 public sealed class TweakEngineTests : IDisposable
 {
-    private readonly string? _saved = File.Exists(AppPaths.BackupFile) ? File.ReadAllText(AppPaths.BackupFile) : null;
+    private readonly KeptFiles _kept = new(AppPaths.BackupFile);
 
     public void Dispose()
     {
-        if (_saved != null) File.WriteAllText(AppPaths.BackupFile, _saved);
-        else File.Delete(AppPaths.BackupFile);
+        _kept.Dispose();
         BackupStoreTests.Reload();
     }
 
