@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using LanriVio.Core;
 using LanriVio.Core.Analytics;
@@ -37,7 +38,13 @@ public sealed class AnalyticsTests : IDisposable
         HistoryRecorder.Start();
         typeof(GameDetector).GetProperty(nameof(GameDetector.Current))!
             .SetValue(null, new GameSession(1, "new.exe", "", now.AddMinutes(-5), 0));
-        GameDetector.EndSession();
+        // A culture whose time separator is not a colon still writes a row that loads.
+        var culture = CultureInfo.CurrentCulture;
+        var dotted = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        dotted.DateTimeFormat.TimeSeparator = ".";
+        CultureInfo.CurrentCulture = dotted;
+        try { GameDetector.EndSession(); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         var point = Assert.Single(HistoryRecorder.Load(DateTime.MinValue));
         Assert.Equal((12.5, 45.5, null, 61.0, null), (point.Cpu, point.Ram, point.CpuTemp, point.GpuTemp, point.Game));

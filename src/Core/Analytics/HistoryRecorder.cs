@@ -97,7 +97,7 @@ public static class HistoryRecorder
             // The Game field is always written, even when empty, so every row has seven fields and
             // passes the length check in Load.
             File.AppendAllText(LogPath,
-                p.Time.ToString("yyyy-MM-dd HH:mm") + "," + F(p.Cpu) + "," + F(p.Gpu) + "," + F(p.Ram)
+                p.Time.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + "," + F(p.Cpu) + "," + F(p.Gpu) + "," + F(p.Ram)
                 + "," + F(p.CpuTemp) + "," + F(p.GpuTemp) + "," + p.Game?.Replace(',', ' ')
                 + Environment.NewLine);
         }
@@ -114,7 +114,7 @@ public static class HistoryRecorder
             // line.
             lock (Lock)
                 File.AppendAllText(SessionPath,
-                    s.Start.ToString("yyyy-MM-dd HH:mm") + "," + s.End.ToString("yyyy-MM-dd HH:mm")
+                    s.Start.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + "," + s.End.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)
                     + "," + s.Exe.Replace(',', ' ') + Environment.NewLine);
         }
         catch { }
