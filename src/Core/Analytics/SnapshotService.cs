@@ -110,7 +110,7 @@ public static partial class SnapshotService
     private static async Task<double?> GetBootSecondsAsync()
     {
         var r = await ProcessRunner.RunAsync(ProcessRunner.System32("wevtutil.exe"),
-            "qe Diagnostics-Performance/Operational /q:\"*[System[EventID=100]]\" /c:1 /rd:true /f:text", 20000);
+            "qe Diagnostics-Performance/Operational /q:\"*[System[EventID=100]]\" /c:1 /rd:true /f:xml", 20000);
         var m = BootRegex().Match(r.Output);
         // BootTime is read as milliseconds, so a match of 23500 gives 23.5 seconds. No match, or a
         // number too large for a long, gives null rather than zero.
@@ -118,7 +118,7 @@ public static partial class SnapshotService
     }
 
     /// <summary>
-    /// Captures the digits in the BootTime element from the wevtutil text output. The match ignores
+    /// Captures the digits in the BootTime element from the wevtutil XML output. The match ignores
     /// case, so the element name may be in any case.
     /// </summary>
     [GeneratedRegex(@"Name='BootTime'>(\d+)<", RegexOptions.IgnoreCase)]
