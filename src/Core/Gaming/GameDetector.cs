@@ -196,7 +196,9 @@ public static class GameDetector
         try
         {
             using Process p = Process.GetProcessById(s.Pid);
-            if (p.HasExited) return false;
+            // An elevated or protected game's handle cannot be queried; the PID still exists, so
+            // it counts as running.
+            try { if (p.HasExited) return false; } catch { }
             // Anti-PID-reuse : si l'horodatage de démarrage a changé, ce n'est plus le même processus
             try { return s.StartTicks == 0 || p.StartTime.ToFileTimeUtc() == s.StartTicks; }
             catch { return true; }   // processus élevé : StartTime illisible → on suppose vivant
