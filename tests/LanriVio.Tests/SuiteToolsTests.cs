@@ -22,6 +22,34 @@ public sealed class SuiteToolsTests
         Assert.Equal(status, d.Status);
     }
 
+    [Fact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public async Task InstalledAppsAreMarkedFromTheWingetExport()
+    {
+        // winget here is a script in the app-data alias folder that exports one package; the temp
+        // folder's name holds a space, as a user name can.
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var winget = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "app data", "Microsoft", "WindowsApps")).FullName, "winget.exe");
+        File.WriteAllText(winget, "#!/bin/sh\nwhile [ $# -gt 0 ] && [ \"$1\" != -o ]; do shift; done\n"
+            + "echo '{\"Sources\":[{\"Packages\":[{\"PackageIdentifier\":\"7zip.7zip\"}]}]}' > \"$2\"\n");
+        File.SetUnixFileMode(winget, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var temp = Directory.CreateDirectory(Path.Combine(dir, "temp dir")).FullName;
+        var (data, tmp) = (Environment.GetEnvironmentVariable("XDG_DATA_HOME"), Environment.GetEnvironmentVariable("TMPDIR"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "app data"));
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        var apps = AppInstaller.Catalog();
+        try { Assert.True(await AppInstaller.RefreshInstalledAsync(apps)); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Environment.SetEnvironmentVariable("TMPDIR", tmp);
+        }
+        Assert.Equal(["7zip.7zip"], apps.Where(a => a.Installed).Select(a => a.Id));
+        Directory.Delete(Path.Combine(dir, "app data"), true);
+        // Another test's temp folder made meanwhile may sit in it, and is then left.
+        try { Directory.Delete(temp); Directory.Delete(dir); } catch (IOException) { }
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]

@@ -57,7 +57,7 @@ public static class AppInstaller
         {
             // Writes the list as JSON to tempFile instead of parsing console text; the 120 000 ms
             // limit bounds the wait at two minutes.
-            var r = await ProcessRunner.RunAsync(winget, "export -s winget -o " + tempFile + " --accept-source-agreements --disable-interactivity", 120_000);
+            var r = await ProcessRunner.RunAsync(winget, "export -s winget -o \"" + tempFile + "\" --accept-source-agreements --disable-interactivity", 120_000);
             // With no output file there is nothing to match, so no app is marked and the result
             // only reflects the process outcome.
             if (!File.Exists(tempFile)) return r.Ok;
