@@ -61,9 +61,13 @@ public static class SelfCheck
                     host.Measure(new Size(1380, 860));
                     host.Arrange(new Rect(0, 0, 1380, 860));
                     host.UpdateLayout();
-                    // A resolved template counts as output even if it produced no visual children.
-                    bool produced = host.ContentTemplate != null
-                        || ChildCount(host) > 0;
+                    // The host's own template always yields its ContentPresenter, so the page is
+                    // looked for under it: a missing DataTemplate leaves the presenter's fallback
+                    // TextBlock there, and a page that renders nothing measures to no size.
+                    var presenter = ChildCount(host) > 0 ? VisualTreeHelper.GetChild(host, 0) : null;
+                    var page = presenter != null && ChildCount(presenter) > 0
+                        ? VisualTreeHelper.GetChild(presenter, 0) as FrameworkElement : null;
+                    bool produced = page is not null and not TextBlock && page.DesiredSize != default;
                     if (!produced)
                         throw new InvalidOperationException("no visual output (blank page)");
                 });
