@@ -57,8 +57,10 @@ namespace LanriVio.UI.ViewModels
                 Status = "Loading servers...";
 
                 var targets = await ServerPing.BuildTargetsAsync();
-                foreach (var t in targets)
-                    Targets.Add(t);
+                // A run started while this one was fetching may have filled the list already.
+                if (Targets.Count == 0)
+                    foreach (var t in targets)
+                        Targets.Add(t);
             }
 
             Status = "Testing...";
