@@ -214,7 +214,14 @@ public static partial class GameLibrary
         // Writing through BackupManager keeps the prior value so that turning it off can restore
         // it. If nothing can be restored, the value is deleted.
         if (on)
-            BackupManager.SetValue(UserHive, GpuUserPrefsPath, g.ExePath, GpuPerfWValue, RegistryValueKind.String);
+        {
+            // The value's other entries are kept; only its GpuPreference entry is replaced.
+            string others = string.Concat((Convert.ToString(RegistryHelper.Read(UserHive, GpuUserPrefsPath, g.ExePath).Value) ?? "")
+                .Split(';', StringSplitOptions.RemoveEmptyEntries)
+                .Where(e => !e.Trim().StartsWith("GpuPreference=", StringComparison.OrdinalIgnoreCase))
+                .Select(e => e + ";"));
+            BackupManager.SetValue(UserHive, GpuUserPrefsPath, g.ExePath, others + GpuPerfWValue, RegistryValueKind.String);
+        }
         else if (!BackupManager.RestoreValue(UserHive, GpuUserPrefsPath, g.ExePath))
             RegistryHelper.Delete(UserHive, GpuUserPrefsPath, g.ExePath);
         Logger.Info($"GPU High Perf {(on ? "uygulandı" : "geri alındı")}: {g.Name}");
