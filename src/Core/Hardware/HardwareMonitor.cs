@@ -219,16 +219,17 @@ public sealed class HardwareMonitor : IDisposable
         {
             cpuTemp = FallbackTempOrNull();
             approx = cpuTemp != null;
-            // The note is built only once per run; later fallbacks reuse the label and note set
-            // here.
+            // The note is built once per fallback spell; later fallbacks in the same spell reuse
+            // the label and note set here.
             ApplyTempSourceState(approx);
         }
         else if (CpuSensorNote != null)
         {
-            // Clearing the note when LHM reads again restores the label; tempSourceNoteApplied
-            // stays set, so a later drop back keeps the old note cleared and not rebuilt.
+            // Clearing the note when LHM reads again restores the label, and a later drop back
+            // builds the note again.
             CpuSensorNote = null;
             CpuTempSource = "LamaLHM";
+            tempSourceNoteApplied = false;
         }
 
         return new HardwareSnapshot
@@ -345,9 +346,10 @@ public sealed class HardwareMonitor : IDisposable
     public void Dispose()
     {
         alive = false;
-        // Waits up to 1.5 s for the loop to notice alive is false; a loop asleep for a long
-        // interval may still be running when the sensors close.
-        try { worker?.Join(1500); } catch { }
-        try { computer?.Close(); } catch { }
+        // Waits up to one interval plus 1.5 s for the loop to notice alive is false. The sensors
+        // are closed only once it has ended, since a slow pass may still be reading them.
+        bool ended = true;
+        try { ended = worker?.Join(IntervalMs + 1500) ?? true; } catch { }
+        if (ended) try { computer?.Close(); } catch { }
     }
 }
