@@ -41,6 +41,7 @@ public static class L
         ["doctor.unlockPlan"] = "Ultimate Performance plan",
         ["gaming.activeDetail"] = "Game boost active",
         ["gaming.status.off"] = "Off",
+        ["gaming.status.on"] = "On",
         ["lic.aboutToDeact"] = "Deactivate this license?",
         ["lic.activated"] = "Activated: ",
         ["lic.activatedD"] = " plan",

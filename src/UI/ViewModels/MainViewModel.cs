@@ -231,7 +231,7 @@ namespace LanriVio.UI.ViewModels
                 // Priority order: without at least Basic the detail shows the upgrade wall.
                 // Otherwise it shows whether the booster setting is on.
                 GameDetail = !LicenseService.Has(LicenseTier.Basic) ? L.the("main.proWall")
-                           : SettingsManager.Current.GameBoosterEnabled ? L.the("main.protect.title")
+                           : SettingsManager.Current.GameBoosterEnabled ? L.the("gaming.status.on")
                            : L.the("gaming.status.off");
             }
         }
@@ -280,10 +280,11 @@ namespace LanriVio.UI.ViewModels
                     ToastService.Warning(L.the("license.plan.pro"), L.the("license.expiresSoon") + LicenseService.MaskedKey() + L.the("license.expiresSoonPrefix"));
                 }
             }
-            // Lock icons and the gate are recomputed on every licence event, even when the plan is
-            // unchanged.
+            // Lock icons, the gate and the game banner are recomputed on every licence event, even
+            // when the plan is unchanged.
             ApplyLicenseState();
             ApplyGateState();
+            UpdateGameBanner();
         }
 
         // --- app gate / lock ---
