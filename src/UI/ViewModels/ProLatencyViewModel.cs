@@ -162,6 +162,7 @@ namespace LanriVio.UI.ViewModels
             if (!await SafetyGate.EnsureAsync())
                 return;
 
+            int failed = 0;
             await Task.Run(() =>
             {
                 foreach (var d in todo)
@@ -171,11 +172,13 @@ namespace LanriVio.UI.ViewModels
                         if (!d.MsiOn) MsiModeManager.SetMsi(d, true);
                         if (!d.HighPriority) MsiModeManager.SetHighPriority(d, true);
                     }
-                    catch (Exception ex) { Core.Logger.Error("apply recommended failed: " + d.Name, ex); }
+                    catch (Exception ex) { failed++; Core.Logger.Error("apply recommended failed: " + d.Name, ex); }
                 }
             });
+            if (failed == todo.Count) { ToastService.Error("Eroare", "Niciun device nu a putut fi modificat."); return; }
             PendingRestart = true;
-            ToastService.Success("Latency tune aplicat", $"{todo.Count} device(s) optimizate — efect complet după restart.");
+            if (failed > 0) ToastService.Warning("Latency tune parțial", $"{todo.Count - failed} din {todo.Count} device(s) optimizate — restul au eșuat, vezi jurnalul.");
+            else ToastService.Success("Latency tune aplicat", $"{todo.Count} device(s) optimizate — efect complet după restart.");
         }
 
         private bool _parkingDisabled;
