@@ -206,6 +206,7 @@ public static class BackupManager
             _cfg.Registry.RemoveAll(x => x.Matches(e.Hive, e.Path, e.Name));
             Save();
         }
+        Notify();
     }
 
     // Services
