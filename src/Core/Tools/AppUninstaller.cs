@@ -162,8 +162,12 @@ public static class AppUninstaller
         else
         {
             // For a quoted path the executable is the text between the first pair of quotes; a
-            // missing closing quote makes IndexOf return -1 and Substring throws.
+            // missing closing quote gives false, as an unparsable command does above.
             int num5 = text.IndexOf('"', 1);
+            if (num5 < 0)
+            {
+                return false;
+            }
             string item5 = text.Substring(1, num5 - 1);
             string item6 = text.Substring(num5 + 1).Trim();
             uninstallParts = (Exe: item5, Args: item6);
