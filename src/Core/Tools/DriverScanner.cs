@@ -90,7 +90,7 @@ public static class DriverScanner
                         var mfrRaw = Convert.ToString(mo[c.lj.fzs()]) ?? c.lj.dei();
                         // The second manufacturer property is preferred, and the raw one is the
                         // fallback. The generic flag below always tests the raw value.
-                        var manufacturer = Convert.ToString(mo[c.lj.fzt()]) ?? mfrRaw;
+                        var manufacturer = mo[c.lj.fzt()]?.ToString() ?? mfrRaw;
 
                         raw.Add(new DriverInfo
                         {
