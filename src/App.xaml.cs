@@ -63,7 +63,11 @@ namespace LanriVio
             }
 
             // singola istanza
-            var mutex = new Mutex(true, MutexName, out bool createdNew);
+            // An elevated copy's mutex (the logon task runs with the highest rights) refuses a
+            // normal copy, which then counts as a later instance.
+            Mutex? mutex = null;
+            bool createdNew = false;
+            try { mutex = new Mutex(true, MutexName, out createdNew); } catch (UnauthorizedAccessException) { }
             // Only the first instance owns the mutex. A later one signals the show event so the
             // running window comes forward, then exits without starting any services.
             if (!createdNew)
