@@ -29,9 +29,9 @@ public static partial class SnapshotService
         try
         {
             AppPaths.Ensure();
-            // Only the newest thirty entries are written. Older ones are dropped on each save, so
-            // the file never holds more than thirty.
-            File.WriteAllText(FilePath, JsonConvert.SerializeObject(items.TakeLast(30), Formatting.Indented));
+            // The baseline (the first entry) and the newest twenty-nine are written. Those between
+            // are dropped on each save, so the file never holds more than thirty.
+            File.WriteAllText(FilePath, JsonConvert.SerializeObject(items.Count > 30 ? items.Take(1).Concat(items.TakeLast(29)) : items, Formatting.Indented));
         }
         catch (Exception ex) { Logger.Warn("snapshot save", ex); }
     }
@@ -110,7 +110,7 @@ public static partial class SnapshotService
     private static async Task<double?> GetBootSecondsAsync()
     {
         var r = await ProcessRunner.RunAsync(ProcessRunner.System32("wevtutil.exe"),
-            "qe Diagnostics-Performance/Operational /q:\"*[System[EventID=100]]\" /c:1 /rd:true /f:xml", 20000);
+            "qe Microsoft-Windows-Diagnostics-Performance/Operational /q:\"*[System[EventID=100]]\" /c:1 /rd:true /f:xml", 20000);
         var m = BootRegex().Match(r.Output);
         // BootTime is read as milliseconds, so a match of 23500 gives 23.5 seconds. No match, or a
         // number too large for a long, gives null rather than zero.
