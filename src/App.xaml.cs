@@ -198,6 +198,8 @@ namespace LanriVio
             if (_mutex != null)
             {
                 Logger.Info("LanriVio Pro chiuso");
+                // A game still running is ended first, so its session reaches the statistics.
+                GameDetector.EndSession();
                 GameBoostService.Shutdown();
                 HardwareMonitor.Instance.Dispose();
                 TrayService.Dispose();
