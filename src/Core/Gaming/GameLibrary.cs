@@ -212,39 +212,46 @@ public static partial class GameLibrary
     public static void SetGpuHigh(DetectedGame g, bool on)
     {
         // Writing through BackupManager keeps the prior value so that turning it off can restore
-        // it. If nothing can be restored, the value is deleted.
+        // it. The value's other entries are kept: only its GpuPreference entry is replaced, or,
+        // when nothing can be restored, dropped (the value is deleted once nothing else is left).
+        string others = string.Concat((Convert.ToString(RegistryHelper.Read(UserHive, GpuUserPrefsPath, g.ExePath).Value) ?? "")
+            .Split(';', StringSplitOptions.RemoveEmptyEntries)
+            .Where(e => !e.Trim().StartsWith("GpuPreference=", StringComparison.OrdinalIgnoreCase))
+            .Select(e => e + ";"));
         if (on)
-        {
-            // The value's other entries are kept; only its GpuPreference entry is replaced.
-            string others = string.Concat((Convert.ToString(RegistryHelper.Read(UserHive, GpuUserPrefsPath, g.ExePath).Value) ?? "")
-                .Split(';', StringSplitOptions.RemoveEmptyEntries)
-                .Where(e => !e.Trim().StartsWith("GpuPreference=", StringComparison.OrdinalIgnoreCase))
-                .Select(e => e + ";"));
             BackupManager.SetValue(UserHive, GpuUserPrefsPath, g.ExePath, others + GpuPerfWValue, RegistryValueKind.String);
-        }
         else if (!BackupManager.RestoreValue(UserHive, GpuUserPrefsPath, g.ExePath))
-            RegistryHelper.Delete(UserHive, GpuUserPrefsPath, g.ExePath);
+        {
+            if (others.Length == 0) RegistryHelper.Delete(UserHive, GpuUserPrefsPath, g.ExePath);
+            else RegistryHelper.Write(UserHive, GpuUserPrefsPath, g.ExePath, others, RegistryValueKind.String);
+        }
         Logger.Info($"GPU High Perf {(on ? "uygulandı" : "geri alındı")}: {g.Name}");
         Refresh(g);
     }
 
     public static void SetFsoOff(DetectedGame g, bool on)
     {
+        // The existing flags are preserved. For example, "~ HIGHDPIAWARE" becomes "~
+        // HIGHDPIAWARE DISABLEDXMAXIMIZEDWINDOWEDMODE".
+        List<string> flags = (Convert.ToString(RegistryHelper.Read(UserHive, DxCompatPath, g.ExePath).Value) ?? "")
+            .Replace(DxMarkerToken, "")
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            .ToList();
         if (on)
         {
-            // The existing flags are preserved. For example, "~ HIGHDPIAWARE" becomes "~
-            // HIGHDPIAWARE DISABLEDXMAXIMIZEDWINDOWEDMODE".
-            List<string> flags = (Convert.ToString(RegistryHelper.Read(UserHive, DxCompatPath, g.ExePath).Value) ?? "")
-                .Replace(DxMarkerToken, "")
-                .Split(' ', StringSplitOptions.RemoveEmptyEntries)
-                .ToList();
             // The check ignores case, so repeated calls never add the flag twice.
             if (!flags.Contains(DxFlag, StringComparer.OrdinalIgnoreCase))
                 flags.Add(DxFlag);
             BackupManager.SetValue(UserHive, DxCompatPath, g.ExePath, DxMarkerToken + string.Join(' ', flags), RegistryValueKind.String);
         }
         else if (!BackupManager.RestoreValue(UserHive, DxCompatPath, g.ExePath))
-            RegistryHelper.Delete(UserHive, DxCompatPath, g.ExePath);
+        {
+            // With nothing to restore only this flag is removed, and the value is deleted once no
+            // other flag is left.
+            flags.RemoveAll(f => f.Equals(DxFlag, StringComparison.OrdinalIgnoreCase));
+            if (flags.Count == 0) RegistryHelper.Delete(UserHive, DxCompatPath, g.ExePath);
+            else RegistryHelper.Write(UserHive, DxCompatPath, g.ExePath, DxMarkerToken + string.Join(' ', flags), RegistryValueKind.String);
+        }
         Logger.Info($"FSO {(on ? "KAPATILDI" : "açıldı")}: {g.Name}");
         Refresh(g);
     }
