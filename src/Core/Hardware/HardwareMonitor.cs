@@ -204,7 +204,7 @@ public sealed class HardwareMonitor : IDisposable
                     vramUsed = sensors.FirstOrDefault(s => s.SensorType == SensorType.SmallData && s.Name.Equals("GPU Memory Used", StringComparison.OrdinalIgnoreCase))?.Value
                             ?? sensors.FirstOrDefault(s => s.SensorType == SensorType.SmallData && s.Name.Contains("D3D Dedicated Memory Used", StringComparison.OrdinalIgnoreCase))?.Value;
                     vramMax  = sensors.FirstOrDefault(s => s.SensorType == SensorType.SmallData && s.Name.Equals("GPU Memory Total", StringComparison.OrdinalIgnoreCase))?.Value
-                            ?? sensors.FirstOrDefault(s => s.SensorType == SensorType.SmallData && s.Name.Contains("Dedicated", StringComparison.OrdinalIgnoreCase))?.Value;
+                            ?? sensors.FirstOrDefault(s => s.SensorType == SensorType.SmallData && s.Name.Contains("Dedicated", StringComparison.OrdinalIgnoreCase) && s.Name.Contains("Total", StringComparison.OrdinalIgnoreCase))?.Value;
                 }
             }
             catch (Exception ex) { Logger.Warn("Sensör güncelleme hatası", ex); }
