@@ -103,13 +103,13 @@ public sealed class AutoTweaksViewModel : ObservableObject, IPage
         if (!await SafetyGate.EnsureAsync()) return;   // safety checks before potentially impacting the OS
 
         using var busy = new BusyScope(S.F644);
-        // The second value returned is used as a failure count, not a grand total: zero means
-        // every chosen tweak applied, otherwise ok and total are shown together in a warning.
-        var (ok, total, reboot) = await AutoTweaksEngine.ApplyAsync(chosen, new Progress<string>(busy.Update));
+        // Zero failed means every chosen tweak applied, otherwise ok and failed are shown together
+        // in a warning.
+        var (ok, failed, reboot) = await AutoTweaksEngine.ApplyAsync(chosen, new Progress<string>(busy.Update));
         // Recounted after applying because the engine may have marked items Done.
         RefreshSummary();
         MainViewModel.Instance.RefreshLoadedPages();
-        if (total == 0) ToastService.Success($"{ok}{S.F645}", reboot ? S.F646 : S.F62E);
-        else ToastService.Warning($"{ok}{S.F647}{total}{S.F648}", S.F649);
+        if (failed == 0) ToastService.Success($"{ok}{S.F645}", reboot ? S.F646 : S.F62E);
+        else ToastService.Warning($"{ok}{S.F647}{failed}{S.F648}", S.F649);
     }
 }

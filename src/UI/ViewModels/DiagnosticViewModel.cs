@@ -150,9 +150,8 @@ public sealed class DiagnosticViewModel : ObservableObject, IPage
             // No safety gate here, unlike the tweak, TRIM and power plan fixes.
             case FixKind.PurgeRam:
                 var purged = await Task.Run(() => MemoryCleaner.PurgeStandby(L.the(LocalizationKeys.DoctorStandbyPages)));
-                // Item1 is the success flag and Item3 the message shown in either toast.
-                if (purged.Item1) ToastService.Success(L.the(LocalizationKeys.DoctorStandbyCleared), purged.Item3);
-                else ToastService.Error(L.the(LocalizationKeys.DoctorPurgeFail), purged.Item3);
+                if (purged.ok) ToastService.Success(L.the(LocalizationKeys.DoctorStandbyCleared), purged.message);
+                else ToastService.Error(L.the(LocalizationKeys.DoctorPurgeFail), purged.message);
                 break;
 
             // Returns instead of breaking because the page is being left, so a re-scan here would
