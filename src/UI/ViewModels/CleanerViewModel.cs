@@ -101,10 +101,10 @@ public sealed class CleanerViewModel : ObservableObject, IPage
     /// </summary>
     private void RecalculateTotal()
     {
-        var found = _categories.Where(c => c.IsSelected).Sum(c => c.SizeBytes);
-        var total = _categories.Sum(c => c.SizeBytes);
-        TotalText = Format.Bytes(found);
-        FoundText = "发现 " + Format.Bytes(total) + " 可清理";
+        var selectedBytes = _categories.Where(c => c.IsSelected).Sum(c => c.SizeBytes);
+        var foundBytes = _categories.Sum(c => c.SizeBytes);
+        TotalText = Format.Bytes(selectedBytes);
+        FoundText = "发现 " + Format.Bytes(foundBytes) + " 可清理";
     }
 
     private async Task ScanAsync()
