@@ -27,7 +27,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
     /// </summary>
     private readonly Queue<double> _cpuHistory = new(Enumerable.Repeat(0d, HistorySize));
     private readonly Queue<double> _gpuHistory = new(Enumerable.Repeat(0d, HistorySize));
-    private readonly DispatcherTimer _uptimeTimer;
+    private readonly DispatcherTimer _systemRefreshTimer;
 
     public ObservableCollection<DriveModel> Drives { get; } = [];
 
@@ -69,11 +69,11 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         // event. It runs on the constructing thread.
         if (hw.Last is { } first) ApplySnapshot(first);
 
-        _uptimeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
+        _systemRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         // Power plan, drives and last-boost time are polled every 20 seconds rather than on every
         // hardware tick, since these queries are slower.
-        _uptimeTimer.Tick += async (_, _) => await RefreshSystemAsync();
-        _uptimeTimer.Start();
+        _systemRefreshTimer.Tick += async (_, _) => await RefreshSystemAsync();
+        _systemRefreshTimer.Start();
     }
 
     public async Task OnNavigatedToAsync()
@@ -166,8 +166,7 @@ public sealed class DashboardViewModel : ObservableObject, IPage
         CpuHistory = [.. _cpuHistory];
         GpuHistory = [.. _gpuHistory];
 
-        var tr = TimerResolutionService.Query();
-        TimerText = $"{tr.CurrentMs:0.00}ms";
+        TimerText = $"{TimerResolutionService.Query().CurrentMs:0.00}ms";
         // TickCount64 is milliseconds since boot. 93,780,000 ms shows as "1d 2h 3m".
         var up = TimeSpan.FromMilliseconds(Environment.TickCount64);
         UptimeText = up.TotalDays >= 1
