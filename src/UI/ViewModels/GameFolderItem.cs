@@ -1,7 +1,7 @@
 namespace LanriVio.UI.ViewModels;
 
 /// <summary>
-/// One checkbox row in the Gaming view's "Kernel-exclusion folder" multi-select flyout: a single candidate game
+/// One checkbox row in the Gaming view's "Defender exclusion folder" multi-select flyout: a single candidate game
 /// folder the user can toggle on or off, either a discovered top library folder (Steam libraries, dynamic Epic's
 /// <c>Apps</c> folder) or a folder the user picked by hand, any other per-title base folder.
 /// </summary>

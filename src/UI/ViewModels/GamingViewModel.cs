@@ -90,7 +90,7 @@ public sealed class GamingViewModel : ObservableObject, IPage
             await tweak.RefreshAsync();
         await GlobalTimerTweak.RefreshAsync();
         await RefreshPlanAsync();
-        await RefreshKernelAsync();
+        await RefreshDefenderAsync();
     }
 
     #endregion
@@ -142,13 +142,13 @@ public sealed class GamingViewModel : ObservableObject, IPage
 
     public ObservableCollection<GameFolderItem> GameFolders { get; } = new();
 
-    public AsyncRelayCommand RefreshDefenderCommand => _refreshDefenderCommand ??= new AsyncRelayCommand(RefreshKernelAsync);
+    public AsyncRelayCommand RefreshDefenderCommand => _refreshDefenderCommand ??= new AsyncRelayCommand(RefreshDefenderAsync);
     public AsyncRelayCommand ExcludeSelectedCommand => _excludeSelectedCommand ??= new AsyncRelayCommand(ExcludeSelectedAsync);
     public AsyncRelayCommand UnexcludeSelectedCommand => _unexcludeSelectedCommand ??= new AsyncRelayCommand(UnexcludeSelectedAsync);
     public RelayCommand AddFolderCommand => _addFolderCommand ??= new RelayCommand(AddCustomFolder);
     public RelayCommand RemoveFolderCommand => _removeFolderCommand ??= new RelayCommand(p => RemoveCustomFolder(p));
 
-    private async Task RefreshKernelAsync()
+    private async Task RefreshDefenderAsync()
     {
         DefenderBusy = true;
         try
@@ -235,24 +235,24 @@ public sealed class GamingViewModel : ObservableObject, IPage
         else ToastService.Error(Strings.ActionFailedTitle, msg);
         // The list is rebuilt from the live exclusion state after a failure too, so the excluded
         // flags reflect what was actually applied.
-        await RefreshKernelAsync();
+        await RefreshDefenderAsync();
     }
 
     private async Task UnexcludeSelectedAsync()
     {
-        var select = GameFolders.Where(f => f.IsSelected && f.IsExcluded)
+        var paths = GameFolders.Where(f => f.IsSelected && f.IsExcluded)
                                 .Select(f => f.Path).ToList();
-        if (select.Count == 0)
+        if (paths.Count == 0)
         {
             ToastService.Info(Strings.NothingExcludedTitle, Strings.SelectExcludedAndRetry);
             return;
         }
         // Removal has no licence or confirmation gate, so a user can always undo exclusions.
         using var busy = new BusyScope(Strings.BusyRemoving);
-        var (ok, msg) = await DefenderExclusionManager.RemoveAsync(select);
+        var (ok, msg) = await DefenderExclusionManager.RemoveAsync(paths);
         if (ok) ToastService.Success(Strings.ActionDoneTitle, msg);
         else ToastService.Error(Strings.ActionFailedTitle, msg);
-        await RefreshKernelAsync();
+        await RefreshDefenderAsync();
     }
 
     #endregion
@@ -679,7 +679,7 @@ public sealed class GamingViewModel : ObservableObject, IPage
 
     #endregion
 
-    #region Backing fields (migrated)
+    #region Backing fields
 
     private AsyncRelayCommand? _refreshDefenderCommand;
     private AsyncRelayCommand? _excludeSelectedCommand;
