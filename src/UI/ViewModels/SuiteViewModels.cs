@@ -25,8 +25,8 @@ public sealed class DriversViewModel : ObservableObject, IPage
     }
 
     /// <summary>
-    /// Scans only on first visit while the list is empty; passes false so this automatic scan is
-    /// told apart from a user-started one.
+    /// Scans only on first visit while the list is empty; passes false so this automatic scan may
+    /// reuse the scanner's cached list.
     /// </summary>
     public Task OnNavigatedToAsync() => Drivers.Count == 0 ? Load(false) : Task.CompletedTask;
 
@@ -41,16 +41,16 @@ public sealed class DriversViewModel : ObservableObject, IPage
     public int OkCount { get => _okCount; private set => Set(ref _okCount, value); }
 
     /// <summary>
-    /// user is forwarded to the scanner to mark who started the scan. The list is replaced only
+    /// force is forwarded to the scanner and bypasses its cache. The list is replaced only
     /// after the scan returns, so a failed scan keeps the previous results and still clears
     /// Loading.
     /// </summary>
-    private async Task Load(bool user = true)
+    private async Task Load(bool force = true)
     {
         Loading = true;
         try
         {
-            var list = await DriverScanner.ScanAsync(user);
+            var list = await DriverScanner.ScanAsync(force);
             Drivers.Clear();
             foreach (var d in list) Drivers.Add(d);
             // Status codes: 2 counts as outdated, 1 as needing a check, 0 as current. A driver
@@ -86,7 +86,7 @@ public sealed class UninstallerViewModel : ObservableObject, IPage
                 || a.Publisher.Contains(Search, StringComparison.OrdinalIgnoreCase);
         };
         RefreshCommand = new AsyncRelayCommand(Load);
-        UninstallCommand = new AsyncRelayCommand(o => UninstallStore(o as InstalledApp));
+        UninstallCommand = new AsyncRelayCommand(o => UninstallProgram(o as InstalledApp));
         RemoveStoreCommand = new AsyncRelayCommand(o => RemoveStore(o as StoreApp));
     }
 
@@ -166,7 +166,7 @@ public sealed class UninstallerViewModel : ObservableObject, IPage
 
     public bool NoBloat => StoreApps.Count == 0;
 
-    private async Task UninstallStore(InstalledApp? app)
+    private async Task UninstallProgram(InstalledApp? app)
     {
         if (app == null) return;
         if (!DialogService.Confirm(L.Format("Dialog.UninstallApp", app.Name),
