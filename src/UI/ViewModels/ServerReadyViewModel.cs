@@ -87,21 +87,21 @@ namespace LanriVio.UI.ViewModels
 
             // Targets that did not answer have no Ms and are left out; if none answered, the
             // result is null and that part of Best stays empty.
-            var bestR = Targets
+            var bestGameServer = Targets
                 .Where(t => t.Ms.HasValue && t.Group.StartsWith(I18n.QOS_GROUP_CONNECTIVITY))
                 .OrderBy(t => t.Ms)
                 .FirstOrDefault();
 
-            var bestF = Targets
+            var bestReference = Targets
                 .Where(t => t.Ms.HasValue && t.Group.StartsWith(I18n.QOS_GROUP_QOS))
                 .OrderBy(t => t.Ms)
                 .FirstOrDefault();
 
-            var bestRText = bestR != null ? $"Best: {bestR.Name} ({bestR.Ms:0} ms)" : "";
+            var bestGameServerText = bestGameServer != null ? $"Best: {bestGameServer.Name} ({bestGameServer.Ms:0} ms)" : "";
             // The separator is added only when a best game-server entry exists, so a reference-only
             // result carries no leading bar.
-            var bestFText = bestF != null ? $"{(bestR != null ? " | " : "")}{bestF.Name} ({bestF.Ms:0} ms)" : "";
-            Best = bestRText + bestFText;
+            var bestReferenceText = bestReference != null ? $"{(bestGameServer != null ? " | " : "")}{bestReference.Name} ({bestReference.Ms:0} ms)" : "";
+            Best = bestGameServerText + bestReferenceText;
             Status = $"Last test: {DateTime.Now:T}  ({Targets.Count(t => t.Ms.HasValue)}/{Targets.Count} passing)";
         }
     }
