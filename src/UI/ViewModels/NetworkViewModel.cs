@@ -127,7 +127,7 @@ public sealed class NetworkViewModel : ObservableObject, IPage
         PingCloudflare = PingGoogle = PingGateway = L.Strings.Common.Probing;
         var gateway = GatewayIp();
         var tCf = NetworkOptimizer.PingAsync("1.1.1.1", 4);
-        var tGg = NetworkOptimizer.PingAsync("8.8.8.8", 4);
+        var tGg = NetworkOptimizer.PingAsync(Core.AppConstants.HostGoogleDns, 4);
         // With no gateway a completed null task keeps WhenAll uniform, and the gateway label then
         // reads not available rather than timeout.
         var tGw = gateway is null ? Task.FromResult<long?>(null) : NetworkOptimizer.PingAsync(gateway, 4);

@@ -212,13 +212,12 @@ namespace LanriVio.UI.ViewModels
                 return;
             }
             // Schimbare Power Scheme → trece prin SafetyGate înainte de flip
-            var okRisk = await SafetyGate.EnsureAsync();
-            if (!okRisk)
+            if (!await SafetyGate.EnsureAsync())
             {
                 ParkingDisabled = !disable;          // undo visual
                 return;
             }
-            (bool, string) r;
+            (bool Ok, string Detail) r;
             // The busy overlay is disposed before the toast, so the result message shows over an
             // idle UI.
             using (new BusyScope(disable ? "Dezactivare Core Parking…" : "Restaurare CPU…", "Poate dura câteva secunde…"))
@@ -226,10 +225,10 @@ namespace LanriVio.UI.ViewModels
                 r = disable ? await CoreParkingManager.DisableParkingAsync()
                             : await CoreParkingManager.RestoreParkingAsync();
             }
-            if (r.Item1)
-                ToastService.Success(disable ? "CPU optimizat" : "Restaurare completă", r.Item2);
+            if (r.Ok)
+                ToastService.Success(disable ? "CPU optimizat" : "Restaurare completă", r.Detail);
             else
-                ToastService.Error("Eroare", r.Item2);
+                ToastService.Error("Eroare", r.Detail);
             // After either outcome the state is re-read from the system, not taken from the
             // requested direction.
             await RefreshParkingAsync();

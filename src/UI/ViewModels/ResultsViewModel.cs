@@ -107,11 +107,9 @@ public sealed class ResultsViewModel : ObservableObject, IPage
 
         // Both counts come from the rows just built, so they depend on Add having run for every
         // metric first.
-        var better = HasCompare
+        Improved = HasCompare
             ? _rows.Count(r => r.Trend == 1) + "/" + _rows.Count(r => r.Trend == -1) + " improved/worse"
             : "";
-
-        Improved = better;
 
         // The RAM headline needs a drop above 50 MB. Otherwise the headline counts added tweaks,
         // clamped at 0 so that removed tweaks never show a negative number.
