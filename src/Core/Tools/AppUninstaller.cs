@@ -25,67 +25,63 @@ public static class AppUninstaller
             (c.lj.doc(), c.lj.dzq(), c.lj.dzr()),
             (c.lj.dox(), c.lj.dzs(), c.lj.dzt())
         };
-        (string hive, string path, string scope)[] array = roots;
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < roots.Length; i++)
         {
-            (string, string, string) tuple = array[i];
-            string text = tuple.Item1;
-            string item = tuple.Item2;
-            string item2 = tuple.Item3;
+            (string hive, string path, string scope) = roots[i];
             try
             {
-                Microsoft.Win32.RegistryKey registryKey = RegistryHelper.BaseKey(text);
+                Microsoft.Win32.RegistryKey hiveKey = RegistryHelper.BaseKey(hive);
                 try
                 {
-                    Microsoft.Win32.RegistryKey registryKey2 = registryKey.OpenSubKey(item);
+                    Microsoft.Win32.RegistryKey uninstallKey = hiveKey.OpenSubKey(path);
                     try
                     {
-                        if (registryKey2 == null)
+                        if (uninstallKey == null)
                         {
                             continue;
                         }
-                        string[] subKeyNames = registryKey2.GetSubKeyNames();
+                        string[] subKeyNames = uninstallKey.GetSubKeyNames();
                         foreach (string name in subKeyNames)
                         {
-                            using Microsoft.Win32.RegistryKey registryKey3 = registryKey2.OpenSubKey(name);
-                            if (registryKey3 == null)
+                            using Microsoft.Win32.RegistryKey appKey = uninstallKey.OpenSubKey(name);
+                            if (appKey == null)
                             {
                                 continue;
                             }
-                            string n = registryKey3.GetValue(c.lj.dzd()) as string;
-                            if (!string.IsNullOrWhiteSpace(n) && (!(registryKey3.GetValue(c.lj.dze()) is int value) || value != 1) && registryKey3.GetValue(c.lj.dzf()) == null && registryKey3.GetValue(c.lj.dzg()) is not string)
+                            string displayName = appKey.GetValue(c.lj.dzd()) as string;
+                            if (!string.IsNullOrWhiteSpace(displayName) && (!(appKey.GetValue(c.lj.dze()) is int value) || value != 1) && appKey.GetValue(c.lj.dzf()) == null && appKey.GetValue(c.lj.dzg()) is not string)
                             {
                                 // A missing uninstall command falls back to c.lj.dei(), and the
                                 // entry is dropped when the result is blank.
-                                string text2 = registryKey3.GetValue(c.lj.dzh()) as string ?? c.lj.dei();
-                                if (!string.IsNullOrWhiteSpace(text2))
+                                string uninstallCommand = appKey.GetValue(c.lj.dzh()) as string ?? c.lj.dei();
+                                if (!string.IsNullOrWhiteSpace(uninstallCommand))
                                 {
                                     // The size value is taken as kilobytes and scaled to bytes, so
                                     // 2048 becomes 2097152; a non-int value gives 0.
-                                    long num = ((!(registryKey3.GetValue(c.lj.dzi()) is int num2)) ? 0 : (num2 * 1024L));
+                                    long sizeBytes = ((!(appKey.GetValue(c.lj.dzi()) is int sizeKb)) ? 0 : (sizeKb * 1024L));
                                     DateTime? installDate = null;
-                                    string text3 = registryKey3.GetValue(c.lj.dzj()) as string;
+                                    string installDateText = appKey.GetValue(c.lj.dzj()) as string;
                                     // The install date is set only when the string parses exactly
                                     // in the given format under invariant culture; any other value
                                     // leaves it null.
-                                    if (text3 != null && DateTime.TryParseExact(text3, c.lj.dzk(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var result))
+                                    if (installDateText != null && DateTime.TryParseExact(installDateText, c.lj.dzk(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed))
                                     {
-                                        installDate = result;
+                                        installDate = parsed;
                                     }
                                     // The icon value can carry a trailing ",index" part, so only
                                     // the text before the first comma is kept, with its quotes
                                     // removed.
-                                    string iconPath = (registryKey3.GetValue(c.lj.dzl()) as string)?.Split(',')[0].Trim('"');
+                                    string iconPath = (appKey.GetValue(c.lj.dzl()) as string)?.Split(',')[0].Trim('"');
                                     list.Add(new InstalledApp
                                     {
-                                        Name = n.Trim(),
-                                        Publisher = ((registryKey3.GetValue(c.lj.dzm()) as string) ?? c.lj.dei()).Trim(),
-                                        Version = ((registryKey3.GetValue(c.lj.dzn()) as string) ?? c.lj.dei()).Trim(),
-                                        SizeBytes = num,
+                                        Name = displayName.Trim(),
+                                        Publisher = ((appKey.GetValue(c.lj.dzm()) as string) ?? c.lj.dei()).Trim(),
+                                        Version = ((appKey.GetValue(c.lj.dzn()) as string) ?? c.lj.dei()).Trim(),
+                                        SizeBytes = sizeBytes,
                                         InstallDate = installDate,
-                                        UninstallCommand = text2.Trim(),
+                                        UninstallCommand = uninstallCommand.Trim(),
                                         IconPath = iconPath,
-                                        Scope = item2
+                                        Scope = scope
                                     });
                                 }
                             }
@@ -95,23 +91,23 @@ public static class AppUninstaller
                     {
                         // The subkey is disposed here rather than in a using block, because the
                         // null check's continue has to pass through this finally.
-                        if (registryKey2 != null)
+                        if (uninstallKey != null)
                         {
-                            registryKey2.Dispose();
+                            uninstallKey.Dispose();
                         }
                     }
                 }
                 finally
                 {
-                    if (registryKey != null)
+                    if (hiveKey != null)
                     {
-                        registryKey.Dispose();
+                        hiveKey.Dispose();
                     }
                 }
             }
             catch (Exception ex)
             {
-                Logger.Warn(c.lj.dpp() + text + c.lj.dpc() + item, ex);
+                Logger.Warn(c.lj.dpp() + hive + c.lj.dpc() + path, ex);
             }
         }
         // Duplicates across roots collapse to the first one seen, which follows root order; the
@@ -129,48 +125,45 @@ public static class AppUninstaller
     /// </summary>
     public static async Task<bool> UninstallAsync(InstalledApp app)
     {
-        string text = Environment.ExpandEnvironmentVariables(app.UninstallCommand);
+        string command = Environment.ExpandEnvironmentVariables(app.UninstallCommand);
         (string Exe, string Args) uninstallParts;
         // For this prefix only the first {...} span is kept and passed to a System32 tool; without
         // a well-formed brace pair the method returns false.
-        if (text.StartsWith(c.lj.fze(), StringComparison.OrdinalIgnoreCase))
+        if (command.StartsWith(c.lj.fze(), StringComparison.OrdinalIgnoreCase))
         {
-            int num = text.IndexOf('{');
-            int num2 = text.IndexOf('}');
-            if (num < 0 || num2 < num)
+            int openBrace = command.IndexOf('{');
+            int closeBrace = command.IndexOf('}');
+            if (openBrace < 0 || closeBrace < openBrace)
             {
                 return false;
             }
-            string item = ProcessRunner.System32(c.lj.fzf());
-            string text2 = c.lj.fzg();
-            string text3 = text;
-            int num3 = num;
-            string item2 = text2 + text3.Substring(num3, num2 + 1 - num3);
-            uninstallParts = (Exe: item, Args: item2);
+            string exe = ProcessRunner.System32(c.lj.fzf());
+            string args = c.lj.fzg() + command.Substring(openBrace, closeBrace + 1 - openBrace);
+            uninstallParts = (Exe: exe, Args: args);
         }
-        else if (!text.StartsWith('"'))
+        else if (!command.StartsWith('"'))
         {
-            int num4 = text.IndexOf(c.lj.dqf(), StringComparison.OrdinalIgnoreCase);
-            if (num4 < 0)
+            int exeEnd = command.IndexOf(c.lj.dqf(), StringComparison.OrdinalIgnoreCase);
+            if (exeEnd < 0)
             {
                 return false;
             }
-            string item3 = text.Substring(0, num4 + 4);
-            string item4 = text.Substring(num4 + 4).Trim();
-            uninstallParts = (Exe: item3, Args: item4);
+            string exe = command.Substring(0, exeEnd + 4);
+            string args = command.Substring(exeEnd + 4).Trim();
+            uninstallParts = (Exe: exe, Args: args);
         }
         else
         {
             // For a quoted path the executable is the text between the first pair of quotes; a
             // missing closing quote gives false, as an unparsable command does above.
-            int num5 = text.IndexOf('"', 1);
-            if (num5 < 0)
+            int closingQuote = command.IndexOf('"', 1);
+            if (closingQuote < 0)
             {
                 return false;
             }
-            string item5 = text.Substring(1, num5 - 1);
-            string item6 = text.Substring(num5 + 1).Trim();
-            uninstallParts = (Exe: item5, Args: item6);
+            string exe = command.Substring(1, closingQuote - 1);
+            string args = command.Substring(closingQuote + 1).Trim();
+            uninstallParts = (Exe: exe, Args: args);
         }
         Logger.Info(c.lj.fzh() + app.Name);
         try
@@ -230,8 +223,7 @@ public static class AppUninstaller
             try
             {
                 JToken jToken = JToken.Parse(result.Output.Trim());
-                IEnumerable<string> enumerable = (jToken as JArray)?.Select((JToken x) => x.ToString()) ?? new string[1] { jToken.ToString() };
-                foreach (string item in enumerable)
+                foreach (string item in (jToken as JArray)?.Select((JToken x) => x.ToString()) ?? new string[1] { jToken.ToString() })
                 {
                     installed.Add(item);
                 }
