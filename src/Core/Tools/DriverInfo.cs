@@ -120,8 +120,7 @@ public sealed class DriverInfo
     {
         get
         {
-            DateTime? date = Date;
-            return date?.ToString(c.lj.eci()) ?? c.lj.diy();
+            return Date?.ToString(c.lj.eci()) ?? c.lj.diy();
         }
     }
 
@@ -144,12 +143,12 @@ public sealed class DriverInfo
                 // Months use 30-day buckets: for example, 200 days shows 6.
                 return $"{ageDays / 30}{c.lj.ecl()}";
             }
-            double num = (double)ageDays / 365.0;
+            double years = ageDays / 365.0;
             // Ages of 1 to under 2 years fall through to a fixed text; 2 years and more show a
             // formatted number, so 800 days gives about 2.19.
-            if (num >= 2.0)
+            if (years >= 2.0)
             {
-                return $"{num.ToString(c.lj.dkt())}{c.lj.ecm()}";
+                return $"{years.ToString(c.lj.dkt())}{c.lj.ecm()}";
             }
             return c.lj.ecn();
         }

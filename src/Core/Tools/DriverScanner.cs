@@ -35,7 +35,7 @@ public static class DriverScanner
                         var devClass = Convert.ToString(mo[c.lj.fzk()]) ?? c.lj.dei();
                         // Only device classes listed in Map are kept; every other class is dropped
                         // here.
-                        if (!Map.TryGetValue(devClass, out var kv))
+                        if (!Map.TryGetValue(devClass, out var entry))
                         {
                             continue;
                         }
@@ -95,15 +95,15 @@ public static class DriverScanner
                         raw.Add(new DriverInfo
                         {
                             Name = name.Trim(),
-                            Category = kv.Item1,
-                            Icon = kv.Item2,
+                            Category = entry.Category,
+                            Icon = entry.Icon,
                             Manufacturer = manufacturer,
                             Version = Convert.ToString(mo[c.lj.fzu()]) ?? c.lj.dei(),
                             Date = date,
                             IsGeneric = mfrRaw.Equals(
                                 c.lj.fzv(),
                                 StringComparison.OrdinalIgnoreCase) &&
-                                !kv.Item1.Equals(c.lj.edf())
+                                !entry.Category.Equals(c.lj.edf())
                         });
                     }
                 }
