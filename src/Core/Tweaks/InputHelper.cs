@@ -14,9 +14,9 @@ public static class InputHelper
             // fallbacks 6, 10 and 1 are used when a value is missing or not numeric.
             var p = new[]
             {
-                Ri(c.lj.drm(), 6),
-                Ri(c.lj.dro(), 10),
-                Ri(c.lj.drk(), 1),
+                ReadInt(c.lj.drm(), 6),
+                ReadInt(c.lj.dro(), 10),
+                ReadInt(c.lj.drk(), 1),
             };
             // SPIF_SENDCHANGE broadcasts the change so running programs pick up the new mouse
             // settings without a sign-out.
@@ -25,11 +25,11 @@ public static class InputHelper
         catch (Exception ex) { Logger.Warn(c.lj.dwg(), ex); }
     }
 
-    internal static int Ri(string n, int def)
+    internal static int ReadInt(string name, int fallback)
     {
-        var r = RegistryHelper.Read(c.lj.dox(), c.lj.drj(), n);
+        var r = RegistryHelper.Read(c.lj.dox(), c.lj.drj(), name);
         // Convert.ToString accepts both string and DWord values; anything that does not parse as
-        // an int falls back to def.
-        return r.Exists && int.TryParse(Convert.ToString(r.Value), out var v) ? v : def;
+        // an int gives fallback.
+        return r.Exists && int.TryParse(Convert.ToString(r.Value), out var v) ? v : fallback;
     }
 }

@@ -30,14 +30,14 @@ public static class StartupManager
     /// <summary>The program a command line starts: the quoted part, or the text up to ".exe"; else null.</summary>
     public static string? ExeFromCommand(string command)
     {
-        var c = Environment.ExpandEnvironmentVariables(command.Trim());
-        if (c.StartsWith('"'))
+        var cmd = Environment.ExpandEnvironmentVariables(command.Trim());
+        if (cmd.StartsWith('"'))
         {
-            int end = c.IndexOf('"', 1);
-            return end > 1 ? c[1..end] : null;
+            int end = cmd.IndexOf('"', 1);
+            return end > 1 ? cmd[1..end] : null;
         }
-        int exe = c.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        return exe > 0 ? c[..(exe + 4)] : null;
+        int exeIndex = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        return exeIndex > 0 ? cmd[..(exeIndex + 4)] : null;
     }
 
     public static List<StartupItem> GetAll()

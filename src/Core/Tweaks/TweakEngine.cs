@@ -38,7 +38,7 @@ public static class TweakEngine
     /// </summary>
     public static TweakResult Apply(TweakDefinition t)
     {
-        int ok = 0, fail = 0; string? last = null;
+        int ok = 0, fail = 0; string? firstError = null;
         foreach (var r in t.AllRegistry())
         {
             // Goes through BackupManager so the previous value is saved before the write and
@@ -47,25 +47,25 @@ public static class TweakEngine
             catch (Exception ex)
             {
                 // ??= keeps the first error, not the last.
-                fail++; last ??= r.Name + c.lj.dmz() + ex.Message;
+                fail++; firstError ??= r.Name + c.lj.dmz() + ex.Message;
                 Logger.Error(c.lj.dwi() + t.Id + c.lj.dwj() + r.Hive + c.lj.dpc() + r.Path + c.lj.dpc() + r.Name, ex);
             }
         }
         foreach (var s in t.Services)
         {
             try { ServiceHelper.Disable(s.Name); ok++; }
-            catch (Exception ex) { fail++; last ??= s.Name + c.lj.dmz() + ex.Message; Logger.Error(c.lj.dwi() + t.Id + c.lj.dwk() + s.Name, ex); }
+            catch (Exception ex) { fail++; firstError ??= s.Name + c.lj.dmz() + ex.Message; Logger.Error(c.lj.dwi() + t.Id + c.lj.dwk() + s.Name, ex); }
         }
         // Runs even when some changes failed, so dependent settings still match what was written.
         RunAfter(t);
         if (fail == 0) Logger.Success(c.lj.dwl() + t.Title);
         else Logger.Warn(c.lj.dwm() + t.Title + c.lj.dkh() + fail + c.lj.dwn(), null);
-        return new TweakResult(ok, fail, last);
+        return new TweakResult(ok, fail, firstError);
     }
 
     public static TweakResult Revert(TweakDefinition t)
     {
-        int ok = 0, fail = 0; string? last = null;
+        int ok = 0, fail = 0; string? firstError = null;
         foreach (var r in t.AllRegistry())
         {
             try
@@ -80,7 +80,7 @@ public static class TweakEngine
             }
             catch (Exception ex)
             {
-                fail++; last ??= r.Name + c.lj.dmz() + ex.Message;
+                fail++; firstError ??= r.Name + c.lj.dmz() + ex.Message;
                 Logger.Error(c.lj.dwi() + t.Id + c.lj.dwo() + r.Hive + c.lj.dpc() + r.Path + c.lj.dpc() + r.Name, ex);
             }
         }
@@ -89,12 +89,12 @@ public static class TweakEngine
             // Services go back to the start value declared in the catalog, not to a backed-up
             // value.
             try { ServiceHelper.Restore(s.Name, s.DefaultStart); ok++; }
-            catch (Exception ex) { fail++; last ??= s.Name + c.lj.dmz() + ex.Message; Logger.Error(c.lj.dwi() + t.Id + c.lj.dwp() + s.Name, ex); }
+            catch (Exception ex) { fail++; firstError ??= s.Name + c.lj.dmz() + ex.Message; Logger.Error(c.lj.dwi() + t.Id + c.lj.dwp() + s.Name, ex); }
         }
         RunAfter(t);
         if (fail == 0) Logger.Info(c.lj.dwq() + t.Title);
         else Logger.Warn(c.lj.dwr() + t.Title + c.lj.dkh() + fail + c.lj.dwn(), null);
-        return new TweakResult(ok, fail, last);
+        return new TweakResult(ok, fail, firstError);
     }
 
     private static void RestoreReg(RegChange r)
