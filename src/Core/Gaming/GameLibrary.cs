@@ -38,8 +38,8 @@ public static partial class GameLibrary
     /// value type reads as off.
     /// </summary>
     private const int IfeoHighCpuPriorityValue = 3;
-    private const string _unrealLauncherGlob = "appmanifest_*.acf";
-    private const string _sourceDiskScan = "Steam";
+    private const string SteamManifestGlob = "appmanifest_*.acf";
+    private const string SteamSource = "Steam";
 
     /// <summary>
     /// Captures "key" "value" pairs from a manifest. Keys are matched case-insensitively and
@@ -58,52 +58,52 @@ public static partial class GameLibrary
         // 1) Steam kütüphaneleri — oyun klasörü taramasında bulunan kökler; üst klasördeki
         //    manifest dosyalarından appid, ad ve kurulum klasörü okunur.
         foreach (string dir in DefenderExclusionManager.DetectGameFolders()
-                     .Where(folder => folder.Source == _sourceDiskScan)
+                     .Where(folder => folder.Source == SteamSource)
                      .Select(folder => folder.Path))
         {
             // The manifests sit in the parent of the scanned folder, but the install folder is
             // combined with the scanned folder itself.
-            string? dir1 = Path.GetDirectoryName(dir);
-            if (dir1 == null || !Directory.Exists(dir1)) continue;
+            string? manifestDir = Path.GetDirectoryName(dir);
+            if (manifestDir == null || !Directory.Exists(manifestDir)) continue;
             try
             {
-                foreach (string file in Directory.EnumerateFiles(dir1, _unrealLauncherGlob))
+                foreach (string file in Directory.EnumerateFiles(manifestDir, SteamManifestGlob))
                 {
                     Dictionary<string, string> kv = AcfRegex().Matches(File.ReadAllText(file))
                         .GroupBy(match => match.Groups[1].Value.ToLowerInvariant())
                         .ToDictionary(grp => grp.Key, grp => grp.First().Groups[2].Value);
                     // A manifest missing any of appid, name or installdir, or one whose appid is
                     // on the skip list, is ignored.
-                    if (!kv.TryGetValue("appid", out string? appid) || _unrealSkipAppIds.Contains(appid) ||
-                        !kv.TryGetValue("name", out string? name) || !kv.TryGetValue("installdir", out string? dir2))
+                    if (!kv.TryGetValue("appid", out string? appid) || _skippedAppIds.Contains(appid) ||
+                        !kv.TryGetValue("name", out string? name) || !kv.TryGetValue("installdir", out string? installDir))
                         continue;
-                    string game = Path.Combine(dir, dir2);
-                    if (!Directory.Exists(game))
+                    string gameDir = Path.Combine(dir, installDir);
+                    if (!Directory.Exists(gameDir))
                         continue;
                     // Bilinen appid'lerde sabit exe; diğerlerinde klasördeki en büyük aday exe.
-                    string? exe = _unrealGameExe.TryGetValue(appid, out string? c)
-                        ? Path.Combine(game, c)
-                        : FindMainCandidate(game);
+                    string? exe = _knownAppExes.TryGetValue(appid, out string? knownExe)
+                        ? Path.Combine(gameDir, knownExe)
+                        : FindMainCandidate(gameDir);
                     // exe may be null when no candidate was found. AddGame rejects null or empty
                     // paths, so nothing is added in that case.
-                    AddGame(games, name, exe!, _sourceDiskScan);
+                    AddGame(games, name, exe!, SteamSource);
                 }
             }
             catch (Exception ex)
             {
                 // A failure here skips the rest of this library only. Other libraries and the Epic
                 // scan still run.
-                Logger.Warn($"Game Folders taraması başarısız: {dir1}", ex);
+                Logger.Warn($"Game Folders taraması başarısız: {manifestDir}", ex);
             }
         }
 
         // 2) Epic
         try
         {
-            string man = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Epic", "EpicGamesLauncher", "Data", "Manifests");
-            if (Directory.Exists(man))
+            string epicManifestDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Epic", "EpicGamesLauncher", "Data", "Manifests");
+            if (Directory.Exists(epicManifestDir))
             {
-                foreach (string file in Directory.EnumerateFiles(man, "*.item"))
+                foreach (string file in Directory.EnumerateFiles(epicManifestDir, "*.item"))
                 {
                     // This try is per file, so one unreadable manifest does not end the scan. The
                     // outer catch only covers enumerating the folder.
@@ -152,7 +152,7 @@ public static partial class GameLibrary
             ExePath = exe,
             Source = source,
             IsCustom = isCustom,
-            LaunchOptions = _specAsciiLaunchOptions.TryGetValue(Path.GetFileName(exe), out string? specAscii) ? specAscii : null,
+            LaunchOptions = _launchOptionsByExe.TryGetValue(Path.GetFileName(exe), out string? launchOptions) ? launchOptions : null,
             Icon = StartupManager.GetIcon(exe)
         };
         // Reads the current registry state so the three toggles show correctly before the game
@@ -174,13 +174,13 @@ public static partial class GameLibrary
                 return;
             try
             {
-                // An exe whose lowercased name contains any term from _candidateTerms is excluded.
+                // An exe whose lowercased name contains any term from _excludedExeTerms is excluded.
                 // Among the rest the largest file wins, and on equal size the first one found
                 // stays.
                 foreach (FileInfo f in d.EnumerateFiles("*.exe"))
                 {
                     string n = f.Name.ToLowerInvariant();
-                    if (!_candidateTerms.Any(n.Contains) && (best == null || f.Length > best.Length))
+                    if (!_excludedExeTerms.Any(n.Contains) && (best == null || f.Length > best.Length))
                         best = f;
                 }
                 foreach (DirectoryInfo sub in d.EnumerateDirectories())
@@ -268,7 +268,7 @@ public static partial class GameLibrary
         Refresh(g);
     }
 
-    private static readonly Dictionary<string, string> _unrealGameExe = new()
+    private static readonly Dictionary<string, string> _knownAppExes = new()
     {
         ["<APPID_01>"] = "<GAME_EXE_01>",
         ["<APPID_02>"] = "<GAME_EXE_02>",
@@ -284,7 +284,7 @@ public static partial class GameLibrary
         ["<APPID_12>"] = "<GAME_EXE_12>"
     };
 
-    private static readonly Dictionary<string, string> _specAsciiLaunchOptions = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, string> _launchOptionsByExe = new(StringComparer.OrdinalIgnoreCase)
     {
         ["<LAUNCH_EXE_01>"] = "<LAUNCH_OPTIONS_01>",
         ["<LAUNCH_EXE_02>"] = "<LAUNCH_OPTIONS_02>",
@@ -294,13 +294,13 @@ public static partial class GameLibrary
         ["<LAUNCH_EXE_06>"] = "<LAUNCH_OPTIONS_06>"
     };
 
-    private static readonly string[] _unrealSkipAppIds =
+    private static readonly string[] _skippedAppIds =
     {
         "<SKIP_APPID_01>", "<SKIP_APPID_02>", "<SKIP_APPID_03>",
         "<SKIP_APPID_04>", "<SKIP_APPID_05>", "<SKIP_APPID_06>"
     };
 
-    private static readonly string[] _candidateTerms =
+    private static readonly string[] _excludedExeTerms =
     {
         "<TERM_01>", "<TERM_02>", "wekeyfinderfiles", "<TERM_04>", "<TERM_05>",
         "<TERM_06>", "<TERM_07>", "<TERM_08>", "<TERM_09>", "win32",
@@ -342,7 +342,7 @@ public static class MemoryCleaner
             dwLength = (uint)System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.MEMORYSTATUSEX>()
         };
         NativeMethods.GlobalMemoryStatusEx(ref st);
-        ulong? ws = null, cache = null, sb = null;
+        ulong? standby = null, free = null, modified = null;
         if (CheckPurgeAccess())
         {
             ulong[]? list = ReadDiagnosticMemoryCounters();
@@ -350,17 +350,17 @@ public static class MemoryCleaner
             {
                 // Counts are in pages. For example, 262144 pages at a 4096-byte page size is 1
                 // GiB.
-                ulong ps = (ulong)Environment.SystemPageSize;
+                ulong pageSize = (ulong)Environment.SystemPageSize;
                 ulong pgs = 0;
                 // Indexes 5 to 12 are eight counters summed together.
                 for (int i = 5; i < 13; i++) pgs += list[i]; // standby (öncelik başına)
-                ws = pgs * ps;
-                cache = (list[0] + list[1]) * ps;
-                sb = list[2] * ps;
+                standby = pgs * pageSize;
+                free = (list[0] + list[1]) * pageSize;
+                modified = list[2] * pageSize;
             }
         }
         // The three counter-based values stay null when the privilege or the query fails.
-        return new(st.ullTotalPhys, st.ullAvailPhys, st.dwMemoryLoad, ws, cache, sb);
+        return new(st.ullTotalPhys, st.ullAvailPhys, st.dwMemoryLoad, standby, free, modified);
     }
 
     private static ulong[]? ReadDiagnosticMemoryCounters()
