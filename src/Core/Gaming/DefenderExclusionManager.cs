@@ -29,13 +29,13 @@ public static partial class DefenderExclusionManager
     public static DefenderState ParseState(string output)
     {
         bool rtp = false;
-        var ex = new List<string>();
+        var exclusions = new List<string>();
         foreach (var line in output.Split('\n', StringSplitOptions.TrimEntries))
         {
             if (line.StartsWith("RTP=", StringComparison.Ordinal)) rtp = line[4..].Equals("True", StringComparison.OrdinalIgnoreCase);
-            else if (line.StartsWith("EX=", StringComparison.Ordinal) && line.Length > 3 && !line[3..].StartsWith("N/A", StringComparison.Ordinal)) ex.Add(line[3..]);
+            else if (line.StartsWith("EX=", StringComparison.Ordinal) && line.Length > 3 && !line[3..].StartsWith("N/A", StringComparison.Ordinal)) exclusions.Add(line[3..]);
         }
-        return new DefenderState(true, rtp, ex, null);
+        return new DefenderState(true, rtp, exclusions, null);
     }
 
     public static async Task<DefenderState> GetStateAsync()

@@ -48,12 +48,12 @@ public static class GameBoostService
         // treating the game as current.
         if (!LicenseService.IsActive) { GameDetector.EndSession(); return; }
 
-        (bool high, bool fso) = ProcessBooster.BoostProcess(session.Pid);
+        (bool high, bool ioHigh) = ProcessBooster.BoostProcess(session.Pid);
         if (high) actions.Add(Strings.Game_BoostHigh());
-        if (fso) actions.Add(Strings.Game_BoostFso());
+        if (ioHigh) actions.Add(Strings.Game_BoostFso());
         // At least one entry is always recorded, so a failed boost is still visible in the action
         // list and log.
-        if (!high && !fso) actions.Add(Strings.Game_BoostFailed());
+        if (!high && !ioHigh) actions.Add(Strings.Game_BoostFailed());
 
         // Physical-core pinning only applies when SMT is present; otherwise the game already has
         // every core and nothing is added.

@@ -130,7 +130,7 @@ public static class GameDetector
     /// Per-PID result of the path check, keyed with the start stamp so a reused PID is looked up
     /// afresh.
     /// </summary>
-    private static readonly Dictionary<int, (long stamp, bool played, string? path)> Cache = [];
+    private static readonly Dictionary<int, (long stamp, bool isLibrary, string? path)> Cache = [];
 
     public static event Action<GameSession>? GameStarted;
     public static event Action<GameSession>? GameStopped;
@@ -211,7 +211,7 @@ public static class GameDetector
         HashSet<string> names = GameNames(custom);
 
         // Window enumeration only runs for library detection; otherwise an empty set is used.
-        HashSet<int> withWindows = library ? GamesWithVisibleWindows() : [];
+        HashSet<int> withWindows = library ? PidsWithVisibleWindows() : [];
 
         // Énumère les processus, pas les fenêtres
         Process[] procs = Process.GetProcesses();
@@ -247,13 +247,13 @@ public static class GameDetector
                 // skipped.
                 if (Cache.TryGetValue(proc.Id, out var hit) && hit.stamp == stamp)
                 {
-                    if (hit.played) result = CreateSession(proc, name, hit.path);
+                    if (hit.isLibrary) result = CreateSession(proc, name, hit.path);
                     continue;
                 }
                 string? path = ProcessBooster.GetPath(proc.Id);
-                bool played = IsLibraryPath(path);
-                Cache[proc.Id] = (stamp, played, path);
-                if (played) result = CreateSession(proc, name, path);
+                bool isLibrary = IsLibraryPath(path);
+                Cache[proc.Id] = (stamp, isLibrary, path);
+                if (isLibrary) result = CreateSession(proc, name, path);
             }
         }
         // purge les PIDs disparus
@@ -283,7 +283,7 @@ public static class GameDetector
         // Path may be null here even though the record declares it non-null.
         return new GameSession(proc.Id, name, path!, System.DateTime.Now, stamp);
     }
-    private static HashSet<int> GamesWithVisibleWindows()
+    private static HashSet<int> PidsWithVisibleWindows()
     {
         HashSet<int> set = [];
         try

@@ -21,11 +21,11 @@ public static class ProcessBooster
         finally { NativeMethods.CloseHandle(h); }
     }
     /// <summary>PID'nin süreç önceliğini High, I/O önceliğini High yapar.</summary>
-    public static (bool rt, bool ioHigh) BoostProcess(int pid)
+    public static (bool cpuHigh, bool ioHigh) BoostProcess(int pid)
     {
         // The result is ignored. Without the privilege, the calls below can fail and report false.
         PrivilegeHelper.Enable("SeIncreaseBasePriorityPrivilege");
-        bool rt = false, ioHigh = false;
+        bool cpuHigh = false, ioHigh = false;
         const uint ProcessSetInformation = 0x200;
         const uint ProcessQueryLimitedInformation = 0x1000;
         
@@ -38,12 +38,12 @@ public static class ProcessBooster
 
         try
         {
-            // 0x80 is HIGH_PRIORITY_CLASS, so rt reports high priority despite its name.
-            rt = NativeMethods.SetPriorityClass(hProcess, 0x00000080);
+            // 0x80 is HIGH_PRIORITY_CLASS.
+            cpuHigh = NativeMethods.SetPriorityClass(hProcess, 0x00000080);
             const int ProcessIoPriority = 33;
             int io = 3; // High I/O önceliği
             int ioRc = NativeMethods.NtSetInformationProcess(hProcess, ProcessIoPriority, ref io, sizeof(int));
-            // A nonzero NTSTATUS means failure. The CPU result in rt is kept independently.
+            // A nonzero NTSTATUS means failure. The CPU result in cpuHigh is kept independently.
             ioHigh = ioRc == 0;
             if (!ioHigh) Logger.Warn($"Process I/O priority could not be set (NTSTATUS: 0x{ioRc:X8})");
         }
@@ -56,6 +56,6 @@ public static class ProcessBooster
             NativeMethods.CloseHandle(hProcess);
         }
 
-        return (rt, ioHigh);
+        return (cpuHigh, ioHigh);
     }
 }

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace LanriVio.Core.Gaming;
 
-/// <summary>Resolución del temporizador del sistema. La OPCIÓN A la pide "por petición": alta
+/// <summary>Resolución del temporizador del sistema. Se pide "por petición": alta
 /// (1 ms) mientras se juega y liberada al soltar, así nada queda residente fuera de las partidas.</summary>
 public static class TimerResolutionService
 {
@@ -100,7 +100,7 @@ public static class TimerResolutionService
         catch { /* no es crítico */ }
     }
 
-    /// <summary>Aplica el modo de la Opción A: 0 no tocar, 1 estándar (1 ms), 2 agresiva (0,5 ms).
+    /// <summary>Aplica el modo: 0 no tocar, 1 estándar (1 ms), 2 agresiva (0,5 ms).
     /// Con <paramref name="onlyInGame"/> la resolución se libera cuando no hay juego detectado.</summary>
     public static void ApplyMode(int mode, bool onlyInGame, bool gameRunning)
     {
