@@ -300,7 +300,7 @@ public static class DeepCleaner
         }
     }
 
-    private static (long Size, int Count) GetSize(string target, double MinAgeHours, CancellationToken ct)
+    private static (long Size, int Count) GetSize(string target, double minAgeHours, CancellationToken ct)
     {
         long size = 0;
         int count = 0;
@@ -321,7 +321,7 @@ public static class DeepCleaner
 
         // Must use the same cutoff rule as DeleteContentsIn, so that the scanned size matches what
         // cleaning will actually free.
-        var cutoff = System.DateTime.UtcNow.AddHours(-MinAgeHours);
+        var cutoff = System.DateTime.UtcNow.AddHours(-minAgeHours);
         var dossiers = new Stack<DirectoryInfo>();
         dossiers.Push(root);
 
@@ -340,7 +340,7 @@ public static class DeepCleaner
 
                     if (info is System.IO.DirectoryInfo sub)
                         dossiers.Push(sub);
-                    else if (info is System.IO.FileInfo file && (MinAgeHours <= 0 || file.LastWriteTimeUtc < cutoff))
+                    else if (info is System.IO.FileInfo file && (minAgeHours <= 0 || file.LastWriteTimeUtc < cutoff))
                     {
                         size += file.Length;
                         count++;
@@ -403,8 +403,7 @@ public static class DeepCleaner
                 // exception, so they are never left stopped.
                 foreach (var svc in stopped)
                 {
-                    var nom = svc;
-                    await Task.Run(() => ServiceHelper.Start(nom, 15));
+                    await Task.Run(() => ServiceHelper.Start(svc, 15));
                 }
             }
         }
@@ -430,7 +429,7 @@ public static class DeepCleaner
     /// Vide le contenu d'un dossier (le dossier lui-même est conservé) sans échouer
     /// si un élément est verrouillé ou inaccessible.
     /// </summary>
-    private static CleanResult DeleteContentsIn(string target, double MinAgeHours)
+    private static CleanResult DeleteContentsIn(string target, double minAgeHours)
     {
         long freed = 0;
         int deleted = 0, skipped = 0;
@@ -457,7 +456,7 @@ public static class DeepCleaner
         // "Temp". Any entry whose full path falls outside this prefix is counted as skipped and
         // never deleted.
         var prefix = root.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        var cutoff = System.DateTime.UtcNow.AddHours(-MinAgeHours);
+        var cutoff = System.DateTime.UtcNow.AddHours(-minAgeHours);
 
         // Descente : on ne supprime pas les dossiers pendant le parcours.
         var dirs = new List<System.IO.DirectoryInfo>();
@@ -502,7 +501,7 @@ public static class DeepCleaner
                     // Files written within the last MinAgeHours are kept; with MinAgeHours set to
                     // 2, a file written one hour ago is skipped. A value of zero or less turns the
                     // age filter off.
-                    if (MinAgeHours > 0 && file.LastWriteTimeUtc >= cutoff)
+                    if (minAgeHours > 0 && file.LastWriteTimeUtc >= cutoff)
                     {
                         skipped++;
                         continue;
