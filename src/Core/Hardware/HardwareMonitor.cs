@@ -45,7 +45,7 @@ public sealed class HardwareMonitor : IDisposable
     /// (UI Sensörler kartında). Null iken sıcaklık LHM'den okunmaktadır.</summary>
     public string? CpuSensorNote { get; private set; }
     /// <summary>Sıcaklığın fiilen okunduğu kaynağı anlatan yalın Türkçe etiket (UI Sensörler kartı).</summary>
-    public string? CpuTempSource { get; private set; } = "LamaLHM";
+    public string? CpuTempSource { get; private set; } = "LibreHardwareMonitor";
 
     // WMI termal yoklamasına bir sonraki izin verilen zaman (5 sn çapası).
     private DateTime nextTempFallbackAttempt = DateTime.MinValue;
@@ -213,7 +213,7 @@ public sealed class HardwareMonitor : IDisposable
         // 3) CPU sıcaklığı LHM'den okunamadıysa (null veya ≤ 0) OS'un ACPI termal yoluna
         // (MSAcpi_ThermalZoneTemperature) düşülür; bu sonuç yaklaşık olarak işaretlenir.
         bool approx = false;
-        // A LHM reading of zero or below counts as missing, since line 157 already drops
+        // A LHM reading of zero or below counts as missing, since the temperature filter above drops
         // non-positive sensors and the max can still be null.
         if (cpuTemp is null or <= 0)
         {
@@ -228,7 +228,7 @@ public sealed class HardwareMonitor : IDisposable
             // Clearing the note when LHM reads again restores the label, and a later drop back
             // builds the note again.
             CpuSensorNote = null;
-            CpuTempSource = "LamaLHM";
+            CpuTempSource = "LibreHardwareMonitor";
             tempSourceNoteApplied = false;
         }
 
