@@ -72,7 +72,7 @@ public static partial class SnapshotService
                 try { snap.TweaksActive = TweakCatalog.All.Count(TweakEngine.IsApplied); } catch { }
             });
 
-            snap.TimerMs = TimerResolutionService.Query().Item3;
+            snap.TimerMs = TimerResolutionService.Query().CurrentMs;
             snap.PingMs = await NetworkOptimizer.PingAsync(AppConstants.PingTargets[0], 5);
             snap.BootSeconds = await GetBootSecondsAsync();
             snap.PowerPlan = (await PowerPlanManager.GetActiveAsync())?.Name ?? Strings.Unknown;

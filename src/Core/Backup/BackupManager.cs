@@ -188,7 +188,7 @@ public static class BackupManager
             RegistryValueKind.QWord => long.Parse(e.Data ?? AppConstants.Zero),
             RegistryValueKind.MultiString => (e.MultiData ?? []).ToArray(),
             RegistryValueKind.Binary or RegistryValueKind.None or RegistryValueKind.Unknown => Convert.FromBase64String(e.Data ?? AppConstants.Empty),
-            _ => (object)(e.Data ?? AppConstants.Empty)
+            _ => e.Data ?? AppConstants.Empty
         };
         // Write "None" and "Unknown" values back as Binary so the original bytes round trip.
         if (kind is RegistryValueKind.None or RegistryValueKind.Unknown)
