@@ -48,7 +48,7 @@ namespace LanriVio
                 // attività pianificata da riga di comando
                 var ok = Task.Run(() => args.Contains("--register-task")
                     ? AutoStartManager.EnableAsync()
-                    : AutoStartManager.DisableAsync()).GetAwaiter().GetResult().Item1;
+                    : AutoStartManager.DisableAsync()).GetAwaiter().GetResult().ok;
                 Shutdown(ok ? 0 : 1);
                 return;
             }
@@ -166,7 +166,7 @@ namespace LanriVio
             IsExiting = true;
             // Shutdown is queued on the dispatcher rather than run inline, so callers on any
             // thread or inside a close handler are not re-entered.
-            Current?.Dispatcher.BeginInvoke((Action)(() => Current.Shutdown()));
+            Current?.Dispatcher.BeginInvoke(() => Current.Shutdown());
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace LanriVio
             var ev = _showEvent!;
             while (ev.WaitOne())
             {
-                Dispatcher.BeginInvoke((Action)ShowMainWindow);
+                Dispatcher.BeginInvoke(ShowMainWindow);
             }
         }
 
