@@ -46,7 +46,7 @@ public static class TrayService
             var boost = new ToolStripMenuItem(c.lj.fqn());
             // The handler is async void, so the purge runs off the UI thread and the menu closes
             // without waiting for the result.
-            boost.Click += async (_, _) => await PurgeModsAsync();
+            boost.Click += async (_, _) => await PurgeStandbyAsync();
 
             _boosterItem = new ToolStripMenuItem(c.lj.fqo());
             _boosterItem.Click += (_, _) => ToggleBooster();
@@ -142,7 +142,7 @@ public static class TrayService
     /// <summary>
     /// Golește lista standby a memoriei pe un fir de fundal și anunță rezultatul printr-un balon.
     /// </summary>
-    private static async Task PurgeModsAsync()
+    private static async Task PurgeStandbyAsync()
     {
         // PurgeStandby runs on the thread pool; the await comes back on the UI thread, so the
         // balloon is shown from there.
