@@ -33,7 +33,7 @@ public static class SelfCheck
         }
 
         T("load settings", () => SettingsManager.Load());
-        T("WMI probe", () => { WmiCache.Probe(); log.AppendLine("WMI " + WmiCache.Result + " ok=" + (WmiCache.Ok ? "True" : "False")); });
+        T("WMI probe", () => { WmiCache.Probe(); log.AppendLine("WMI " + WmiCache.Result + " ok=" + WmiCache.Ok); });
         MainWindow? win = null;
         // Later page checks need this window's resources, so if it fails every render check is
         // skipped and not counted.
@@ -44,11 +44,9 @@ public static class SelfCheck
             string[] pages = MainViewModel.Instance.NavItems.Select(n => n.Key).ToArray();
             foreach (var key in pages)
             {
-                // Each lambda gets its own copy of the page key.
-                var k = key;
-                T("render " + k, () =>
+                T("render " + key, () =>
                 {
-                    MainViewModel.Instance.Navigate(k);
+                    MainViewModel.Instance.Navigate(key);
                     var host = new ContentControl
                     {
                         Content = MainViewModel.Instance.CurrentPage,
@@ -74,10 +72,9 @@ public static class SelfCheck
             }
         }
 
-        var sb = log;
         // The header is inserted once all checks are done, so the total failure count is known
         // when it is written.
-        sb.Insert(0, $"LanriVio PRO self-check {DateTime.Now:O} — {(fails == 0 ? "ALL PASS" : fails + " FAILED")}{Environment.NewLine}");
+        log.Insert(0, $"LanriVio PRO self-check {DateTime.Now:O} — {(fails == 0 ? "ALL PASS" : fails + " FAILED")}{Environment.NewLine}");
         try
         {
             AppPaths.Ensure();
