@@ -45,7 +45,7 @@ namespace LanriVio
                     new System.Windows.Media.Animation.DoubleAnimation(16, 0, TimeSpan.FromMilliseconds(320)) { EasingFunction = fade });
             };
             // The first navigation is deferred to Loaded so the animation targets exist.
-            Loaded += (_, _) => _vm.Navigate("Dashboard");
+            Loaded += (_, _) => _vm.Navigate(N.Dashboard);
         }
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
