@@ -374,13 +374,12 @@ public static class DeepCleaner
                     {
                         foreach (var svc in new[] { "svc-ia2", "svc-ia3" })
                         {
-                            var nom = svc;
                             // Only services this loop actually stopped are added to the list, so a
                             // service that was already stopped stays stopped afterwards.
-                            if (ServiceHelper.IsRunning(nom))
+                            if (ServiceHelper.IsRunning(svc))
                             {
-                                await Task.Run(() => ServiceHelper.Stop(nom, 30));
-                                stopped.Add(nom);
+                                await Task.Run(() => ServiceHelper.Stop(svc, 30));
+                                stopped.Add(svc);
                             }
                         }
                     }
