@@ -52,10 +52,10 @@ namespace LanriVio.Core
         };
 
         public static string StatusDetail() =>
-            IsActive ? L.the("lic.state.active")
-            : CurrentLicense != null ? L.the("lic.state.expired")
-            : File.Exists(LicenseFile) ? L.the("lic.state.unconfirmed")
-            : L.the("lic.state.none");
+            IsActive ? L.Get("lic.state.active")
+            : CurrentLicense != null ? L.Get("lic.state.expired")
+            : File.Exists(LicenseFile) ? L.Get("lic.state.unconfirmed")
+            : L.Get("lic.state.none");
 
         public static string RemainingText
         {
@@ -106,7 +106,7 @@ namespace LanriVio.Core
         public static (bool ok, string message) Activate(string key)
         {
             key = (key ?? "").Trim();
-            if (key.Length == 0) return (false, L.the("lic.enterKeyD"));
+            if (key.Length == 0) return (false, L.Get("lic.enterKeyD"));
             var (claims, message, _) = AskServer(key);
             if (claims == null) return (false, message);
             Store(claims);
@@ -141,7 +141,7 @@ namespace LanriVio.Core
             catch (Exception ex)
             {
                 Logger.Warn("[License] server not reached", ex);
-                return (null, L.the("lic.serverUnreachable"), false);
+                return (null, L.Get("lic.serverUnreachable"), false);
             }
             using (resp)
             {

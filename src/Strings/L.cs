@@ -124,9 +124,9 @@ public static class L
         ["TwdPageLoading"] = "Loading…",
     };
 
-    public static string the(string key) => Table.TryGetValue(key, out var text) ? text : key;
+    public static string Get(string key) => Table.TryGetValue(key, out var text) ? text : key;
 
-    public static string Format(string key, params object?[] args) => string.Format(the(key), args);
+    public static string Format(string key, params object?[] args) => string.Format(Get(key), args);
 
     public static class Strings
     {

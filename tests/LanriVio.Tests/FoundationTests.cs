@@ -113,8 +113,8 @@ public sealed class LookupTests
     [Fact]
     public void KnownKeyGivesTextAndUnknownKeyComesBack()
     {
-        Assert.NotEqual("common.error", L.the("common.error"));
-        Assert.Equal("lic.feat.7", L.the("lic.feat.7"));
+        Assert.NotEqual("common.error", L.Get("common.error"));
+        Assert.Equal("lic.feat.7", L.Get("lic.feat.7"));
     }
 
     [Fact]

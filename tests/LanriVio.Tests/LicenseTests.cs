@@ -72,7 +72,7 @@ public sealed class LicenseTests : IClassFixture<YesServer>, IDisposable
         var (ok, message) = LicenseService.Activate("   ");
 
         Assert.False(ok);
-        Assert.Equal(L.the("lic.enterKeyD"), message);
+        Assert.Equal(L.Get("lic.enterKeyD"), message);
     }
 
     [Fact]

@@ -59,7 +59,7 @@ public sealed class DebloatViewModel : ObservableObject, IPage
     /// <summary>
     /// The loading text is shown until the first UpdateProgress replaces it.
     /// </summary>
-    private string countText = L.the("TwdPageLoading");
+    private string countText = L.Get("TwdPageLoading");
     private double progress;
 
     /// <summary>Gets or sets a value indicating whether the "All" filter is active.</summary>
@@ -110,7 +110,7 @@ public sealed class DebloatViewModel : ObservableObject, IPage
     private void UpdateProgress()
     {
         int applied = Tweaks.Count(static t => t.IsApplied);
-        CountText = $"{applied} / {Tweaks.Count} {L.the("TwdAppliedSuffix")}";
+        CountText = $"{applied} / {Tweaks.Count} {L.Get("TwdAppliedSuffix")}";
         // An empty list would divide by zero, so it shows 0. Example: 3 of 12 applied gives 25.
         Progress = Tweaks.Count == 0 ? 0 : applied * 100.0 / Tweaks.Count;
     }
@@ -148,16 +148,16 @@ public sealed class DebloatViewModel : ObservableObject, IPage
         List<TweakItemViewModel> pending = Tweaks.Where(static t => !t.IsAdvanced && !t.IsApplied).ToList();
         if (pending.Count == 0)
         {
-            ToastService.Info(L.the("TwdNothingToApplyTitle"), L.the("TwdNothingToApplyBody"));
+            ToastService.Info(L.Get("TwdNothingToApplyTitle"), L.Get("TwdNothingToApplyBody"));
             return;
         }
 
         bool confirmed = DialogService.Confirm(
-            L.the("TwdConfirmTitle"),
-            L.the("TwdConfirmBodyPrefix") + string.Join(", ", pending.Select(static t => L.the("TwdListBullet") + t.Title))
-                + L.the("TwdConfirmBodySuffix"),
-            L.the("CommonApply"),
-            L.the("CommonCancel"),
+            L.Get("TwdConfirmTitle"),
+            L.Get("TwdConfirmBodyPrefix") + string.Join(", ", pending.Select(static t => L.Get("TwdListBullet") + t.Title))
+                + L.Get("TwdConfirmBodySuffix"),
+            L.Get("CommonApply"),
+            L.Get("CommonCancel"),
             false);
         if (!confirmed)
             return;
@@ -166,7 +166,7 @@ public sealed class DebloatViewModel : ObservableObject, IPage
         if (!await SafetyGate.EnsureAsync())
             return;
 
-        using BusyScope _ = new(L.the("BusyApplying"), L.the("TwdBusyNote"));
+        using BusyScope _ = new(L.Get("BusyApplying"), L.Get("TwdBusyNote"));
         (int succeeded, int failed, bool usedFallback) = await TweakItemViewModel.ApplyManyAsync(pending);
         // Runs once after the batch so the count reflects the final state, even when some tweaks
         // failed.
@@ -175,14 +175,14 @@ public sealed class DebloatViewModel : ObservableObject, IPage
         if (failed == 0)
         {
             ToastService.Success(
-                $"{succeeded}{L.the("TwdApplySucceededSuffix")}",
-                usedFallback ? L.the("TwdApplySucceededFallback") : L.the("TwdBusyNote"));
+                $"{succeeded}{L.Get("TwdApplySucceededSuffix")}",
+                usedFallback ? L.Get("TwdApplySucceededFallback") : L.Get("TwdBusyNote"));
         }
         else
         {
             ToastService.Warning(
-                $"{succeeded}{L.the("TwdApplyPartialMid")}{failed}{L.the("TwdApplyPartialSuffix")}",
-                L.the("TwdApplyPartialNote"));
+                $"{succeeded}{L.Get("TwdApplyPartialMid")}{failed}{L.Get("TwdApplyPartialSuffix")}",
+                L.Get("TwdApplyPartialNote"));
         }
     }
 }

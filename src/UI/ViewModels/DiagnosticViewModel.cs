@@ -19,10 +19,10 @@ public sealed class DiagnosticViewModel : ObservableObject, IPage
     public ObservableCollection<DiagnosticIssue> Issues { get; } = new();
 
     private double _score;
-    private string _grade = L.the(LocalizationKeys.CommonEmpty);
-    private string _summary = L.the(LocalizationKeys.DoctorHealthNotChecked);
-    private string _progress = L.the(LocalizationKeys.CommonEmpty);
-    private string _lastScan = L.the(LocalizationKeys.CommonEmpty);
+    private string _grade = L.Get(LocalizationKeys.CommonEmpty);
+    private string _summary = L.Get(LocalizationKeys.DoctorHealthNotChecked);
+    private string _progress = L.Get(LocalizationKeys.CommonEmpty);
+    private string _lastScan = L.Get(LocalizationKeys.CommonEmpty);
     private bool _scanning;
     private int _critical, _warnings, _okCount;
     private bool _scanned;
@@ -78,18 +78,18 @@ public sealed class DiagnosticViewModel : ObservableObject, IPage
             OkCount = report.Issues.Count(i => i.Severity == IssueSeverity.Ok);
 
             // Thresholds are inclusive lower bounds: 90 is Excellent, 89.9 is Good, 54.9 is Poor.
-            Grade = Score >= 90 ? L.the(LocalizationKeys.DoctorGradeExcellent)
-                  : Score >= 75 ? L.the(LocalizationKeys.DoctorGradeGood)
-                  : Score >= 55 ? L.the(LocalizationKeys.DoctorGradeFair)
-                  : L.the(LocalizationKeys.DoctorGradePoor);
+            Grade = Score >= 90 ? L.Get(LocalizationKeys.DoctorGradeExcellent)
+                  : Score >= 75 ? L.Get(LocalizationKeys.DoctorGradeGood)
+                  : Score >= 55 ? L.Get(LocalizationKeys.DoctorGradeFair)
+                  : L.Get(LocalizationKeys.DoctorGradePoor);
 
             Summary = Critical + Warnings == 0
-                ? L.the(LocalizationKeys.DoctorHealthy)
+                ? L.Get(LocalizationKeys.DoctorHealthy)
                 : L.Format(LocalizationKeys.DoctorIssuesFound, Critical + Warnings, OkCount);
 
             LastScan = L.Format(LocalizationKeys.DoctorLastScan, report.Time.ToString(Loc.Culture));
         }
-        finally { Scanning = false; Progress = L.the(LocalizationKeys.CommonEmpty); }
+        finally { Scanning = false; Progress = L.Get(LocalizationKeys.CommonEmpty); }
     }
 
     /// <summary>
@@ -115,43 +115,43 @@ public sealed class DiagnosticViewModel : ObservableObject, IPage
                     // Applied on a worker thread to keep the UI responsive; the toast calls after
                     // the await run back on the UI context.
                     var res = await Task.Run(() => TweakEngine.Apply(vm.Def));
-                    if (res.Success) ToastService.Success(L.the(LocalizationKeys.DoctorFixed), vm.Title);
-                    else ToastService.Warning(L.the(LocalizationKeys.DoctorFixFailed), res.FirstError ?? L.the(LocalizationKeys.CommonEmpty));
+                    if (res.Success) ToastService.Success(L.Get(LocalizationKeys.DoctorFixed), vm.Title);
+                    else ToastService.Warning(L.Get(LocalizationKeys.DoctorFixFailed), res.FirstError ?? L.Get(LocalizationKeys.CommonEmpty));
                     break;
                 }
 
             case FixKind.EnableRestore:
-                using (new BusyScope(L.the(LocalizationKeys.DoctorEnablingRestore), L.the(LocalizationKeys.CommonEmpty)))
+                using (new BusyScope(L.Get(LocalizationKeys.DoctorEnablingRestore), L.Get(LocalizationKeys.CommonEmpty)))
                 {
                     var (ok, msg) = await RestorePointManager.EnableAsync();
-                    if (ok) ToastService.Success(L.the(LocalizationKeys.DoctorRestoreOn), L.the(LocalizationKeys.CommonEmpty));
-                    else ToastService.Error(L.the(LocalizationKeys.DoctorRestoreFail), msg);
+                    if (ok) ToastService.Success(L.Get(LocalizationKeys.DoctorRestoreOn), L.Get(LocalizationKeys.CommonEmpty));
+                    else ToastService.Error(L.Get(LocalizationKeys.DoctorRestoreFail), msg);
                 }
                 break;
 
             case FixKind.EnableTrim:
                 if (!await SafetyGate.EnsureAsync()) return;
-                if (await SsdOptimizer.EnableTrimAsync()) ToastService.Success(L.the(LocalizationKeys.DoctorTrimOn), L.the(LocalizationKeys.CommonEmpty));
-                else ToastService.Error(L.the(LocalizationKeys.DoctorTrimFail), L.the(LocalizationKeys.CommonEmpty));
+                if (await SsdOptimizer.EnableTrimAsync()) ToastService.Success(L.Get(LocalizationKeys.DoctorTrimOn), L.Get(LocalizationKeys.CommonEmpty));
+                else ToastService.Error(L.Get(LocalizationKeys.DoctorTrimFail), L.Get(LocalizationKeys.CommonEmpty));
                 break;
 
             case FixKind.UltimatePlan:
                 // Short-circuits so the safety gate is only shown once the Basic tier check has
                 // passed.
-                if (!LicenseGate.Require(L.the(LocalizationKeys.DoctorUnlockPlan), LicenseTier.Basic) || !await SafetyGate.EnsureAsync()) return;
-                using (new BusyScope(L.the(LocalizationKeys.DoctorApplyingPlan), L.the(LocalizationKeys.CommonEmpty)))
+                if (!LicenseGate.Require(L.Get(LocalizationKeys.DoctorUnlockPlan), LicenseTier.Basic) || !await SafetyGate.EnsureAsync()) return;
+                using (new BusyScope(L.Get(LocalizationKeys.DoctorApplyingPlan), L.Get(LocalizationKeys.CommonEmpty)))
                 {
                     var (ok, msg) = await PowerPlanManager.EnableUltimateAsync();
-                    if (ok) ToastService.Success(L.the(LocalizationKeys.DoctorUltimateOn), L.the(LocalizationKeys.CommonEmpty));
-                    else ToastService.Error(L.the(LocalizationKeys.DoctorPlanFailed), msg);
+                    if (ok) ToastService.Success(L.Get(LocalizationKeys.DoctorUltimateOn), L.Get(LocalizationKeys.CommonEmpty));
+                    else ToastService.Error(L.Get(LocalizationKeys.DoctorPlanFailed), msg);
                 }
                 break;
 
             // No safety gate here, unlike the tweak, TRIM and power plan fixes.
             case FixKind.PurgeRam:
-                var purged = await Task.Run(() => MemoryCleaner.PurgeStandby(L.the(LocalizationKeys.DoctorStandbyPages)));
-                if (purged.ok) ToastService.Success(L.the(LocalizationKeys.DoctorStandbyCleared), purged.message);
-                else ToastService.Error(L.the(LocalizationKeys.DoctorPurgeFail), purged.message);
+                var purged = await Task.Run(() => MemoryCleaner.PurgeStandby(L.Get(LocalizationKeys.DoctorStandbyPages)));
+                if (purged.ok) ToastService.Success(L.Get(LocalizationKeys.DoctorStandbyCleared), purged.message);
+                else ToastService.Error(L.Get(LocalizationKeys.DoctorPurgeFail), purged.message);
                 break;
 
             // Returns instead of breaking because the page is being left, so a re-scan here would

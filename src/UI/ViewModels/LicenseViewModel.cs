@@ -20,23 +20,23 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     /// </summary>
     public IReadOnlyList<FeatureRow> Features { get; } =
     [
-        new(L.the("lic.feat.1"), Standard: true, Basic: true),
-        new(L.the("lic.feat.2"), Standard: true, Basic: true),
-        new(L.the("lic.feat.3"), Standard: true, Basic: true),
-        new(L.the("lic.feat.4"), Standard: true, Basic: true),
-        new(L.the("lic.feat.5"), Standard: true, Basic: true),
-        new(L.the("lic.feat.6"), Standard: true, Basic: true),
-        new(L.the("lic.feat.7"), Standard: true, Basic: true),
-        new(L.the("lic.feat.8"), Standard: false, Basic: true),
-        new(L.the("lic.feat.9"), Standard: false, Basic: true),
-        new(L.the("lic.feat.10"), Standard: false, Basic: true),
-        new(L.the("lic.feat.11"), Standard: false, Basic: true),
-        new(L.the("lic.feat.12"), Standard: false, Basic: true),
-        new(L.the("lic.feat.13"), Standard: false, Basic: false),
-        new(L.the("lic.feat.14"), Standard: false, Basic: false),
-        new(L.the("lic.feat.15"), Standard: false, Basic: false),
-        new(L.the("lic.feat.16"), Standard: false, Basic: false),
-        new(L.the("lic.feat.17"), Standard: false, Basic: false),
+        new(L.Get("lic.feat.1"), Standard: true, Basic: true),
+        new(L.Get("lic.feat.2"), Standard: true, Basic: true),
+        new(L.Get("lic.feat.3"), Standard: true, Basic: true),
+        new(L.Get("lic.feat.4"), Standard: true, Basic: true),
+        new(L.Get("lic.feat.5"), Standard: true, Basic: true),
+        new(L.Get("lic.feat.6"), Standard: true, Basic: true),
+        new(L.Get("lic.feat.7"), Standard: true, Basic: true),
+        new(L.Get("lic.feat.8"), Standard: false, Basic: true),
+        new(L.Get("lic.feat.9"), Standard: false, Basic: true),
+        new(L.Get("lic.feat.10"), Standard: false, Basic: true),
+        new(L.Get("lic.feat.11"), Standard: false, Basic: true),
+        new(L.Get("lic.feat.12"), Standard: false, Basic: true),
+        new(L.Get("lic.feat.13"), Standard: false, Basic: false),
+        new(L.Get("lic.feat.14"), Standard: false, Basic: false),
+        new(L.Get("lic.feat.15"), Standard: false, Basic: false),
+        new(L.Get("lic.feat.16"), Standard: false, Basic: false),
+        new(L.Get("lic.feat.17"), Standard: false, Basic: false),
     ];
 
     public RelayCommand CopyIdCommand { get; }
@@ -56,29 +56,29 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     /// "steam" shows the Google label.
     /// </summary>
     public string AccountName => AccountService.DisplayName
-        ?? (AccountService.Provider == "steam" ? L.the("lic.steam") : L.the("lic.google"));
+        ?? (AccountService.Provider == "steam" ? L.Get("lic.steam") : L.Get("lic.google"));
     /// <summary>Sign-in service plus email on its own line — a long address would truncate in the heading.</summary>
     public string AccountDetail
     {
         get
         {
             // An unknown provider yields an empty service name, leaving just the email or nothing.
-            var service = AccountService.Provider == "steam" ? L.the("accountMenu.service.steam")
-                : AccountService.Provider == "google" ? L.the("accountMenu.service.google")
+            var service = AccountService.Provider == "steam" ? L.Get("accountMenu.service.steam")
+                : AccountService.Provider == "google" ? L.Get("accountMenu.service.google")
                 : "";
             var email = AccountService.Email;
             return string.IsNullOrWhiteSpace(email) ? service : $"{service} · {email}";
         }
     }
-    public string PriceBasic => L.the("lic.priceBasic");
-    public string PricePremium => L.the("lic.pricePremium");
+    public string PriceBasic => L.Get("lic.priceBasic");
+    public string PricePremium => L.Get("lic.pricePremium");
 
     public LicenseViewModel()
     {
         CopyIdCommand = new RelayCommand(() =>
         {
-            try { System.Windows.Clipboard.SetText(MachineId); ToastService.Success(L.the("lic.copied"), MachineId + L.the("lic.copiedD")); }
-            catch (System.Exception ex) { ToastService.Error(L.the("lic.copyFail"), ex.Message); }
+            try { System.Windows.Clipboard.SetText(MachineId); ToastService.Success(L.Get("lic.copied"), MachineId + L.Get("lic.copiedD")); }
+            catch (System.Exception ex) { ToastService.Error(L.Get("lic.copyFail"), ex.Message); }
         });
 
         PasteCommand = new RelayCommand(() =>
@@ -92,12 +92,12 @@ public sealed class LicenseViewModel : ObservableObject, IPage
         ActivateCommand = new RelayCommand(() =>
         {
             // Blank or whitespace input never reaches LicenseService.Activate.
-            if (string.IsNullOrWhiteSpace(KeyText)) { ToastService.Warning(L.the("lic.enterKey"), L.the("lic.enterKeyD")); return; }
+            if (string.IsNullOrWhiteSpace(KeyText)) { ToastService.Warning(L.Get("lic.enterKey"), L.Get("lic.enterKeyD")); return; }
             var (ok, msg) = LicenseService.Activate(KeyText);
             // TierText is read after Activate succeeded, so the dialog names the newly granted
             // tier.
-            if (ok) { KeyText = ""; DialogService.Info(L.the("lic.activated") + TierText + L.the("lic.activatedD"), msg + "\n\n" + L.the("lic.activatedSteamD")); }
-            else ToastService.Error(L.the("lic.invalid"), msg);
+            if (ok) { KeyText = ""; DialogService.Info(L.Get("lic.activated") + TierText + L.Get("lic.activatedD"), msg + "\n\n" + L.Get("lic.activatedSteamD")); }
+            else ToastService.Error(L.Get("lic.invalid"), msg);
             // Runs on success and failure alike so a rejected key still shows the current state.
             Refresh();
         });
@@ -112,7 +112,7 @@ public sealed class LicenseViewModel : ObservableObject, IPage
         DeactivateCommand = new RelayCommand(() =>
         {
             // Nothing is changed unless the user confirms the destructive dialog.
-            if (!DialogService.Confirm(L.the("lic.aboutToDeact"), L.the("lic.offlineNote"), L.the("lic.deactivate"), L.the("lic.cancel"), danger: true)) return;
+            if (!DialogService.Confirm(L.Get("lic.aboutToDeact"), L.Get("lic.offlineNote"), L.Get("lic.deactivate"), L.Get("lic.cancel"), danger: true)) return;
             LicenseService.Deactivate();
             Refresh();
         });
@@ -137,10 +137,10 @@ public sealed class LicenseViewModel : ObservableObject, IPage
     public bool IsFull => LicenseService.IsActive;
     public string TierText => LicenseService.TierText(LicenseService.EffectiveTier);
     public string StateText => LicenseService.StatusDetail();
-    public string Customer => LicenseService.CurrentLicense?.Customer ?? L.the("lic.none");
-    public string ExpiresText => LicenseService.CurrentLicense is { } c ? c.ExpiresAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.the("lic.none");
-    public string IssuedText => LicenseService.CurrentLicense is { } c ? c.IssuedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.the("lic.none");
-    public string RemainingText => IsFull ? LicenseService.RemainingText : L.the("lic.noLicense");
+    public string Customer => LicenseService.CurrentLicense?.Customer ?? L.Get("lic.none");
+    public string ExpiresText => LicenseService.CurrentLicense is { } c ? c.ExpiresAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.Get("lic.none");
+    public string IssuedText => LicenseService.CurrentLicense is { } c ? c.IssuedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm") : L.Get("lic.none");
+    public string RemainingText => IsFull ? LicenseService.RemainingText : L.Get("lic.noLicense");
     public bool HasKey => LicenseService.CurrentLicense != null;
 
     public double RemainingPercent
@@ -183,6 +183,6 @@ public sealed class LicenseViewModel : ObservableObject, IPage
         }
         // UseShellExecute is required on .NET 8 to open a URL in the default browser.
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (System.Exception ex) { ToastService.Error(L.the("api.goafter.openFail"), ex.Message); }
+        catch (System.Exception ex) { ToastService.Error(L.Get("api.goafter.openFail"), ex.Message); }
     }
 }

@@ -38,15 +38,15 @@ namespace LanriVio.UI.ViewModels
         /// </summary>
         private readonly Dictionary<string, object> _pages = new();
         private readonly ObservableCollection<ActivityItem> _activity = new();
-        private readonly string _version = L.the("main.versionPrefix") + (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? L.the("main.versionUnknown"));
+        private readonly string _version = L.Get("main.versionPrefix") + (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? L.Get("main.versionUnknown"));
         private string? _currentKey;
         private object? _current;
         private bool _isBusy;
         private string _busyTitle = "";
         private string _busyDetail = "";
         private bool _gameActive;
-        private string _gameTitle = L.the("main.protect.title");
-        private string _gameDetail = L.the("main.protect.title");
+        private string _gameTitle = L.Get("main.protect.title");
+        private string _gameDetail = L.Get("main.protect.title");
         private LicensePlan _licTier;
         private bool _expiringToastShown;
         private bool _appLocked;
@@ -86,25 +86,25 @@ namespace LanriVio.UI.ViewModels
 
             NavItems = new ObservableCollection<NavItem>
             {
-                new() { Key = N.Dashboard, Title = L.the("pages.dashboard.title"), Icon = SymbolRegular.Home24, Header = L.the("main.categories.overview") },
-                new() { Key = N.Statistics, Title = L.the("pages.statistics.title"), Icon = SymbolRegular.ChartMultiple24, Badge = L.the("main.greenBadge") },
-                new() { Key = N.Diagnostic, Title = L.the("pages.diagnostic.title"), Icon = SymbolRegular.HeartPulse24, Badge = L.the("main.greenBadge") },
-                new() { Key = N.Results, Title = L.the("pages.results.title"), Icon = SymbolRegular.DocumentTableSearch24, Badge = L.the("main.greenBadge") },
-                new() { Key = N.Gaming, Title = L.the("pages.gaming.title"), Icon = SymbolRegular.Games24, MinTier = LicenseTier.Basic, Header = L.the("main.categories.optimization") },
-                new() { Key = N.AutoTweaks, Title = L.the("pages.autoTweaks.title"), Icon = SymbolRegular.Wand24, MinTier = LicenseTier.Premium, Badge = L.the("main.greenBadge") },
-                new() { Key = N.GameSettings, Title = L.the("pages.gameSettings.title"), Icon = SymbolRegular.DesktopPulse24, MinTier = LicenseTier.Premium, Badge = L.the("main.greenBadge") },
-                new() { Key = N.ProLatency, Title = L.the("pages.proLatency.title"), Icon = SymbolRegular.Network24, MinTier = LicenseTier.Premium },
-                new() { Key = N.Network, Title = L.the("pages.network.title"), Icon = SymbolRegular.Wifi124 },
-                new() { Key = N.Debloat, Title = L.the("pages.debloat.title"), Icon = SymbolRegular.WeatherMoon24 },
-                new() { Key = N.Drivers, Title = L.the("pages.drivers.title"), Icon = SymbolRegular.HardDrive24, Header = L.the("main.categories.massTools"), Badge = L.the("main.greenBadge") },
-                new() { Key = N.AppInstaller, Title = L.the("pages.installer.title"), Icon = SymbolRegular.PhoneLaptop24, Badge = L.the("main.greenBadge") },
-                new() { Key = N.ServerReady, Title = L.the("pages.serverReady.title"), Icon = SymbolRegular.Checkmark24, Badge = L.the("main.greenBadge") },
-                new() { Key = N.Uninstaller, Title = L.the("pages.uninstaller.title"), Icon = SymbolRegular.BoxDismiss24, Badge = L.the("main.greenBadge") },
-                new() { Key = N.Startup, Title = L.the("pages.startup.title"), Icon = SymbolRegular.PlayCircle24 },
-                new() { Key = N.Cleaner, Title = L.the("pages.cleaner.title"), Icon = SymbolRegular.Delete24 },
-                new() { Key = N.Backup, Title = L.the("pages.backup.title"), Icon = SymbolRegular.HistoryDismiss24, Header = L.the("main.categories.tools") },
-                new() { Key = N.Settings, Title = L.the("pages.settings.title"), Icon = SymbolRegular.Settings24 },
-                new() { Key = N.License, Title = L.the("pages.license.title"), Icon = SymbolRegular.Person24 },
+                new() { Key = N.Dashboard, Title = L.Get("pages.dashboard.title"), Icon = SymbolRegular.Home24, Header = L.Get("main.categories.overview") },
+                new() { Key = N.Statistics, Title = L.Get("pages.statistics.title"), Icon = SymbolRegular.ChartMultiple24, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.Diagnostic, Title = L.Get("pages.diagnostic.title"), Icon = SymbolRegular.HeartPulse24, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.Results, Title = L.Get("pages.results.title"), Icon = SymbolRegular.DocumentTableSearch24, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.Gaming, Title = L.Get("pages.gaming.title"), Icon = SymbolRegular.Games24, MinTier = LicenseTier.Basic, Header = L.Get("main.categories.optimization") },
+                new() { Key = N.AutoTweaks, Title = L.Get("pages.autoTweaks.title"), Icon = SymbolRegular.Wand24, MinTier = LicenseTier.Premium, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.GameSettings, Title = L.Get("pages.gameSettings.title"), Icon = SymbolRegular.DesktopPulse24, MinTier = LicenseTier.Premium, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.ProLatency, Title = L.Get("pages.proLatency.title"), Icon = SymbolRegular.Network24, MinTier = LicenseTier.Premium },
+                new() { Key = N.Network, Title = L.Get("pages.network.title"), Icon = SymbolRegular.Wifi124 },
+                new() { Key = N.Debloat, Title = L.Get("pages.debloat.title"), Icon = SymbolRegular.WeatherMoon24 },
+                new() { Key = N.Drivers, Title = L.Get("pages.drivers.title"), Icon = SymbolRegular.HardDrive24, Header = L.Get("main.categories.massTools"), Badge = L.Get("main.greenBadge") },
+                new() { Key = N.AppInstaller, Title = L.Get("pages.installer.title"), Icon = SymbolRegular.PhoneLaptop24, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.ServerReady, Title = L.Get("pages.serverReady.title"), Icon = SymbolRegular.Checkmark24, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.Uninstaller, Title = L.Get("pages.uninstaller.title"), Icon = SymbolRegular.BoxDismiss24, Badge = L.Get("main.greenBadge") },
+                new() { Key = N.Startup, Title = L.Get("pages.startup.title"), Icon = SymbolRegular.PlayCircle24 },
+                new() { Key = N.Cleaner, Title = L.Get("pages.cleaner.title"), Icon = SymbolRegular.Delete24 },
+                new() { Key = N.Backup, Title = L.Get("pages.backup.title"), Icon = SymbolRegular.HistoryDismiss24, Header = L.Get("main.categories.tools") },
+                new() { Key = N.Settings, Title = L.Get("pages.settings.title"), Icon = SymbolRegular.Settings24 },
+                new() { Key = N.License, Title = L.Get("pages.license.title"), Icon = SymbolRegular.Person24 },
             };
 
             GoLicenseCommand = new RelayCommand(_ => Navigate(N.License));
@@ -162,7 +162,7 @@ namespace LanriVio.UI.ViewModels
         private static async System.Threading.Tasks.Task RunPageLoadAsync(IPage page)
         {
             try { await page.OnNavigatedToAsync(); }
-            catch (Exception ex) { Logger.Warn(L.the("main.pageLoadFailed"), ex); }
+            catch (Exception ex) { Logger.Warn(L.Get("main.pageLoadFailed"), ex); }
         }
 
         /// <summary>Re-initialises pages that are already open.</summary>
@@ -223,16 +223,16 @@ namespace LanriVio.UI.ViewModels
             if (session != null)
             {
                 GameTitle = System.IO.Path.GetFileNameWithoutExtension(session.ExeName);
-                GameDetail = L.the("gaming.activeDetail");
+                GameDetail = L.Get("gaming.activeDetail");
             }
             else
             {
-                GameTitle = L.the("main.protect.title");
+                GameTitle = L.Get("main.protect.title");
                 // Priority order: without at least Basic the detail shows the upgrade wall.
                 // Otherwise it shows whether the booster setting is on.
-                GameDetail = !LicenseService.Has(LicenseTier.Basic) ? L.the("main.proWall")
-                           : SettingsManager.Current.GameBoosterEnabled ? L.the("gaming.status.on")
-                           : L.the("gaming.status.off");
+                GameDetail = !LicenseService.Has(LicenseTier.Basic) ? L.Get("main.proWall")
+                           : SettingsManager.Current.GameBoosterEnabled ? L.Get("gaming.status.on")
+                           : L.Get("gaming.status.off");
             }
         }
 
@@ -245,7 +245,7 @@ namespace LanriVio.UI.ViewModels
         public string LicenseTierText => LicenseService.TierText(LicenseService.EffectiveTier);
         public bool HasBasic => LicenseService.Has(LicenseTier.Basic);
         public bool HasPremium => LicenseService.Has(LicenseTier.Premium);
-        public string LicenseShort => IsFull ? L.the("main.license.short") + LicenseService.MaskedKey() : L.the("main.proWall");
+        public string LicenseShort => IsFull ? L.Get("main.license.short") + LicenseService.MaskedKey() : L.Get("main.proWall");
 
         private void ApplyLicenseState()
         {
@@ -262,8 +262,8 @@ namespace LanriVio.UI.ViewModels
             // silently but still reset the expiry warning and reload open pages.
             if (tier != _licTier)
             {
-                if (tier == LicensePlan.Pro) ToastService.Success(L.the("license.plan.pro"), L.the("license.proThanks") + LicenseService.MaskedKey() + " is now active.");
-                else if (_licTier == LicensePlan.Pro) ToastService.Warning(L.the("license.proLost"), LicenseService.StatusDetail() + L.the("license.proRevoked"));
+                if (tier == LicensePlan.Pro) ToastService.Success(L.Get("license.plan.pro"), L.Get("license.proThanks") + LicenseService.MaskedKey() + " is now active.");
+                else if (_licTier == LicensePlan.Pro) ToastService.Warning(L.Get("license.proLost"), LicenseService.StatusDetail() + L.Get("license.proRevoked"));
                 _licTier = tier;
                 // Re-arms the expiry warning so a new plan can warn once.
                 _expiringToastShown = false;
@@ -277,7 +277,7 @@ namespace LanriVio.UI.ViewModels
                 if (LicenseService.TimeLeft().TotalHours < 24)
                 {
                     _expiringToastShown = true;
-                    ToastService.Warning(L.the("license.plan.pro"), L.the("license.expiresSoon") + LicenseService.MaskedKey() + L.the("license.expiresSoonPrefix"));
+                    ToastService.Warning(L.Get("license.plan.pro"), L.Get("license.expiresSoon") + LicenseService.MaskedKey() + L.Get("license.expiresSoonPrefix"));
                 }
             }
             // Lock icons, the gate and the game banner are recomputed on every licence event, even
@@ -309,10 +309,10 @@ namespace LanriVio.UI.ViewModels
         {
             // Null becomes an empty string and whitespace is trimmed, so a key made only of spaces
             // counts as empty.
-            var key = (GateKey ?? L.the("common.empty")).Trim();
+            var key = (GateKey ?? L.Get("common.empty")).Trim();
             if (string.IsNullOrWhiteSpace(key))
             {
-                ToastService.Warning(L.the("license.enterKey"), L.the("main.enterKeyLong"));
+                ToastService.Warning(L.Get("license.enterKey"), L.Get("main.enterKeyLong"));
                 return;
             }
             var (success, message) = LicenseService.Activate(key);
@@ -320,13 +320,13 @@ namespace LanriVio.UI.ViewModels
             {
                 // The entered key is cleared only on success, so a failed attempt can be corrected
                 // in place.
-                GateKey = L.the("common.empty");
-                ToastService.Success(L.the("main.unlocked"), message);
+                GateKey = L.Get("common.empty");
+                ToastService.Success(L.Get("main.unlocked"), message);
                 ApplyGateState();
             }
             else
             {
-                ToastService.Error(L.the("main.activationFailed"), message);
+                ToastService.Error(L.Get("main.activationFailed"), message);
             }
         }
 

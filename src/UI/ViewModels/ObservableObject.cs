@@ -69,8 +69,8 @@ namespace LanriVio.UI.ViewModels
             try { _execute(parameter); }
             catch (Exception ex)
             {
-                Logger.Error(L.the("main.commandFailed"), ex);
-                ToastService.Error(L.the("common.error"), ex.Message);
+                Logger.Error(L.Get("main.commandFailed"), ex);
+                ToastService.Error(L.Get("common.error"), ex.Message);
             }
         }
     }
