@@ -26,10 +26,10 @@ public sealed class BackupViewModel : ObservableObject, IPage
         UndoAllCommand = new AsyncRelayCommand(UndoAllAsync);
         CreatePointCommand = new AsyncRelayCommand(CreatePointAsync);
         EnableRestoreCommand = new AsyncRelayCommand(EnableRestoreAsync);
-        OpenRstruiCommand = new RelayCommand(() => OpenUrl(ProcessRunner.System32("rstrui.exe")));
+        OpenRstruiCommand = new RelayCommand(() => Launch(ProcessRunner.System32("rstrui.exe")));
         // The path is quoted so that a data folder containing spaces reaches explorer as one
         // argument.
-        OpenFolderCommand = new RelayCommand(() => OpenUrl("explorer.exe", "\"" + AppPaths.DataDir + "\""));
+        OpenFolderCommand = new RelayCommand(() => Launch("explorer.exe", "\"" + AppPaths.DataDir + "\""));
         RefreshLogCommand = new RelayCommand(RefreshLog);
 
         BackupManager.Changed += OnChangelogChanged;
@@ -127,7 +127,7 @@ public sealed class BackupViewModel : ObservableObject, IPage
         await OnNavigatedToAsync();
     }
 
-    private static void OpenUrl(string file, string? args = null)
+    private static void Launch(string file, string? args = null)
     {
         // With shell execute, start failures surface as exceptions. They are shown as a toast
         // instead of escaping the command.

@@ -39,8 +39,8 @@ public sealed class SettingsViewModel : ObservableObject, IPage
     {
         ToggleAutoStartCommand = new AsyncRelayCommand(ToggleAutoStartAsync);
         OpenDataCommand = new RelayCommand(() =>
-            OpenExplorer(c.lj.fps(), c.lj.fpu() + AppPaths.DataDir + c.lj.fpu()));
-        OpenPawnIoCommand = new RelayCommand(() => OpenExplorer("https://pawnio.eu/", c.lj.dei()));
+            Launch(c.lj.fps(), c.lj.fpu() + AppPaths.DataDir + c.lj.fpu()));
+        OpenPawnIoCommand = new RelayCommand(() => Launch("https://pawnio.eu/", c.lj.dei()));
     }
 
     /// <summary>Страница стала видимой — обновляем все данные.</summary>
@@ -80,7 +80,7 @@ public sealed class SettingsViewModel : ObservableObject, IPage
     public RelayCommand OpenDataCommand { get; }
     public RelayCommand OpenPawnIoCommand { get; }
 
-    private static void OpenExplorer(string file, string args)
+    private static void Launch(string file, string args)
     {
         try { Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = true }); }
         catch (Exception ex) { ToastService.Error(c.lj.fep(), ex.Message); }
