@@ -213,8 +213,8 @@ public sealed class HardwareMonitor : IDisposable
         // 3) CPU sıcaklığı LHM'den okunamadıysa (null veya ≤ 0) OS'un ACPI termal yoluna
         // (MSAcpi_ThermalZoneTemperature) düşülür; bu sonuç yaklaşık olarak işaretlenir.
         bool approx = false;
-        // A LHM reading of zero or below counts as missing, since the temperature filter above drops
-        // non-positive sensors and the max can still be null.
+        // A LHM reading of zero or below counts as missing, since the temperature filter above
+        // drops non-positive sensors and the max can still be null.
         if (cpuTemp is null or <= 0)
         {
             cpuTemp = FallbackTempOrNull();
