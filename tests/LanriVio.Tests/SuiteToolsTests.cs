@@ -4,6 +4,7 @@ using LanriVio.Core.Tools;
 
 namespace LanriVio.Tests;
 
+[Collection("DataDir")]
 public sealed class SuiteToolsTests
 {
     [Theory]
@@ -45,9 +46,7 @@ public sealed class SuiteToolsTests
             Environment.SetEnvironmentVariable("TMPDIR", tmp);
         }
         Assert.Equal(["7zip.7zip"], apps.Where(a => a.Installed).Select(a => a.Id));
-        Directory.Delete(Path.Combine(dir, "app data"), true);
-        // Another test's temp folder made meanwhile may sit in it, and is then left.
-        try { Directory.Delete(temp); Directory.Delete(dir); } catch (IOException) { }
+        Directory.Delete(dir, true);
     }
 
     [Theory]
