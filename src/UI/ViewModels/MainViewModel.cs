@@ -280,11 +280,10 @@ namespace LanriVio.UI.ViewModels
                     ToastService.Warning(L.Get("license.plan.pro"), L.Get("license.expiresSoon") + LicenseService.MaskedKey() + L.Get("license.expiresSoonPrefix"));
                 }
             }
-            // Lock icons, the gate and the game banner are recomputed on every licence event, even
-            // when the plan is unchanged.
+            // Lock icons and the gate are recomputed on every licence event, even when the plan is
+            // unchanged.
             ApplyLicenseState();
             ApplyGateState();
-            UpdateGameBanner();
         }
 
         // --- app gate / lock ---
