@@ -96,15 +96,17 @@ public static class NetworkOptimizer
         }
         if (provider == DnsProvider.Default)
             foreach (var a in adapters) BackupManager.TakeDns(a.Id);
-        FlushDns();
+        await FlushDnsAsync();
         Logger.Success("DNS set: " + provider);
         return (true, provider == DnsProvider.Default ? L.Strings.Status.DefaultDhcp : string.Join(", ", Servers(provider)));
     }
 
-    public static bool FlushDns()
+    // Run on the pool so a caller on the UI thread does not wait on its own context.
+    public static bool FlushDns() => Task.Run(FlushDnsAsync).GetAwaiter().GetResult();
+
+    private static async Task<bool> FlushDnsAsync()
     {
-        // Run on the pool so a caller on the UI thread does not wait on its own context.
-        var r = Task.Run(() => ProcessRunner.RunAsync(ProcessRunner.System32("ipconfig.exe"), "/flushdns", 15_000)).GetAwaiter().GetResult();
+        var r = await ProcessRunner.RunAsync(ProcessRunner.System32("ipconfig.exe"), "/flushdns", 15_000);
         if (!r.Ok) Logger.Warn("DNS flush failed: " + r.Combined);
         return r.Ok;
     }
@@ -132,7 +134,7 @@ public static class NetworkOptimizer
         var netsh = ProcessRunner.System32("netsh.exe");
         var winsock = await ProcessRunner.RunAsync(netsh, "winsock reset", 60_000);
         var ip = await ProcessRunner.RunAsync(netsh, "int ip reset", 60_000);
-        FlushDns();
+        await FlushDnsAsync();
         if (!winsock.Ok || !ip.Ok)
         {
             var err = (winsock.Ok ? ip : winsock).Combined;
