@@ -110,7 +110,7 @@ public static partial class DefenderExclusionManager
                 var vdf = Path.Combine(steam, "steamapps", "libraryfolders.vdf");
                 var libraries = File.Exists(vdf) ? ParseSteamLibraries(File.ReadAllText(vdf)) : new List<string>();
                 foreach (var lib in libraries.Prepend(steam))
-                    Add(Path.Combine(lib, "steamapps", "common"), "Steam");
+                    Add(Path.Combine(lib, "steamapps", "common"), GameLibrary.SteamSource);
             }
             foreach (var drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady))
                 foreach (var (rel, source) in KnownFolders)

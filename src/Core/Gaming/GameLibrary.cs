@@ -39,7 +39,7 @@ public static partial class GameLibrary
     /// </summary>
     private const int IfeoHighCpuPriorityValue = 3;
     private const string SteamManifestGlob = "appmanifest_*.acf";
-    private const string SteamSource = "Steam";
+    internal const string SteamSource = "Steam";
 
     /// <summary>
     /// Captures "key" "value" pairs from a manifest. Keys are matched case-insensitively and
